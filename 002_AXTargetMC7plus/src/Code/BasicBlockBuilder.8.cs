@@ -1,0 +1,149 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
+using AX.MC7plus.Assembler;
+using AX.MC7plus.BinaryExchange;
+using AX.Target.Builder.Itf;
+using AX.Target.MC7plus.Builder;
+using AX.Target.MC7plus.Builder.Ops;
+using AX.Target.MC7plus.Builder.Terminators;
+using AX.Target.MC7plus.Builder.TypeSystem;
+using AX.Target.MC7plus.Builder.TypeSystem.Intern;
+using AX.Target.MC7plus.Code.Access;
+using AX.Target.MC7plus.Extensions;
+using AX.Target.MC7plus.Memory;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
+using IDebugInfoAdder = AX.Target.MC7plus.Builder.IDebugInfoAdder;
+
+namespace AX.Target.MC7plus.Code
+{
+    internal partial class BasicBlockBuilder : IBasicBlockBuilder
+    {
+        /// <summary>
+        /// Compares two persistent references field by field: signature, area, block number, then
+        /// offset. Each step is emitted as a chained compare, so the order here is the order the
+        /// fields are tested.
+        /// </summary>
+        private IValue condition(ref ConditionContext a)
+        {
+            // Either side may be a plain value; it is wrapped into a persistent reference first so
+            // both sides share the same member layout.
+            conditionAddReference(ref a.lhs, ref a);
+            conditionAddReference(ref a.rhs, ref a);
+
+            NativeSlot resultReference = Function.CreateValue(TypeSystem.Bool);
+            NativeSlot lhsReference = ToNativePointerWithOffset(a.lhs);
+            NativeSlot rhsReference = ToNativePointerWithOffset(a.rhs);
+
+            IMC7plusTypeMember pointer = MC7plusPersRefType.Signature;
+            IValue lhspointer = loadMember(pointer, lhsReference, ref a);
+            IValue rhspointer = loadMember(pointer, rhsReference, ref a);
+            // The signature is the first compare in the chain, so it uses UnequalOrEqual as its
+            // operator while the later fields use Equal.
+            Instructions.Add(SequenceUid, PlusOperator.UnequalOrEqual, pointer.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhspointer).WithOperand(rhspointer);
+
+            IMC7plusTypeMember area = MC7plusPersRefType.Area;
+            IValue lhsarea = loadMember(area, lhsReference, ref a);
+            IValue rhsarea = loadMember(area, rhsReference, ref a);
+            Instructions.Add(SequenceUid, PlusOperator.Equal, area.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsarea).WithOperand(rhsarea);
+
+            IMC7plusTypeMember blockNumber = MC7plusPersRefType.BlockNumber;
+            IValue lhsblockNumber = loadMember(blockNumber, lhsReference, ref a);
+            IValue rhsblockNumber = loadMember(blockNumber, rhsReference, ref a);
+            Instructions.Add(SequenceUid, PlusOperator.Equal, blockNumber.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsblockNumber).WithOperand(rhsblockNumber);
+
+            IMC7plusTypeMember offset = MC7plusPersRefType.Offset;
+            IValue lhsoffset = loadMember(offset, lhsReference, ref a);
+            IValue rhsoffset = loadMember(offset, rhsReference, ref a);
+            Instructions.Add(SequenceUid, PlusOperator.Equal, offset.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsoffset).WithOperand(rhsoffset);
+
+            // The chained result is saved as is for equality and negated with Not when the
+            // requested condition is UnequalOrEqual.
+            Instructions.Add(SequenceUid, a.condition == PlusCondition.UnequalOrEqual ? PlusOperator.Not : PlusOperator.Save).WithOperand(resultReference);
+
+            return resultReference;
+        }
+
+        /// <summary>
+        /// Reads one member by adding its bit offset to the reference slot; the member must have a
+        /// relative bit offset or Value throws.
+        /// </summary>
+        private IValue loadMember(IMC7plusTypeMember member, NativeSlot pointer, ref ConditionContext a)
+        {
+            var memberpointer = pointer.AddOff(member.RelativeBitOffset.Value, member.Type);
+            return LoadValue(memberpointer);
+        }
+
+        /// <summary>
+        /// Values already typed as a persistent reference or an unbounded array of one are left
+        /// unchanged.
+        /// </summary>
+        private void conditionAddReference(ref IMC7PlusValue value, ref ConditionContext a)
+        {
+            if (value.Type is MC7plusPersRefType || value.Type is MC7plusPersRefUnboundArrayType)
+            {
+                return;
+            }
+
+            var exportedType = MC7plusPersRefType.New(value.Type);
+            // The temporary reference lives in the function's local memory, and the caller's value
+            // is replaced by it through the ref parameter.
+            Pointer compergeBuffer = Function.LocalMemory.Allocate(exportedType, null);
+            var compergeBufferReference = ToNativePointerWithOffset(compergeBuffer);
+
+            MakePersistentReference(compergeBufferReference, ToNativePointerWithOffset(value));
+
+            value = compergeBufferReference;
+        }
+
+        private void conditionRemoveInterface(ref IMC7PlusValue value, ref ConditionContext a)
+        {
+            if (value.Type is MC7plusPersRefType refType)
+            {
+                // Interface descriptors are reincarnated with a 16 argument; every other pointee
+                // passes null.
+                value = refType.Pointee is MC7plusInterfaceDescriptor
+                            ? ReincarnateReference(refType, ToNativePointerWithOffset(value), 16u, null)
+                            : ReincarnateReference(refType, ToNativePointerWithOffset(value), null, null);
+            }
+        }
+
+        /// <summary>
+        /// Only OB, FC, DB, SFC and SFB have a mapping; any other kind yields Undef instead of
+        /// throwing.
+        /// </summary>
+        internal static BlockType convertBlockType(PlusType plusType)
+        {
+            switch (plusType)
+            {
+                case PlusType.OB:
+                    return BlockType.OB;
+
+                case PlusType.FC:
+                    return BlockType.FC;
+
+                case PlusType.DB:
+                    return BlockType.DB;
+
+                case PlusType.SFC:
+                    return BlockType.SFC;
+
+                case PlusType.SFB:
+                    return BlockType.SFB;
+
+                default:
+                    return BlockType.Undef;
+            }
+        }
+
+        [StructLayout(LayoutKind.Auto)]
+        private struct ConditionContext
+        {
+            public BasicBlockBuilder builder;
+            public PlusCondition condition;
+            public IMC7PlusValue lhs;
+            public IMC7PlusValue rhs;
+        }
+    }
+}
