@@ -5,19 +5,7 @@ using List  = System.Collections.Generic.List<object>;
 using System.IO;
 using System.Collections.Generic;
 using AX.MC7plus.Assembler;
-using AX.MC7plus.Assembler.PreProcessor;
-using Siemens.Simatic.Lang.MC7plus;
-using Siemens.Simatic.Lang.MC7plus.asic.Modules;
-using AX.MC7plus.Assembler.CodeGen.Instructions;
-using AX.MC7plus.Assembler.CodeGen.Block;
-using AX.MC7plus.Assembler.Utils;
-using AX.MC7plus.Assembler.CodeGen.Operand;
-using AX.MC7plus.Assembler.Resolver;
 using Siemens.Simatic.Lang;
-using Siemens.Simatic.Lang.MC7plus.external.Interfaces;
-using AX.MC7plus.Assembler.Instructions;
-using Siemens.Simatic.Lang.MC7plus.external.Helper;
-using CodeGenHelper = Siemens.Simatic.Lang.MC7plus.asic.Parser.CodeGenHelper;
 namespace AX.MC7plus.Assembler.Parser {
 /// <summary>
 /// Collects the diagnostics of one parse. Every report goes to a single writer. Each error adds one
