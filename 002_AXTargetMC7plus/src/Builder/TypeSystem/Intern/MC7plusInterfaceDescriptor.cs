@@ -1,117 +1,107 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using AX.Simatic.DebugInfo.DebugInfo;
 using AX.Target.Builder.Itf;
-using AX.Target.MC7plus.Builder.DebugInfoProto;
+using AX.Target.MC7plus.Memory;
 using AX.Target.MC7plus.Memory.Initializer;
-using AX.Target.MC7plus.Memory.Layout;
 using JetBrains.Annotations;
-using Siemens.Simatic.Lang;
-using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal;
-using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
-using Siemens.Simatic.Lang.MC7plus;
-using ExternalLocation = Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Location;
 
 namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
 {
     /// <summary>
-    /// Interface type seen as a pointer-sized reference whose vtable and base interfaces are filled
-    /// in after creation, so it can be referred to before its body exists.
+    /// Descriptor layout: a class descriptor pointer ($cd, 128 bits) followed by the interface
+    /// vtable. VTable and DefaultInitializer stay unset until SetBody runs.
     /// </summary>
-    internal class MC7plusInterfaceDescriptor : IMC7plusType
+    internal class MC7plusInterfaceDescriptor : PredeclaredStruct, IVTableHolder
     {
-        private MC7plusInterfaceDescriptor(in FullyQualifiedName name, uint hashValue)
+        [NotNull]
+        public static MC7plusInterfaceDescriptor New(in FullyQualifiedName name, uint typeId) =>
+            new MC7plusInterfaceDescriptor(in name, typeId);
+
+        [NotNull, ItemNotNull]
+        public IReadOnlyList<MC7plusInterfaceDescriptor> BaseInterfaces { get; set; } = Array.Empty<MC7plusInterfaceDescriptor>();
+
+        [NotNull, ItemNotNull]
+        public IReadOnlyList<MC7plusInterfaceDescriptor> MultiInheritanceLattice { get; private set; } =
+            Array.Empty<MC7plusInterfaceDescriptor>();
+
+        private MC7plusInterfaceDescriptor(in FullyQualifiedName name, uint typeId) : base(in name)
         {
-            HashValue = hashValue;
-            Name = name;
+            TypeId = typeId;
         }
 
-        /// <summary>
-        /// Returns a new <see cref="MC7plusInterfaceDescriptor"/>.
-        /// </summary>
-        /// <param name="name">The name of the type.</param>
-        /// <param name="hashValue">The type hash value.</param>
-        [PublicAPI]
-        public static MC7plusInterfaceDescriptor New(in FullyQualifiedName name, uint hashValue)
+        public void SetBody([NotNull] IMC7plusTypeSystem typeSystem, [NotNull] VTableType vTable,
+            [NotNull, ItemNotNull] IReadOnlyList<MC7plusInterfaceDescriptor> inheritanceLattice)
         {
-            return new MC7plusInterfaceDescriptor(in name, hashValue);
-        }
+            VTable = vTable;
 
-        /// <summary>
-        /// Set once by the interface builder before SetBody replaces it with the collected
-        /// secondary interfaces.
-        /// </summary>
-        public IReadOnlyList<MC7plusInterfaceDescriptor> BaseInterfaces { get; set; }
-
-        /// <summary>
-        /// Gets the hash value of the type.
-        /// </summary>
-        public uint HashValue { get; }
-
-        /// <summary>
-        /// Gets the VTable type of this interface.
-        /// </summary>
-        public VTableType VTable { get; private set; }
-
-        #region IType
-
-        #region IMC7plusType
-
-        /// <summary>
-        /// A variable of interface type starts as a null reference.
-        /// </summary>
-        IMemoryInitializer IMC7plusType.DefaultInitializer => ConstInitializer.Of(Constant.NewNull());
-        public DebugInfoRef TypeDebugInfoRef { get; set; }
-        public PlusType AdditivePlusType => PlusType.Signed;
-        public bool IsImmediateCodable => false;
-        public PlusType PlusType => PlusType.Reference;
-        public bool IsAnyBit => false;
-        public bool IsAnyReal => false;
-        public bool IsAnyInt => false;
-        public bool IsAnyChar => false;
-        public bool IsComplex => true;
-        public PlusType UnorderedPlusType => PlusType.Signed;
-        public PlusType OrderedPlusType => PlusType.Signed;
-        /// <summary>
-        /// Only a reference is stored, so the size is that of a pointer whatever the vtable holds.
-        /// </summary>
-        public uint BitSize => MC7plusInitializer.PointerBitSize;
-        /// <summary>
-        /// No storage of its own is laid out for the descriptor type.
-        /// </summary>
-        public Location Location => Location.Unallocated;
-
-        #endregion
-
-        #region IType
-
-        public FullyQualifiedName Name { get; }
-        IInitializer IType.DefaultInitializer => ConstInitializer.Of(Constant.NewNull());
-
-        #endregion
-
-        #endregion
-
-        /// <summary>
-        /// Sets the vtable and the base interfaces.
-        /// </summary>
-        /// <param name="typeSystem">The <see cref="IMC7plusTypeSystem"/>.</param>
-        /// <param name="vTable">The vtable type.</param>
-        /// <param name="baseInterfaces">The list of base interfaces.</param>
-        internal void SetBody([NotNull] IMC7plusTypeSystem typeSystem, [NotNull] VTableType vTable, [ItemNotNull] [NotNull] IEnumerable<MC7plusInterfaceDescriptor> baseInterfaces)
-        {
-            if (typeSystem == null)
+            SetBody(new[]
             {
-                throw new ArgumentNullException(nameof(typeSystem));
+                new MC7plusTypeMember("$cd", typeSystem.PersBytePtr, 0, 4 * 32, typeSystem.PersBytePtr.DefaultInitializer),
+                new MC7plusTypeMember("$vTable", vTable, 4 * 32, vTable.BitSize, vTable.DefaultInitializer),
+            }, 4 * 32 + vTable.BitSize);
+
+            MultiInheritanceLattice = inheritanceLattice;
+            DefaultInitializer = (IMemoryInitializer)typeSystem.CreateStructuredTypeInitializer(this, Array.Empty<(FullyQualifiedName fullyQualifiedName, IInitializer initializer)>());
+        }
+
+        public uint TypeId { get; }
+
+        /// <summary>
+        /// Sixteen bytes per slot for the descriptor itself plus each lattice member. A lattice of
+        /// 2 gives (1+2)*16 = 48 bytes.
+        /// </summary>
+        public uint GrantLengthOfInheritanceLatticeBytes => (uint)((1 + MultiInheritanceLattice.Count) * 4 * 4);
+
+        /// <summary>
+        /// Result is 1-based because slot 0 belongs to this descriptor. Returns null when the
+        /// member is not in the lattice, compared by reference.
+        /// </summary>
+        public int? GetRelativeIndexOfInheritanceLatticeMember([NotNull] MC7plusInterfaceDescriptor latticeMember)
+        {
+            for (int i = 0; i < MultiInheritanceLattice.Count; ++i)
+            {
+                if (ReferenceEquals(latticeMember, MultiInheritanceLattice[i]))
+                    return i + 1;
             }
 
-            // VTable stays null until this runs; baseInterfaces is copied into an array so later
-            // changes to the source do not show.
-            VTable = vTable ?? throw new ArgumentNullException(nameof(vTable));
-            BaseInterfaces = baseInterfaces.ToArray();
+            return null;
         }
+
+        /// <summary>
+        /// Follows only the first base at each level, recursively. A cycle among BaseInterfaces
+        /// would never end.
+        /// </summary>
+        public IEnumerable<MC7plusInterfaceDescriptor> GetBaseInterfacesSingleInheritance()
+        {
+            if (BaseInterfaces.Count == 0)
+                yield break;
+
+            var singleInheritanceBase = BaseInterfaces[0];
+            yield return singleInheritanceBase;
+
+            foreach (var next in singleInheritanceBase.GetBaseInterfacesSingleInheritance())
+                yield return next;
+        }
+
+        /// <summary>
+        /// Checks all bases transitively by reference. Returns false for the descriptor itself and
+        /// when there are no bases.
+        /// </summary>
+        public bool IsDerivedFrom([NotNull] MC7plusInterfaceDescriptor other)
+        {
+            return BaseInterfaces.Any(baseInterface => ReferenceEquals(baseInterface, other) || baseInterface.IsDerivedFrom(other));
+        }
+
+        public override IVTableHolder VTableHolder => this;
+
+        public IMC7plusType Type => this;
+
+        public VTableType VTable { get; private set; }
+
+        [NotNull]
+        public IMC7plusTypeMember ClassDescriptorMember => ((IMC7plusStruct)this).GetMember("$cd");
+
+        public IMC7plusTypeMember VTableMember => ((IMC7plusStruct)this).GetMember("$vTable");
     }
 }
