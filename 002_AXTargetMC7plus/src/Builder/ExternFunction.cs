@@ -69,7 +69,7 @@ namespace AX.Target.MC7plus.Builder
     /// FrameLength is counted in bytes, while this property is in bits. A frame of 12 bytes gives
     /// 96.
     /// </summary>
-    public uint LocalBitSize => CallSignatureData.FrameLength * 8;
+    public uint LocalBitSize => CallSignatureData.FrameLength * 8u;
 
     public CallSignatureData CallSignatureData => binaryData.CallSignature;
 

@@ -823,7 +823,7 @@ namespace AX.Target.MC7plus.Builder
         private (IMC7PlusValue Value, IMemory Memory) GetNamedValueInternal(string name)
         {
             var nameFqn = new FullyQualifiedName(name);
-            var value = LocalMemory.GetValue(name);
+            IMC7PlusValue value = LocalMemory.GetValue(name);
             if (value != null)
             {
                 return (value, LocalMemory);

@@ -59,7 +59,7 @@ namespace AX.Target.MC7plus.Builder
         /// baseOffset: the block number as 16 bits, the area code as one byte widened to 16 bits,
         /// and the offset in bits as 32 bits. BitConverter uses the byte order of the host.
         /// </summary>
-        public virtual IReadOnlyCollection<(Offset initialOffset, byte[] initialBytes)>
+        public virtual IReadOnlyCollection<(Offset offset, byte[] initialBytes)>
             GetInitialBytes(in Offset baseOffset)
         {
             if (BlockNumber is null)

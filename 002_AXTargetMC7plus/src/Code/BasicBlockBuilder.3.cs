@@ -4,15 +4,11 @@ using System.Linq;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem;
-using AX.Target.MC7plus.DebugInfo;
 using AX.Target.MC7plus.Extensions;
 using AX.Target.MC7plus.Memory;
 using AX.Target.MC7plus.Memory.Initializer;
-using AX.Target.MC7plus.Resources;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
-using IBlock = AX.Target.MC7plus.DebugInfo.IBlock;
-using IVariable = AX.Target.MC7plus.DebugInfo.IVariable;
 
 namespace AX.Target.MC7plus.Code
 {

@@ -542,7 +542,7 @@ namespace AX.Target.MC7plus.Code
 				else
 				{
 					// Persistent.
-					MakePersistentReference(target: ToNativePointerWithOffset(target), source: ToNativePointerWithOffset(source));
+					MakePersistentReference(ToNativePointerWithOffset(target), ToNativePointerWithOffset(source));
 				}
 			}
 			else if (sourceKind == PlusType.RealPointer)

@@ -31,7 +31,7 @@ namespace AX.Target.MC7plus.Code
             IValue resultValue = CreateValue( TypeSystem.Bool );
             
             Instructions
-                .Add( SequenceUid, @operator, plusType, condition, setBBool: false )
+                .Add( SequenceUid, @operator, plusType, condition, false )
                 .WithOperand( lhs )
                 .WithOperand( rhs );
 
@@ -210,12 +210,10 @@ namespace AX.Target.MC7plus.Code
                                 {
                                     NativeSlot nativeSlot = ToNativePointerWithOffset( instance.AsMC7plusValue() );
                                     // Member offsets are stored in bits, and the address offset is
-                                    // in bytes. For example, a member at bit offset 64 yields byte
-                                    // offset 8. Any sub-byte part of the offset is dropped by
-                                    // integer division.
-                                    uint byteOffset = typeMember.Offset / 8u;
+                                    // in bits too, as ToNativePointerWithOffset passes it.
+                                    uint bitOffset = typeMember.RelativeBitOffset!.Value;
                                     
-                                    return CreateAddOff( nativeSlot, byteOffset, typeMember.Type );
+                                    return CreateAddOff( nativeSlot, Immediate.Create( PlusType.InternalPointer, bitOffset ), typeMember.Type );
                                 } );
         }
 
@@ -445,7 +443,7 @@ namespace AX.Target.MC7plus.Code
             IValue dataBlockNumber = CreateValue( TypeSystem.Byte8 );
             IValue nativeMemoryTag = CreateValue( TypeSystem.Byte32 );
             
-            Instructions.BeginInstruction( SequenceUid, PlusOperator.Grant, PlusCondition.None, setBBool: false, typeType: false, noAnyRef: false, needsResult: false, hasLabelOperand: false, isBinaryBlob: false );
+            Instructions.BeginInstruction( SequenceUid, PlusOperator.Grant, PlusCondition.None, false, false, false, false, false, false );
             
             Instructions.WithOperand( gdbValue ).WithOperand( dataBlockNumber ).WithOperand( nativeMemoryTag ).WithOperand( instance );
 
@@ -455,7 +453,7 @@ namespace AX.Target.MC7plus.Code
             
             // Copy runs after Grant and copies instanceByteSize bytes into the new pointer, using
             // the grant outputs as source information.
-            Instructions.BeginInstruction( SequenceUid, PlusOperator.Copy, PlusCondition.None, setBBool: false, typeType: false, noAnyRef: false, needsResult: true, hasLabelOperand: false, isBinaryBlob: false );
+            Instructions.BeginInstruction( SequenceUid, PlusOperator.Copy, PlusCondition.None, false, false, false, true, false, false );
             Instructions.WithOperand( Immediate.Create( PlusType.Hex, instanceByteSize ) ).WithOperand( copy ).WithOperand( gdbValue ).WithOperand( dataBlockNumber ).WithOperand( nativeMemoryTag );
 
             return copy;

@@ -5,8 +5,6 @@ using AX.MC7plus.Assembler;
 using AX.MC7plus.BinaryExchange;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
-using AX.Target.MC7plus.Builder.Ops;
-using AX.Target.MC7plus.Builder.Terminators;
 using AX.Target.MC7plus.Builder.TypeSystem;
 using AX.Target.MC7plus.Builder.TypeSystem.Intern;
 using AX.Target.MC7plus.Code.Access;
@@ -14,7 +12,6 @@ using AX.Target.MC7plus.Extensions;
 using AX.Target.MC7plus.Memory;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
-using IDebugInfoAdder = AX.Target.MC7plus.Builder.IDebugInfoAdder;
 
 namespace AX.Target.MC7plus.Code
 {

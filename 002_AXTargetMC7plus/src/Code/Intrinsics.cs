@@ -22,8 +22,8 @@ namespace AX.Target.MC7plus.Code
     public Intrinsics([NotNull] IMC7plusTypeSystem typeSystem)
     {
       TypeSystem = typeSystem;
-      StringType = typeSystem.GetOneCharString(PlusType._string);
-      WStringType = typeSystem.GetOneCharString(PlusType._wstring);
+      StringType = typeSystem.GetOneCharString(typeSystem.Char.PlusType);
+      WStringType = typeSystem.GetOneCharString(typeSystem.WChar.PlusType);
 
       // The factories run only when the name is looked up, so a signature is resolved only for
       // intrinsics that are actually used.
@@ -231,7 +231,7 @@ namespace AX.Target.MC7plus.Code
               wideString ? WStringType : StringType,
               "src", ParameterDirection.In, ParameterPassing.ByReference),
             new Parameter(
-              TypeSystem.UInt16,
+              wideString ? TypeSystem.UInt16 : TypeSystem.UInt8,
               "pos", ParameterDirection.In, ParameterPassing.ByValue),
             new Parameter(
               wideString ? TypeSystem.WChar : TypeSystem.Char,

@@ -1,5 +1,6 @@
 using System;
 using AX.Target.MC7plus.Writer;
+using BlockSignature = AX.Target.MC7plus.Writer.BlockSignature;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
-using AX.Target.MC7plus.Helpers;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 
 namespace AX.Target.MC7plus.Memory

@@ -73,13 +73,13 @@ namespace AX.Target.MC7plus.Memory
             return interfaceTableDescriptor;
         }
 
-        public IEnumerable<(string name, Pointer pointer)> GetClassDescriptorInstances() =>
+        public IEnumerable<(string name, Pointer instance)> GetClassDescriptorInstances() =>
             ClassDescriptorInstances;
 
-        public IEnumerable<(string name, InterfaceDescriptorInstance descriptor)> GetInterfaceDescriptorInstances() =>
+        public IEnumerable<(string name, InterfaceDescriptorInstance instance)> GetInterfaceDescriptorInstances() =>
             InterfaceDescriptorInstances;
 
-        public IEnumerable<(string name, Pointer pointer)> GetInterfaceTableInstances() =>
+        public IEnumerable<(string name, Pointer instance)> GetInterfaceTableInstances() =>
             InterfaceTableInstances;
 
         public IEnumerable<VTableType> GetVTables() => VTables;

@@ -3,7 +3,6 @@ using System.IO;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder.TypeSystem;
 using AX.Target.MC7plus.Code.Access;
-using AX.Target.MC7plus.Helpers;
 using AX.Target.MC7plus.Memory.Initializer;
 using AX.Target.MC7plus.Memory.Layout;
 using JetBrains.Annotations;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using AX.Target.Builder.Itf;
-using AX.Target.MC7plus.Helpers;
 
 namespace AX.Target.MC7plus.Memory
 {

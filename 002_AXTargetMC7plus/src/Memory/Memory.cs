@@ -41,12 +41,12 @@ namespace AX.Target.MC7plus.Memory
         [CanBeNull]
         private IDefinitionsTable DefinitionsTable { get; }
 
-        public Memory([NotNull] IAlignmentProvider alignmentProvider, [NotNull] PointerFactory pointerFactory, [CanBeNull] IDefinitionsTable definitionsTable)
+        public Memory([NotNull] IAlignmentProvider alignmentProvider, [NotNull] PointerFactory pointerFactory, [CanBeNull] IDefinitionsTable definitionsTable = null)
             : this(alignmentProvider, pointerFactory, 0U, definitionsTable)
         {
         }
 
-        public Memory([NotNull] IAlignmentProvider alignmentProvider, [NotNull] PointerFactory pointerFactory, uint initialOffset, [CanBeNull] IDefinitionsTable definitionsTable)
+        public Memory([NotNull] IAlignmentProvider alignmentProvider, [NotNull] PointerFactory pointerFactory, uint initialOffset, [CanBeNull] IDefinitionsTable definitionsTable = null)
         {
             this.PointerFactory = pointerFactory;
             this.AlignmentProvider = alignmentProvider;
@@ -178,7 +178,7 @@ namespace AX.Target.MC7plus.Memory
         /// Each initializer can yield several (offset, bytes) pieces, and they are flattened into
         /// one list. The string dump relies on this piece-wise form.
         /// </summary>
-        public IReadOnlyCollection<(Offset offset, byte[] value)> GetInitialValues()
+        public IReadOnlyCollection<(Offset offset, byte[] bytes)> GetInitialValues()
         {
             var result = this.Initializers.SelectMany(i => i.initializer.GetInitialBytes(i.offset)).ToArray();
             return result;

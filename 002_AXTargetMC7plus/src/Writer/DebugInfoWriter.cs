@@ -12,6 +12,7 @@ using AX.Target.MC7plus.Writer.Loadable;
 using Google.Protobuf;
 using JetBrains.Annotations;
 using BlockType = AX.Target.MC7plus.Builder.BlockType;
+using DataBlock = AX.Target.MC7plus.Writer.Loadable.DataBlock;
 
 namespace AX.Target.MC7plus.Writer
 {

@@ -231,7 +231,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
             ControlFlowGraph = controlFlowGraph;
         }
 
-        public IEnumerable<(string name, IMC7PlusValue type)> GetPendingTcsWrites()
+        public IEnumerable<(string Name, IMC7PlusValue Value)> GetPendingTcsWrites()
         {
             return QueuedTcsWrites;
         }

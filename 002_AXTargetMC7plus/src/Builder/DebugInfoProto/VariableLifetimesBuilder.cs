@@ -9,7 +9,6 @@ using AX.Target.MC7plus.Exchange.CFG;
 using JetBrains.Annotations;
 using Debug = System.Diagnostics.Debug;
 using Function = AX.Target.MC7plus.Builder.Function;
-using FunctionRef = AX.Target.MC7plus.Builder.FunctionRef;
 
 namespace AX.Target.MC7plus.Builder.DebugInfoProto
 {

@@ -21,7 +21,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem {
         [CanBeNull]
         IMC7plusTypeMember GetMember([NotNull] string name);
 
-        (IMC7plusTypeMember member, IMC7plusStruct owner) GetMemberRecursive([NotNull] string name);
+        (IMC7plusTypeMember member, IMC7plusStruct declaringType) GetMemberRecursive([NotNull] string name);
 
         /// <summary>
         /// This and the other descriptor members are null for types that carry no class or

@@ -357,14 +357,13 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
         private static Dictionary<PlusType, String> CreatePlusTypesByNameDictionary()
         {
             // Every enum value gets an entry, so lookups by any PlusType, including NA, find a
-            // name; a duplicate numeric value in the enum would make Add throw during type
-            // initialization.
+            // name; a duplicate numeric value (an alias) keeps the name met first.
             PlusType[] allPlusTypes = (PlusType[]) Enum.GetValues( typeof(PlusType) );
 
             var result = new Dictionary<PlusType, String>( allPlusTypes.Length );
             foreach( PlusType plusType in allPlusTypes )
             {
-                result.Add( plusType, plusType.ToString() );
+                result.TryAdd( plusType, plusType.ToString() );
             }
 
             return result;

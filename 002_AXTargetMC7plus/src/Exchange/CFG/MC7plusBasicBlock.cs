@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using AX.Target.Builder.Itf;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 using JetBrains.Annotations;
-using AX.Target.MC7plus.Exchange.Instructions;
 
 namespace AX.Target.MC7plus.Exchange.CFG
 {

@@ -17,6 +17,6 @@ namespace AX.Target.MC7plus.Memory.Initializer {
         /// Returned offsets are absolute: baseOffset is added to each relative position.
         /// </summary>
         [NotNull]
-        IReadOnlyCollection<(Offset offset, byte[] bytes)> GetInitialBytes(in Offset baseOffset);
+        IReadOnlyCollection<(Offset offset, byte[] initialBytes)> GetInitialBytes(in Offset baseOffset);
     }
 }

@@ -19,7 +19,7 @@ namespace AX.Target.MC7plus.Memory.Initializer
             return System.Array.Empty<IMemoryInitializer>();
         }
 
-        public IReadOnlyCollection<(Offset Offset, byte[] initialBytes)> GetInitialBytes(in Offset baseOffset)
+        public IReadOnlyCollection<(Offset offset, byte[] initialBytes)> GetInitialBytes(in Offset baseOffset)
         {
             return System.Array.Empty<(Offset, byte[])>();
         }

@@ -5,10 +5,10 @@ using JetBrains.Annotations;
 
 namespace AX.Target.MC7plus.Writer.Library {
     /// <summary>
-    /// The overload resolver maps a qualified name to an int id; the returned uid links the
-    /// function to its debug info.
+    /// The overload resolver maps a qualified name to an int id; the result holds the output
+    /// name and the language level the code uses.
     /// </summary>
     internal interface IFunctionWriter {
-        (string outputName, int debugInfoUid) Write([NotNull] IMC7plusFunction function, [NotNull] Func<FullyQualifiedName, int> overloadResolver);
+        (string OutputName, int UsedLanguageLevel) Write([NotNull] IMC7plusFunction function, [NotNull] Func<FullyQualifiedName, int> overloadResolver);
     }
 }

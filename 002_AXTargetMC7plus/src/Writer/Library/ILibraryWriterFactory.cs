@@ -4,7 +4,7 @@ namespace AX.Target.MC7plus.Writer.Library {
     /// <summary>
     /// Creates the writers needed to produce a library.
     /// </summary>
-    internal interface ILibraryWriterFactory {
+    internal interface ILibraryWriterFactory : IWriterFactory {
         [NotNull]
         IFunctionWriter CreateFunctionWriter();
 

@@ -10,6 +10,7 @@ using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.PlusOptimizer;
 using BlockType = AX.Simatic.Loadable.Format.BlockType;
+using Function = AX.Simatic.Loadable.Format.Function;
 
 namespace AX.Target.MC7plus.Writer.Loadable
 {
@@ -62,12 +63,12 @@ namespace AX.Target.MC7plus.Writer.Loadable
     /// <returns>
     /// An <see cref="CodeBlock" /> with MC7Plus opcodes for the given function and additional meta information.
     /// </returns>
-    public (CodeBlock CodeBlock, int HighestLanguageLevel) Write(IMC7plusFunction function, uint number, string outputName)
+    public (CodeBlock CodeBlock, int UsedLanguageLevel) Write(IMC7plusFunction function, uint number, string outputName)
     {
       return WriteFunction(function, number, outputName);
     }
 
-    private (CodeBlock CodeBlock, int HighestLanguageLevel) WriteFunction([NotNull] IMC7plusFunction function,
+    private (CodeBlock CodeBlock, int UsedLanguageLevel) WriteFunction([NotNull] IMC7plusFunction function,
       uint number, [NotNull] string outputName)
     {
       var fileName = string.Empty;

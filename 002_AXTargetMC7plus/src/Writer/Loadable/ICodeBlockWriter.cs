@@ -7,6 +7,6 @@ namespace AX.Target.MC7plus.Writer.Loadable {
     /// Writes a function as a code block using a number it has already been given.
     /// </summary>
     internal interface ICodeBlockWriter {
-        (CodeBlock cb, int debugInfoUid) Write([NotNull] IMC7plusFunction function, uint number, [NotNull] string outputName);
+        (CodeBlock CodeBlock, int UsedLanguageLevel) Write([NotNull] IMC7plusFunction function, uint number, [NotNull] string outputName);
     }
 }

@@ -6,7 +6,7 @@ namespace AX.Target.MC7plus.Writer.Loadable {
     /// Creates writers for loadable output; organization block writers are configured by scheduling
     /// or by task configuration.
     /// </summary>
-    internal interface ILoadableWriterFactory {
+    internal interface ILoadableWriterFactory : IWriterFactory {
         [NotNull]
         ICodeBlockWriter CreateOBWriter(in Scheduling scheduling);
 

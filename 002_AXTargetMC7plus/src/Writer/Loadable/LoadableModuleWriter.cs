@@ -11,6 +11,7 @@ using AX.Target.MC7plus.Builder.TypeSystem.Intern;
 using AX.Target.MC7plus.Memory;
 using AX.Target.MC7plus.Memory.Initializer;
 using JetBrains.Annotations;
+using BlockType = AX.Target.MC7plus.Builder.BlockType;
 
 namespace AX.Target.MC7plus.Writer.Loadable
 {

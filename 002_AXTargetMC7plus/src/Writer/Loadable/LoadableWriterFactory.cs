@@ -206,7 +206,7 @@ namespace AX.Target.MC7plus.Writer.Loadable
 			/// The dump sees the data block as passed in, before the inner writer returns its
 			/// result.
 			/// </summary>
-			public DataBlock Write( DataBlock dataBlock, uint number )
+			public AX.Simatic.Loadable.Format.DataBlock Write( DataBlock dataBlock, uint number )
 			{
 				DumpDataBlockWriter.Write( Factory, dataBlock, number );
 

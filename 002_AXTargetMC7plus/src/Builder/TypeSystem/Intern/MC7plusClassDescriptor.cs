@@ -9,6 +9,8 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
 {
     internal partial class MC7plusClassDescriptor : PredeclaredStruct, IVTableHolder
     {
+        private MC7plusClassDescriptor(string name, VTableType vTable) : base((FullyQualifiedName)name) => VTable = vTable;
+
         /// <summary>
         /// Layout: base descriptor pointer at bit 0 (128 bits), instance byte size, interface
         /// count, interface table pointer at bit 256, then the vtable. With no base the pointer

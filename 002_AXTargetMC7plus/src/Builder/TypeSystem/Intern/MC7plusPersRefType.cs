@@ -15,6 +15,11 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
         /// </summary>
         public const uint StaticBitSize = 128u;
 
+        protected MC7plusPersRefType([NotNull] IMC7plusType pointee, [NotNull] Func<DebugInfoRef> debugInfoRef) : base((FullyQualifiedName)$"REF_TO {pointee.Name}") {
+            Pointee = pointee;
+            DebugInfoRef = debugInfoRef;
+        }
+
         [NotNull]
         protected Func<DebugInfoRef> DebugInfoRef { get; set; }
 

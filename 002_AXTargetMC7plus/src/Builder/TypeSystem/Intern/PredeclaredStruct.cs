@@ -40,7 +40,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
         System.Collections.Generic.IReadOnlyList<IMC7plusTypeMember> IMC7plusStruct.Members => Impl.Members;
 
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        (IMC7plusTypeMember member, IMC7plusStruct definingType) IMC7plusStruct.GetMemberRecursive(string name) {
+        (IMC7plusTypeMember member, IMC7plusStruct declaringType) IMC7plusStruct.GetMemberRecursive(string name) {
             return Impl.GetMemberRecursive(name);
         }
 
