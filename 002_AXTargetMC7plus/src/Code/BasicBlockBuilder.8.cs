@@ -18,6 +18,45 @@ namespace AX.Target.MC7plus.Code
     internal partial class BasicBlockBuilder : IBasicBlockBuilder
     {
         /// <summary>
+        /// Interface references are compared by the intrinsic; persistent ones are first loaded
+        /// as native pointers to their descriptor instance.
+        /// </summary>
+        private IValue CompareFBInterfacePointees(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition c)
+        {
+            var context = new ConditionContext { builder = this, condition = c, lhs = lhs, rhs = rhs };
+            conditionRemoveInterface(ref context.lhs, ref context);
+            conditionRemoveInterface(ref context.rhs, ref context);
+            IValue equal = CreateCall(Intrinsics.GetReferenceEquals4Interfaces(),
+                new Argument[] { new("lhs", context.lhs), new("rhs", context.rhs) });
+            return c == PlusCondition.Equal ? equal : CreateBitwiseNegation(TypeSystem.Bool, equal);
+        }
+
+        /// <summary>
+        /// condition() negates for UnequalOrEqual, so NotEqual is passed on as that.
+        /// </summary>
+        private IValue CompareMemPointers(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition c)
+        {
+            var context = new ConditionContext
+            {
+                builder = this, condition = c == PlusCondition.NotEqual ? PlusCondition.UnequalOrEqual : c, lhs = lhs, rhs = rhs
+            };
+            return condition(ref context);
+        }
+
+        /// <summary>
+        /// A persistent reference is loaded as a native pointer only (no region copy) before the
+        /// null test.
+        /// </summary>
+        private IValue CompareNullPointers(IMC7PlusValue value, PlusCondition c)
+        {
+            NativeSlot pointer = value.Type is MC7plusPersRefType refType
+                ? ReincarnateReference(refType, value, 0u)
+                : ToNativePointerWithOffset(value);
+            IValue notNull = CreateIsNativePointerNotNull(pointer);
+            return c == PlusCondition.Equal ? CreateBitwiseNegation(TypeSystem.Bool, notNull) : notNull;
+        }
+
+        /// <summary>
         /// Compares two persistent references field by field: signature, area, block number, then
         /// offset. Each step is emitted as a chained compare, so the order here is the order the
         /// fields are tested.
