@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using AX.MC7plus.BinaryExchange;
-using AX.Simatic.DebugInfo.Intern;
-using AX.Simatic.DebugInfo.Intern.Project;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem;

@@ -1,4 +1,3 @@
-using AX.Simatic.DebugInfo.DebugInfo;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder.DebugInfoProto;
 using AX.Target.MC7plus.Memory;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using AX.Simatic.DebugInfo.DebugInfo;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder.DebugInfoProto;
 using AX.Target.MC7plus.Memory.Initializer;

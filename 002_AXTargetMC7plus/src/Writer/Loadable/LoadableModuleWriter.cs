@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using AX.Simatic.Loadable;
 using AX.Simatic.Loadable.Format;
-using AX.Simatic.Loadable.Format.Ids;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem.Intern;
