@@ -1,14 +1,10 @@
 using System;
 using System.Linq;
 using AX.MC7plus.BinaryExchange;
-using AX.Simatic.DebugInfo.Intern;
-using AX.Simatic.DebugInfo.Intern.Project;
 using AX.Target.Builder.Itf;
-using AX.Target.MC7plus.BlockDebugInformation;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem;
 using AX.Target.MC7plus.Builder.TypeSystem.Intern;
-using AX.Target.MC7plus.CodeGenerator.TypeSystem;
 using AX.Target.MC7plus.Code.Access;
 using AX.Target.MC7plus.Extensions;
 using Google.Protobuf.WellKnownTypes;
