@@ -20,7 +20,7 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 
 		public PlusType Type { get; }
 		public override string ToString() {
-			return string.Format("IMM {0} {1}", Type, GetValue<object>());
+			return string.Format("{0} {1}", Type, GetValue<object>());
 		}
 	}
 

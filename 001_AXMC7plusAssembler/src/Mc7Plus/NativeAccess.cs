@@ -57,8 +57,7 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 			if (TypeSafe) sb.Append("TYPE_SAFE ");
 			if (Granted) sb.Append("GRANTED ");
 
-			// Prints the operand Number, not SlotNumber.
-			sb.Append(Scope).Append(" ").Append(Location).Append(" ").Append(Number);
+			sb.Append(Scope).Append(" ").Append(Location).Append(" ").Append(SlotNumber);
 
 			if (IsIndirectAccess) {
 				sb.Append("[").Append(IndirectOffset).Append("]");

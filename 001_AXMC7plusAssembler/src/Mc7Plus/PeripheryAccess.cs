@@ -21,8 +21,8 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 
         public override string ToString()
         {
-            // Renders as "P <area><number>[byte.bit]", e.g. "P <area>4[0.0]".
-            return string.Format("P {0}{1}[{2}]", PIPArea, PIPNumber, Offset);
+            // Renders as "<area><number>[byte.bit]", e.g. "PIPI4[0.0]".
+            return string.Format("{0}{1}[{2}]", PIPArea, PIPNumber, Offset);
         }
     }
 }

@@ -53,6 +53,7 @@ namespace AX.MC7plus.Assembler.Parser
             public static (ulong, ulong) Date = (0UL, 65535UL);
             public static (ulong, ulong) TOD = (0UL, 4294967295UL);
             public static (ulong, ulong) LTOD = (0UL, 18446744073709551615UL);
+            public static (ulong, ulong) Counter = (0, 999);
             /// <summary>
             /// These are slot ranges per scope and access width. A pair that is missing here is
             /// reported as an invalid native access, not as out of range.
@@ -609,6 +610,169 @@ namespace AX.MC7plus.Assembler.Parser
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Converts the given BCD literal (of the form BCD#1234) to its packed value, one decimal
+        /// digit per nibble (BCD#1234 gives 0x1234).
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <param name="range">The range.</param>
+        /// <returns>binary representation</returns>
+        public ulong Bcd(Token token, (ulong, ulong) range)
+        {
+            string digits = token.val.Substring(token.val.IndexOf('#') + 1).Replace("_", string.Empty);
+            if (!Regex.IsMatch(digits, @"^\d+$"))
+            {
+                ReportInvalidLiteral(token);
+                return 0;
+            }
+
+            return ParseUnsigned(token.line, token.col, digits, range, 16);
+        }
+
+        /// <summary>
+        /// Converts the given counter literal (of the form C#123) to its BCD coded value
+        /// (C#123 gives 0x123).
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <param name="range">The range.</param>
+        /// <returns>binary representation</returns>
+        public ulong Counter(Token token, (ulong, ulong) range)
+        {
+            string digits = token.val.Substring(token.val.IndexOf('#') + 1).Replace("_", string.Empty);
+            if (!Regex.IsMatch(digits, @"^\d+$"))
+            {
+                ReportInvalidLiteral(token);
+                return 0;
+            }
+
+            return Convert.ToUInt64(ParseUnsigned(token.line, token.col, digits, range, 10).ToString(), 16);
+        }
+
+        /// <summary>
+        /// Converts the given date and time literal (of the form DT#YYYY-MM-DD-hh:mm:ss(.fractional-seconds))
+        /// to the 8 BCD coded bytes of a DATE_AND_TIME, read as one big-endian number: year (last two
+        /// digits, 1990..2089), month, day, hour, minute, second, three millisecond digits and the
+        /// day of the week (1 = Sunday).
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <returns>binary representation</returns>
+        public ulong DateAndTime(Token token)
+        {
+            var dateTime = ScrapeDateAndTime(token, (1990, 2089), false, out long millis);
+            if (dateTime == null)
+            {
+                return 0;
+            }
+
+            var d = dateTime.Value;
+            return Convert.ToUInt64(
+                $"{d.Year % 100:D2}{d.Month:D2}{d.Day:D2}{d.Hour:D2}{d.Minute:D2}{d.Second:D2}{millis:D3}{(int) d.DayOfWeek + 1}",
+                16);
+        }
+
+        /// <summary>
+        /// Converts the given date and time literal (of the form DTL#YYYY-MM-DD-hh:mm:ss(.fractional-seconds))
+        /// to the 12 bytes of a DTL: year (2 bytes), month, day, day of the week (1 = Sunday), hour,
+        /// minute, second and nanoseconds (4 bytes), big-endian.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <returns>binary representation</returns>
+        public byte[] DateAndTimeLong(Token token)
+        {
+            var dateTime = ScrapeDateAndTime(token, (1970, 2262), true, out long nanos);
+            if (dateTime == null)
+            {
+                return new byte[12];
+            }
+
+            var d = dateTime.Value;
+            return new[]
+            {
+                (byte) (d.Year >> 8), (byte) d.Year, (byte) d.Month, (byte) d.Day, (byte) ((int) d.DayOfWeek + 1),
+                (byte) d.Hour, (byte) d.Minute, (byte) d.Second,
+                (byte) (nanos >> 24), (byte) (nanos >> 16), (byte) (nanos >> 8), (byte) nanos
+            };
+        }
+
+        /// <summary>
+        /// Scrape the parts of a date and time literal, reports errors to the error component if
+        /// needed. Returns null for an invalid literal or date.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <param name="years">The range of the year.</param>
+        /// <param name="nanos">if set to <c>true</c> the fraction is given in nanoseconds, else in milliseconds.</param>
+        /// <param name="fraction">The fractional seconds.</param>
+        /// <returns>Result</returns>
+        private DateTime? ScrapeDateAndTime(Token token, (ulong, ulong) years, bool nanos, out long fraction)
+        {
+            fraction = 0;
+            var match = DateAndTimePattern.Match(token.val);
+            if (!match.Success)
+            {
+                ReportInvalidLiteral(token);
+                return null;
+            }
+
+            int Part(string group, (ulong, ulong) range) =>
+                (int) ParseUnsigned(token.line, token.col, match.Groups[group].Value, range, 10);
+
+            int year = Part("Y", years), month = Part("M", (1, 12)), day = Part("D", (1, 31));
+            int hour = Part("H", (0, 23)), minute = Part("m", (0, 59)), second = Part("S", (0, 59));
+            var frac = match.Groups["Frac"];
+            if (frac.Length > 0)
+            {
+                fraction = Fraction(token, frac.Value, nanos);
+            }
+
+            try
+            {
+                return new DateTime(year, month, day, hour, minute, second, DateTimeKind.Utc);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                ReportInvalidDate(token);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Converts the given string literal (of the form 'text', where '' stands for one quote)
+        /// to its text.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <returns>Result</returns>
+        public string Text(Token token)
+        {
+            return token.val.Substring(1, token.val.Length - 2).Replace("''", "'");
+        }
+
+        /// <summary>
+        /// Converts the given string literal to its single byte characters; characters beyond
+        /// Latin-1 are reported.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <returns>binary representation</returns>
+        public byte[] Latin1String(Token token)
+        {
+            string text = Text(token);
+            if (Regex.IsMatch(text, @"[^\u0000-\u00FF]"))
+            {
+                ReportInvalidLiteral(token);
+            }
+
+            return System.Text.Encoding.Latin1.GetBytes(text);
+        }
+
+        /// <summary>
+        /// Converts TRUE or FALSE to 1 or 0.
+        /// </summary>
+        /// <param name="token">The token.</param>
+        /// <returns>binary representation</returns>
+        public ulong Bool(Token token)
+        {
+            return token.val == "TRUE" ? 1UL : 0UL;
         }
 
         /// <summary>
