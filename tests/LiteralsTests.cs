@@ -23,6 +23,7 @@ namespace AX.MC7plus.Tests
         public void ConvertsLiteralsToTheirBinaryValues()
         {
             Assert.Equal(0xFFFFUL, _literals.BitString(T("16#FF_FF"), Literals.Range.Word));
+            Assert.Equal(0b1010UL, _literals.BitString(T("BYTE#2#1010"), Literals.Range.Byte));
             Assert.Equal(0x3F800000UL, _literals.Float(T("1.0"), Literals.Range.Real, true));
             Assert.Equal(1000UL, _literals.Duration(T("T#1S"), Literals.Range.Time, false));
             Assert.Equal(0x0250UL, _literals.Duration(T("S5T#2500MS"), Literals.Range.Time, false));

@@ -256,13 +256,15 @@ namespace AX.MC7plus.Assembler.Parser
         /// <returns>binary representation</returns>
         public ulong BitString(Token token, (ulong, ulong) range)
         {
-            // Everything up to the last '#' is the radix prefix. The remaining digits are always
-            // parsed as hexadecimal, whatever base the prefix states.
+            // Everything up to the last '#' is the radix prefix; 2# and 8# name their base, any
+            // other prefix reads the digits as hexadecimal.
             int index = token.val.LastIndexOf("#", StringComparison.OrdinalIgnoreCase);
-            string hex = "0x" + token.val.Substring(index + 1)
+            string radix = token.val.Substring(0, index).Split('#')[^1];
+            int @base = radix == "2" || radix == "8" ? int.Parse(radix) : 16;
+            string hex = (@base == 16 ? "0x" : string.Empty) + token.val.Substring(index + 1)
                              .Replace("_", string.Empty);
 
-            return ParseUnsigned(token.line, token.col, hex, range, 16);
+            return ParseUnsigned(token.line, token.col, hex, range, @base);
         }
 
         /// <summary>
