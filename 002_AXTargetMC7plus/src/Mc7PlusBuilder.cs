@@ -13,7 +13,6 @@ using AX.Target.MC7plus.Reader.Library;
 using AX.Target.MC7plus.Writer;
 using AX.Target.MC7plus.Writer.Library;
 using AX.Target.MC7plus.Writer.Loadable;
-using Siemens.Simatic.Lang.MC7plus.Internal;
 using Siemens.Simatic.Lang.PlusOptimizer.Interop;
 using Version = SemanticVersioning.Version;
 

@@ -9,11 +9,9 @@ using AX.Target.MC7plus.Code.Access;
 using AX.Target.MC7plus.Extensions;
 using Google.Protobuf.WellKnownTypes;
 using JetBrains.Annotations;
-using Siemens.Simatic.Lang.CodeGen.Common;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
-using Siemens.Simatic.MC7Codegenerator;
 using static AX.Target.Builder.Itf.IBasicBlockBuilder;
 using Value = System.Numerics.BigInteger;
 

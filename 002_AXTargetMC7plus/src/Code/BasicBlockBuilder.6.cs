@@ -7,7 +7,6 @@ using AX.Target.MC7plus.Code.Access;
 using AX.Target.MC7plus.Extensions;
 using AX.Target.MC7plus.Memory;
 using JetBrains.Annotations;
-using Siemens.Simatic.Lang.CodeGen.DOL;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 
