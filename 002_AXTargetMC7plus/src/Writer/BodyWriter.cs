@@ -20,9 +20,6 @@ namespace AX.Target.MC7plus.Writer
     internal class BodyWriter
     {
         [NotNull]
-        private IMC7PlusOptimizerFactory OptimizerFactory { get; }
-
-        [NotNull]
         private BuilderParams BuilderParams { get; }
 
         /// <summary>
@@ -33,7 +30,8 @@ namespace AX.Target.MC7plus.Writer
         private IMC7plusBinaryWriter BinaryWriter { get; }
 
         /// <param name="mc7PlusFactory">Only checked; this writer creates nothing from it.</param>
-        /// <param name="optimizerFactory">Provides the optimizer information.</param>
+        /// <param name="optimizerFactory">Only checked: no optimizer is run, the optimizer
+        /// information comes from the target parameters.</param>
         /// <param name="builderParams">The parameters for the builder.</param>
         /// <param name="binaryWriter">The binary writer that receives the output, if any.</param>
         public BodyWriter(
@@ -42,12 +40,11 @@ namespace AX.Target.MC7plus.Writer
             [NotNull] BuilderParams builderParams,
             [CanBeNull] IMC7plusBinaryWriter binaryWriter)
         {
-            if (mc7PlusFactory == null)
+            if (mc7PlusFactory == null || optimizerFactory == null)
             {
-                throw new ArgumentNullException(nameof(mc7PlusFactory));
+                throw new ArgumentNullException(mc7PlusFactory == null ? nameof(mc7PlusFactory) : nameof(optimizerFactory));
             }
 
-            OptimizerFactory = optimizerFactory ?? throw new ArgumentNullException(nameof(optimizerFactory));
             BuilderParams = builderParams ?? throw new ArgumentNullException(nameof(builderParams));
             BinaryWriter = binaryWriter;
         }
