@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+using AX.Target.Builder.Itf;
+using AX.Target.MC7plus;
+using AX.Target.MC7plus.Builder;
+using AX.Target.MC7plus.Reader.Library;
+using AX.Target.MC7plus.Writer;
+using AX.Target.MC7plus.Writer.BlockSignature;
+using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
+using Siemens.Simatic.Lang.MC7plus.Internal;
+using Siemens.Simatic.Lang.PlusOptimizer.Interop;
+using Xunit;
+
+namespace AX.MC7plus.Tests
+{
+    public class BodyWriterTests
+    {
+        private static (IMC7plusFunction Function, MemoryStreamFactory Streams) BuildFunction(BuilderParams builderParams)
+        {
+            var streams = new MemoryStreamFactory();
+            IModule module = new Mc7PlusBuilder(streams, builderParams).AddModule(new FullyQualifiedName("Demo"));
+            IFunction function = module.AddFunction(new FullyQualifiedName("F"));
+            var basicBlockBuilder = function.CreateBasicBlockBuilder();
+            basicBlockBuilder.CreateReturn();
+            function.AddBasicBlock(basicBlockBuilder.Build());
+            ((IFinishable)function).Finish();
+            ((IFinishable)module).Finish();
+            return ((IMC7plusFunction)function, streams);
+        }
+
+        private static (List<string> Calls, byte[] Signature, byte[] OptiInfo) WriteBody(IMC7plusFunction function, BuilderParams builderParams)
+        {
+            var output = DispatchProxy.Create<IMC7plusExchange2, BinaryExchangeTests.Recorder>();
+            var (signature, optiInfo) = new BodyWriter(new Factory(), new MC7PlusOptimizerFactory(), builderParams, null).Write(function, output);
+            return (((BinaryExchangeTests.Recorder)(object)output).Calls, signature, optiInfo);
+        }
+
+        [Fact]
+        public void WritesTheBlocksAndReturnsThePackedCallSignature()
+        {
+            var builderParams = new BuilderParams { GenerateDebuggableCode = true };
+            var (function, _) = BuildFunction(builderParams);
+
+            var (calls, signature, optiInfo) = WriteBody(function, builderParams);
+
+            Assert.Contains(calls, c => c.StartsWith("BeginInstruction"));
+            Assert.Equal(56, signature.Length);
+            Assert.Equal(function.Signature, CallSignatureData.Unpack(signature).FunctionSignature);
+            Assert.Equal(new byte[] { 1, 0, 0, 0, (byte)Optimizations.Full }, optiInfo);
+        }
+
+        [Fact]
+        public void LibraryFunctionIsWrittenAsStored()
+        {
+            var builderParams = new BuilderParams { CompileToLib = true };
+            var (function, streams) = BuildFunction(builderParams);
+            var expected = WriteBody(function, builderParams);
+
+            var libraryFunction = LibraryFunctionReader.ReadFunction(streams.GetStream("F.pfc"), ((Function)function).Symbol);
+            var actual = WriteBody(libraryFunction, builderParams);
+
+            Assert.Equal(expected.Calls, actual.Calls);
+            Assert.Equal(expected.Signature, actual.Signature);
+            Assert.Equal(expected.OptiInfo, actual.OptiInfo);
+        }
+
+        [Fact]
+        public void MacCoversTheStreamsOfTheCurrentBlockOnly()
+        {
+            var key = new byte[] { 1, 2, 3 };
+            var csiFactory = new CsiFactory(new Factory());
+            csiFactory.Initialize(new KeyKeeper(), PlcTarget.KeyProvidedAsIs, key);
+            using (var csiStream = csiFactory.CreateCsiStream(new MemoryStream()))
+            {
+                csiStream.Write(new byte[] { 9, 9 });
+            }
+
+            csiFactory.GetMac();
+            using (var csiStream = csiFactory.CreateCsiStream(new MemoryStream()))
+            {
+                csiStream.Write(new byte[] { 7 });
+            }
+
+            Assert.Equal(HMACSHA256.HashData(key, new byte[] { 7 }), csiFactory.GetMac());
+        }
+    }
+}
