@@ -1,4 +1,3 @@
-using System;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.DebugInfoProto;
@@ -29,9 +28,9 @@ namespace AX.Target.MC7plus.Writer
         [CanBeNull]
         private IMC7plusBinaryWriter BinaryWriter { get; }
 
-        /// <param name="mc7PlusFactory">Only checked; this writer creates nothing from it.</param>
-        /// <param name="optimizerFactory">Only checked: no optimizer is run, the optimizer
-        /// information comes from the target parameters.</param>
+        /// <param name="mc7PlusFactory">Not used: this writer creates nothing from it.</param>
+        /// <param name="optimizerFactory">Not used: no optimizer is run, the optimizer information
+        /// comes from the target parameters.</param>
         /// <param name="builderParams">The parameters for the builder.</param>
         /// <param name="binaryWriter">The binary writer that receives the output, if any.</param>
         public BodyWriter(
@@ -40,12 +39,7 @@ namespace AX.Target.MC7plus.Writer
             [NotNull] BuilderParams builderParams,
             [CanBeNull] IMC7plusBinaryWriter binaryWriter)
         {
-            if (mc7PlusFactory == null || optimizerFactory == null)
-            {
-                throw new ArgumentNullException(mc7PlusFactory == null ? nameof(mc7PlusFactory) : nameof(optimizerFactory));
-            }
-
-            BuilderParams = builderParams ?? throw new ArgumentNullException(nameof(builderParams));
+            BuilderParams = builderParams;
             BinaryWriter = binaryWriter;
         }
 

@@ -18,7 +18,9 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
     /// </summary>
     internal class CsiFactory : ICsiFactory
     {
-        [CanBeNull]
+        /// <summary>
+        /// Set by <see cref="Initialize"/>, which must come before the first MAC.
+        /// </summary>
         private byte[] Key { get; set; }
 
         /// <summary>
@@ -28,13 +30,9 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
         [ItemNotNull]
         private List<CsiStream> BlockStreams { get; } = new List<CsiStream>();
 
-        /// <param name="mc7PlusFactory">Only checked; the streams are created here.</param>
+        /// <param name="mc7PlusFactory">Not used: the streams are created here.</param>
         public CsiFactory([NotNull] IFactory mc7PlusFactory)
         {
-            if (mc7PlusFactory == null)
-            {
-                throw new ArgumentNullException(nameof(mc7PlusFactory));
-            }
         }
 
         /// <summary>
@@ -68,7 +66,7 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
         /// </summary>
         public byte[] GetMac()
         {
-            using var hmac = new HMACSHA256(Key ?? throw new InvalidOperationException($"{nameof(CsiFactory)} is not initialized."));
+            using var hmac = new HMACSHA256(Key);
             foreach (var csiStream in BlockStreams)
             {
                 var bytes = csiStream.ToArray();
@@ -82,7 +80,7 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
 
         public byte[] GetAdditionalMac(byte[] mac)
         {
-            return HMACSHA256.HashData(Key ?? throw new InvalidOperationException($"{nameof(CsiFactory)} is not initialized."), mac);
+            return HMACSHA256.HashData(Key, mac);
         }
     }
 }
