@@ -10,7 +10,6 @@ using AX.Target.MC7plus.Writer;
 using AX.Target.MC7plus.Writer.BlockSignature;
 using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
-using Siemens.Simatic.Lang.MC7plus.Internal;
 using Siemens.Simatic.Lang.PlusOptimizer.Interop;
 using Xunit;
 

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using AX.Target.MC7plus;
-using AX.Target.MC7plus.Writer;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 
-namespace Siemens.Simatic.Lang.MC7plus.Internal
+namespace AX.Target.MC7plus.Writer
 {
     /// <summary>
     /// Creates the CSI streams of the code blocks and gives the MAC over the streams of the current
