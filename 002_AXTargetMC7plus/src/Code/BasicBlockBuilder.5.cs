@@ -1,23 +1,17 @@
 using System;
 using System.Linq;
 using AX.MC7plus.BinaryExchange;
-using AX.Simatic.DebugInfo.Intern;
-using AX.Simatic.DebugInfo.Intern.Project;
 using AX.Target.Builder.Itf;
-using AX.Target.MC7plus.BlockDebugInformation;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem;
 using AX.Target.MC7plus.Builder.TypeSystem.Intern;
-using AX.Target.MC7plus.CodeGenerator.TypeSystem;
 using AX.Target.MC7plus.Code.Access;
 using AX.Target.MC7plus.Extensions;
 using Google.Protobuf.WellKnownTypes;
 using JetBrains.Annotations;
-using Siemens.Simatic.Lang.CodeGen.Common;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
-using Siemens.Simatic.MC7Codegenerator;
 using static AX.Target.Builder.Itf.IBasicBlockBuilder;
 using Value = System.Numerics.BigInteger;
 

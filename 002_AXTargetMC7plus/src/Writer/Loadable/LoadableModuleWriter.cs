@@ -4,13 +4,13 @@ using System.IO;
 using System.Linq;
 using AX.Simatic.Loadable;
 using AX.Simatic.Loadable.Format;
-using AX.Simatic.Loadable.Format.Ids;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem.Intern;
 using AX.Target.MC7plus.Memory;
 using AX.Target.MC7plus.Memory.Initializer;
 using JetBrains.Annotations;
+using BlockType = AX.Target.MC7plus.Builder.BlockType;
 
 namespace AX.Target.MC7plus.Writer.Loadable
 {
