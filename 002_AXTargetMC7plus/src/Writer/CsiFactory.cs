@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using AX.Target.MC7plus;
-using AX.Target.MC7plus.Writer;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 
-namespace Siemens.Simatic.Lang.MC7plus.Internal
+namespace AX.Target.MC7plus.Writer
 {
     /// <summary>
     /// Creates the CSI streams of the code blocks and gives the MAC over the streams of the current
@@ -18,7 +16,9 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
     /// </summary>
     internal class CsiFactory : ICsiFactory
     {
-        [CanBeNull]
+        /// <summary>
+        /// Set by <see cref="Initialize"/>, which must come before the first MAC.
+        /// </summary>
         private byte[] Key { get; set; }
 
         /// <summary>
@@ -28,13 +28,9 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
         [ItemNotNull]
         private List<CsiStream> BlockStreams { get; } = new List<CsiStream>();
 
-        /// <param name="mc7PlusFactory">Only checked; the streams are created here.</param>
+        /// <param name="mc7PlusFactory">Not used: the streams are created here.</param>
         public CsiFactory([NotNull] IFactory mc7PlusFactory)
         {
-            if (mc7PlusFactory == null)
-            {
-                throw new ArgumentNullException(nameof(mc7PlusFactory));
-            }
         }
 
         /// <summary>
@@ -68,7 +64,7 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
         /// </summary>
         public byte[] GetMac()
         {
-            using var hmac = new HMACSHA256(Key ?? throw new InvalidOperationException($"{nameof(CsiFactory)} is not initialized."));
+            using var hmac = new HMACSHA256(Key);
             foreach (var csiStream in BlockStreams)
             {
                 var bytes = csiStream.ToArray();
@@ -82,7 +78,7 @@ namespace Siemens.Simatic.Lang.MC7plus.Internal
 
         public byte[] GetAdditionalMac(byte[] mac)
         {
-            return HMACSHA256.HashData(Key ?? throw new InvalidOperationException($"{nameof(CsiFactory)} is not initialized."), mac);
+            return HMACSHA256.HashData(Key, mac);
         }
     }
 }
