@@ -680,7 +680,7 @@ namespace AX.Target.MC7plus.Builder
                 }
                 else
                 {
-                    location = mc7plusType.Location;
+                    location = mc7plusType.IsComplex ? Location.Reference : mc7plusType.Location; // complex values go by a pointer to them
                 }
 
                 uint? referencedSlot = null;

@@ -76,10 +76,9 @@ namespace AX.Target.MC7plus.Extensions {
             PlusCondition condition,
             IValue operand) {
 
-            // Only operators listed in OperatorMapping are accepted, even when the operand is not
-            // a BBOOL. Others throw.
+            // An operator without a BBOOL counterpart (Load, Assign, Jmc, ...) is emitted as it is.
             if (!OperatorMapping.TryGetValue(@operator, out PlusOperator boolOperator)) {
-                throw new BuilderException($"Unhandled BBOOL operator {@operator}");
+                boolOperator = @operator;
             }
 
             // The BBOOL variant is chosen only from the one operand's type.
