@@ -33,6 +33,8 @@ namespace AX.MC7plus.Example
             var (ret, parameters) = ScaleSignature(ts);
             var scale = module.AddFunction("Demo.Scale", ret, parameters);
             var main = module.AddEntryFunction("Demo.Main", Scheduling.Cyclic());
+            var product = scale.CreateNamedValue("product", ts.Int16);
+            var tmp = main.CreateNamedValue("tmp", ts.Int16);
             if (describeDebugInfo)
             {
                 Describe(module, point, scale, main);
@@ -44,7 +46,6 @@ namespace AX.MC7plus.Example
             var keep = scale.CreateBasicBlockBuilder();
             var exit = scale.CreateBasicBlockBuilder();
             entry.SetCurrentInstructionLocation(At(2));
-            var product = scale.CreateNamedValue("product", ts.Int16);
             entry.CreateAssign(ts.Int16, product, entry.CreateMul(ts.Int16,
                 scale.CreateNamedValue("value", ts.Int16), scale.CreateNamedValue("factor", ts.Int16)));
             entry.CreateIfThenElse(entry.CreateCompareGreaterThan(ts.Int16, product, Int(scale, ts, 100)), limit.Label, keep.Label);
@@ -64,7 +65,6 @@ namespace AX.MC7plus.Example
             // origin.x := Scale(counter, 2); counter := counter + 1;
             var body = main.CreateBasicBlockBuilder();
             body.SetCurrentInstructionLocation(At(7));
-            var tmp = main.CreateNamedValue("tmp", ts.Int16);
             body.CreateAssign(ts.Int16, tmp, body.CreateCall(scale,
                 new[] { new Argument("value", counter), new Argument("factor", Int(main, ts, 2)) }));
             body.CreateAssign(ts.Int16, body.CreateMemberAccess(point, origin, "x"), tmp);

@@ -739,7 +739,7 @@ namespace Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus
         Je = 913,
         Jmc = 914,
         L = 915,
-        LAR1 = 916,
+        LAR1 = NADDR_EXTERN_MEMORY_IDX,
         LOOP = 917,
         Le = 918,
         Lf = 919,

@@ -76,14 +76,14 @@ namespace AX.Target.MC7plus.Extensions {
             PlusCondition condition,
             IValue operand) {
 
-            // Only operators listed in OperatorMapping are accepted, even when the operand is not
-            // a BBOOL. Others throw.
+            // Operators without a BBOOL counterpart (loads, stores, compares, jumps) are emitted as
+            // they are, whatever the operand's type.
             if (!OperatorMapping.TryGetValue(@operator, out PlusOperator boolOperator)) {
-                throw new BuilderException($"Unhandled BBOOL operator {@operator}");
+                boolOperator = @operator;
             }
 
             // The BBOOL variant is chosen only from the one operand's type.
-            var op = IsBBool(operand) ? boolOperator : @operator;
+            var op = boolOperator != @operator && IsBBool(operand) ? boolOperator : @operator;
 
             return ex
                 .Add(uid, op, condition: condition)
