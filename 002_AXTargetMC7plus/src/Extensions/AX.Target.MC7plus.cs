@@ -76,13 +76,14 @@ namespace AX.Target.MC7plus.Extensions {
             PlusCondition condition,
             IValue operand) {
 
-            // An operator without a BBOOL counterpart (Load, Assign, Jmc, ...) is emitted as it is.
+            // Operators without a BBOOL counterpart (loads, stores, compares, jumps) are emitted as
+            // they are, whatever the operand's type.
             if (!OperatorMapping.TryGetValue(@operator, out PlusOperator boolOperator)) {
                 boolOperator = @operator;
             }
 
             // The BBOOL variant is chosen only from the one operand's type.
-            var op = IsBBool(operand) ? boolOperator : @operator;
+            var op = boolOperator != @operator && IsBBool(operand) ? boolOperator : @operator;
 
             return ex
                 .Add(uid, op, condition: condition)
