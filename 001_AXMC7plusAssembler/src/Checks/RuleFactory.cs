@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AX.MC7plus.Assembler.Checks.Addressing;
 
 namespace AX.MC7plus.Assembler.Checks
 {
@@ -10,6 +11,19 @@ namespace AX.MC7plus.Assembler.Checks
 	{
 		static RuleFactory Instance { get; set; }
 		private Dictionary<string, ParameterRule> ParameterRuleCollection { get; }
+
+		/// <summary>
+		/// The named rules of the statement table: "block" is the block operand of CALL, an immediate
+		/// (a BLOCK_* immediate asks a BYTE or WORD type operand) or, through ParameterRule's CALL
+		/// exception, a DB access or a direct BLOCK native.
+		/// </summary>
+		private RuleFactory()
+		{
+			ParameterRuleCollection = new Dictionary<string, ParameterRule>
+			{
+				{ "block", new ParameterRule(new ImmediateAddressingRule()) },
+			};
+		}
 
 		public static RuleFactory GetInstance()
 		{

@@ -99,7 +99,9 @@ namespace AX.MC7plus.Assembler.Checks
             PlusCondition.LE,
             PlusCondition.NE,
             PlusCondition.UO,
-            PlusCondition.BO
+            PlusCondition.BO,
+            PlusCondition.NU, PlusCondition.NOT_EQ, PlusCondition.NOT_NE, PlusCondition.NOT_GT, PlusCondition.NOT_LT,
+            PlusCondition.NOT_GE, PlusCondition.NOT_LE, PlusCondition.NOT_UO, PlusCondition.NOT_NU
         };
 
         /// <summary>
@@ -129,7 +131,9 @@ namespace AX.MC7plus.Assembler.Checks
             PlusCondition.C1C0,
             PlusCondition.C1O,
             PlusCondition.NOT_C2,
-            PlusCondition.C2O
+            PlusCondition.C2O,
+            PlusCondition.RLO, PlusCondition.NOT_RLO, PlusCondition.BR, PlusCondition.NOT_BR, PlusCondition.NOT_OV,
+            PlusCondition.NOT_OS, PlusCondition.A1, PlusCondition.A0, PlusCondition.NOT_OR, PlusCondition.NFL, PlusCondition.NOT_NFL
         };
 
         /// <summary>

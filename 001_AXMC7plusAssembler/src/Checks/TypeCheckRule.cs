@@ -128,8 +128,8 @@ namespace AX.MC7plus.Assembler.Checks
         {
             foreach (var type in allowed)
             {
-                // Throws KeyNotFoundException if a type has no entry in WidthOfType.
-                if (BitWidth.WidthOfType[type] == width)
+                // A type without an entry in WidthOfType matches no width.
+                if (BitWidth.WidthOfType.TryGetValue(type, out var typeWidth) && typeWidth == width)
                 {
                     return type;
                 }
@@ -257,8 +257,9 @@ namespace AX.MC7plus.Assembler.Checks
                 return true;
             }
 
-            uint srcLength = BitWidth.WidthOfType[srcType];
-            uint destLength = BitWidth.WidthOfType[destType];
+            // Types without an entry in WidthOfType read as 0, as in ImmediateShortOperand.BitSize.
+            BitWidth.WidthOfType.TryGetValue(srcType, out uint srcLength);
+            BitWidth.WidthOfType.TryGetValue(destType, out uint destLength);
 
             // Block and the pointer range reject every source.
             if (destType == Block || destType >= UntypedPointer && destType <= TypedPointer)
