@@ -97,8 +97,16 @@ namespace AX.MC7plus.Assembler.Checks
                 return true;
             }
 
+            // Only a short immediate holds a number; a long or pointer immediate as index is reported.
+            if (offset.Const is not ImmediateShortOperand constant)
+            {
+                errorObject.SemErr(offset.Const.Line, offset.Const.Col,
+                    $"Unsupported index '{offset.Const}' for operand #{operand.Number} '{operand}'. Expected a number.");
+                return false;
+            }
+
             return CheckIsByteAlignedAccess(operand,
-                new Offset((uint) offset.Const.GetValue<ulong>()), errorObject, stmt);
+                new Offset((uint) constant.Value), errorObject, stmt);
         }
 
         private bool CheckIsByteAlignedAccess(Operand operand, Offset offset, Errors errorObject, Statement stmt)

@@ -37,6 +37,10 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 			{ PlusType.INT_, 16 },
 			{ PlusType.DINT_, 32 },
 			{ PlusType.LINT_, 64 },
+			{ PlusType.BCD8, 8 },
+			{ PlusType.BCD16, 16 },
+			{ PlusType.BCD32, 32 },
+			{ PlusType.BCD64, 64 },
 			{ PlusType.REAL, 32 },
 			{ PlusType.LREAL, 64 },
 			{ PlusType.TIME_OF_DAY, 32 },
@@ -57,6 +61,10 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 			{ PlusType.TIMER, 16 },
 			{ PlusType.ANY, 16 },
 			{ PlusType.POINTER, 16 },
+			// block numbers of CALL immediates, as ushort in the callee list
+			{ PlusType.BLOCK_FB, 16 },
+			{ PlusType.BLOCK_FC, 16 },
+			{ PlusType.BLOCK_SFB, 16 },
 			{ PlusType.QUOTED_NOT_AVAILABLE, 0 },
 			{ PlusType.QUOTED_NOT_DNE, 0 },
 		};
