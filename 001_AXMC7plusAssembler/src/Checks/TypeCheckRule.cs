@@ -97,8 +97,16 @@ namespace AX.MC7plus.Assembler.Checks
                 return true;
             }
 
+            // Only a short immediate holds a number; a long or pointer immediate as index is reported.
+            if (offset.Const is not ImmediateShortOperand constant)
+            {
+                errorObject.SemErr(offset.Const.Line, offset.Const.Col,
+                    $"Unsupported index '{offset.Const}' for operand #{operand.Number} '{operand}'. Expected a number.");
+                return false;
+            }
+
             return CheckIsByteAlignedAccess(operand,
-                new Offset((uint) offset.Const.GetValue<ulong>()), errorObject, stmt);
+                new Offset((uint) constant.Value), errorObject, stmt);
         }
 
         private bool CheckIsByteAlignedAccess(Operand operand, Offset offset, Errors errorObject, Statement stmt)
@@ -128,8 +136,8 @@ namespace AX.MC7plus.Assembler.Checks
         {
             foreach (var type in allowed)
             {
-                // Throws KeyNotFoundException if a type has no entry in WidthOfType.
-                if (BitWidth.WidthOfType[type] == width)
+                // A type without an entry in WidthOfType matches no width.
+                if (BitWidth.WidthOfType.TryGetValue(type, out var typeWidth) && typeWidth == width)
                 {
                     return type;
                 }
@@ -257,8 +265,9 @@ namespace AX.MC7plus.Assembler.Checks
                 return true;
             }
 
-            uint srcLength = BitWidth.WidthOfType[srcType];
-            uint destLength = BitWidth.WidthOfType[destType];
+            // Types without an entry in WidthOfType read as 0, as in ImmediateShortOperand.BitSize.
+            BitWidth.WidthOfType.TryGetValue(srcType, out uint srcLength);
+            BitWidth.WidthOfType.TryGetValue(destType, out uint destLength);
 
             // Block and the pointer range reject every source.
             if (destType == Block || destType >= UntypedPointer && destType <= TypedPointer)
