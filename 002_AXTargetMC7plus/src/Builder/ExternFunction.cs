@@ -141,7 +141,7 @@ namespace AX.Target.MC7plus.Builder
         // slot is unspecified and the formal slot is In.
         var actualSlot = new NativeSlot(Scope.NotSpecified, slot.Location, slot.Number, callType, callSize);
         var formalSlot = new NativeSlot(Scope.In, slot.Location, slot.Number, callType, callSize);
-        return new CallParameter(formalParameter, formalSlot, actualSlot, callType);
+        return new CallParameter(formalParameter, actualSlot, formalSlot, callType);
       }
 
       var callParams = new List<CallParameter>();
