@@ -78,9 +78,9 @@ namespace AX.MC7plus.Example
                 Exchanger = printer,
                 ErrorWriter = errors,
                 CalleeListConsumer = (index, symbol, blockType, number, signature) =>
-                    Console.WriteLine($"callee {index}: {symbol} {blockType} {number}")
+                    Console.Write($"{Environment.NewLine}callee {index}: {symbol} {blockType} {number}")
             });
-            Console.Out.Flush();
+            Console.WriteLine();
             Console.Error.Write(errors);
             return count == 0 ? 0 : 1;
         }

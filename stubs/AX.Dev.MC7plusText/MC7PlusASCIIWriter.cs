@@ -25,7 +25,7 @@ namespace AX.Dev.MC7plusText
 
         private void Part(string text)
         {
-            _writer.Write(_hasPart ? ", " + text : text);
+            _writer.Write((_hasPart ? ", " : " ") + text);
             _hasPart = true;
         }
 
@@ -33,7 +33,7 @@ namespace AX.Dev.MC7plusText
 
         public void BeginInstruction(int uid, PlusOperator plusOperator, PlusCondition condition, bool condFlag, bool enoFlag, bool stwFlag, bool writeFlag, bool noIntFlag, bool negatedFlag)
         {
-            _writer.Write((_first ? "" : _writer.NewLine) + plusOperator + " ");
+            _writer.Write((_first ? "" : _writer.NewLine) + plusOperator);
             _first = false;
             _hasPart = false;
             // In the order of the assembler's flag values.

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using AX.Dev.MC7plusText;
+using AX.MC7plus.Assembler;
+using AX.Target.Builder.Itf;
+using AX.Target.MC7plus;
+using Xunit;
+
+namespace AX.MC7plus.Tests
+{
+    /// <summary>Text output of the code blocks, memory dumps, and assembler text printed through the plug-in.</summary>
+    public class TextOutputTests
+    {
+        /// <summary>A global with an initial value and an entry function with one local.</summary>
+        private static MemoryStreamFactory Compile(OutputFormat outputFormat, bool dump = false)
+        {
+            var streams = new MemoryStreamFactory();
+            var builderParams = new BuilderParams { PlcTarget = PlcTarget.None, OutputFormat = outputFormat, DumpMemoryLayout = dump };
+            IModule module = new Mc7PlusBuilder(streams, builderParams).AddModule("M");
+            var ts = module.TypeSystem;
+            module.CreateGlobalVariable("M.counter", ts.Int16, ts.CreateScalarInitializer(ts.Int16, new byte[] { 5, 0 }));
+            var main = module.AddEntryFunction("M.Main", Scheduling.Cyclic());
+            var body = main.CreateBasicBlockBuilder();
+            body.CreateAssign(ts.Int16, main.CreateNamedValue("x", ts.Int16), main.CreateImmediate(ts.Int16, new byte[] { 7, 0 }));
+            body.CreateReturn();
+            main.AddBasicBlock(body.Build());
+            ((IFinishable)main).Finish();
+            ((IFinishable)module).Finish();
+            return streams;
+        }
+
+        private static string[] Lines(MemoryStreamFactory streams, string name) =>
+            new StreamReader(streams.GetStream(name)).ReadToEnd().Split(Environment.NewLine);
+
+        [Fact]
+        public void TextOutputHoldsTheInstructionsOfEachCodeBlock()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text);
+
+            Assert.Equal(new[] { "AWNL VOID, Label 1", "Assign WORD, L[0.0], INT 7", "Return VOID, REAL 1" }, Lines(streams, "M.Main@1_OB123.txt"));
+        }
+
+        [Fact]
+        public void TextWithSacPrecedesEachInstructionWithItsAddress()
+        {
+            var instructions = Lines(Compile(OutputFormat.Binary | OutputFormat.Text), "M.Main@1_OB123.txt");
+            var streams = Compile(OutputFormat.Binary | OutputFormat.TextWithSac);
+
+            var lines = Lines(streams, "M.Main@1_OB123.txt");
+            Assert.Equal(instructions, lines.Where((_, i) => i % 2 == 1));
+            var sacs = lines.Where((_, i) => i % 2 == 0).Select(l => Regex.Match(l, @"^// SAC (\d+)\(0x([0-9A-F]+)\) UID \d+$")).ToList();
+            Assert.All(sacs, m => Assert.Equal(uint.Parse(m.Groups[1].Value), Convert.ToUInt32(m.Groups[2].Value, 16)));
+            var addresses = sacs.Select(m => long.Parse(m.Groups[1].Value)).ToList();
+            Assert.Equal(0, addresses[0]);
+            Assert.True(addresses.Zip(addresses.Skip(1)).All(p => p.First < p.Second) && addresses[^1] < streams.GetStream("M.Main@1_OB123.bin").Length);
+        }
+
+        [Fact]
+        public void DumpsListTheAllocationsOfEachMemory()
+        {
+            var streams = Compile(OutputFormat.Binary, dump: true);
+
+            var function = Lines(streams, "M.Main@1_OB123_dump.txt");
+            Assert.StartsWith("OB 123 - M.Main, Symbol: M.Main$, CRC: 0x", function[0]);
+            Assert.Contains("[0.0 (0)]/[0.0 (0)]: x : INT", function);
+            Assert.Equal(new[] { "DB 2 - TGlobalVariablesDB", "[0.0 (0)]/[0.0 (0)]: M.counter : INT = 5" },
+                Lines(streams, "TGlobalVariablesDB_dump.txt").Where(l => l.StartsWith("DB") || l.StartsWith("[")));
+        }
+
+        [Fact]
+        public void AssembledStatementsArePrintedInTheAssemblersSyntax()
+        {
+            var statements = new[]
+            {
+                "MOVE INT, GLOBAL SLOT16 1, BLOCK SLOT16 2", "MOVE DINT, DB5 DBX [2.0], L[4.0]",
+                "ADD F_ENO, INT, GLOBAL SLOT16 1, INT 5, GLOBAL SLOT16 3", "LD_CMP GT, INT, GLOBAL SLOT16 3, INT 100",
+                "JMP_BOOL F_NOT, GLOBAL SLOTBIT 0, UINT 1", "MOVE DINT, TYPE_SAFE GRANTED GLOBAL L 2[16], GLOBAL SLOT32 4", "RET"
+            };
+            var text = new StringWriter();
+            var errors = new StringWriter();
+
+            int count = Assembler.Assembler.Compile(string.Join(";\n", statements) + ";",
+                new AssemblerOutput { Exchanger = new MC7PlusASCIIWriter(text), ErrorWriter = errors });
+
+            Assert.Equal("", errors.ToString());
+            Assert.Equal(0, count);
+            Assert.Equal(statements, text.ToString().Split(Environment.NewLine));
+        }
+
+        [Fact]
+        public void AssemblerErrorNamesLineAndColumnAndPrintsNothing()
+        {
+            var text = new StringWriter();
+            var errors = new StringWriter();
+
+            int count = Assembler.Assembler.Compile("RET;\nMOVE INT GLOBAL SLOT16 1;",
+                new AssemblerOutput { Exchanger = new MC7PlusASCIIWriter(text), ErrorWriter = errors });
+
+            Assert.Equal(1, count);
+            Assert.StartsWith("-- line 2 col 10: ", errors.ToString());
+            Assert.Equal("", text.ToString());
+        }
+    }
+}
