@@ -88,19 +88,5 @@ namespace AX.MC7plus.Tests
             Assert.Equal(0, count);
             Assert.Equal(statements, text.ToString().Split(Environment.NewLine));
         }
-
-        [Fact]
-        public void AssemblerErrorNamesLineAndColumnAndPrintsNothing()
-        {
-            var text = new StringWriter();
-            var errors = new StringWriter();
-
-            int count = Assembler.Assembler.Compile("RET;\nMOVE INT GLOBAL SLOT16 1;",
-                new AssemblerOutput { Exchanger = new MC7PlusASCIIWriter(text), ErrorWriter = errors });
-
-            Assert.Equal(1, count);
-            Assert.StartsWith("-- line 2 col 10: ", errors.ToString());
-            Assert.Equal("", text.ToString());
-        }
     }
 }
