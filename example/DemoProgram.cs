@@ -62,6 +62,17 @@ namespace AX.MC7plus.Example
             scale.AddBasicBlock(exit.Build());
             ((IFinishable)scale).Finish();
 
+            // Assembler: a move, the call of Scale through the callee list, a no-op.
+            var scaleName = new FullyQualifiedName("Demo.Scale");
+            var asm = module.AddFunction("Demo.Asm");
+            asm.AddBasicBlock(asm.CreateAssemblerBlock(
+                $"PRE_CALLEE_LIST '{Mangling.MangleFunction(ref scaleName, parameters)}' BLOCK_FC; END_PRE\n" +
+                "MOVE INT, INT 7, GLOBAL SLOT16 0;\nCALL WORD, WORD 0, BLOCK_FC 0;\nNOP;"));
+            var done = asm.CreateBasicBlockBuilder();
+            done.CreateReturn();
+            asm.AddBasicBlock(done.Build());
+            ((IFinishable)asm).Finish();
+
             // origin.x := Scale(counter, 2); counter := counter + 1;
             var body = main.CreateBasicBlockBuilder();
             body.SetCurrentInstructionLocation(At(7));

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus.Builder;
 using AX.Target.MC7plus.Builder.TypeSystem;
 using AX.Target.MC7plus.Code.Access;
+using AX.Target.MC7plus.Exchange;
 using AX.Target.MC7plus.Extensions;
 using AX.Target.MC7plus.Memory;
 using JetBrains.Annotations;
@@ -426,12 +429,69 @@ namespace AX.Target.MC7plus.Code
 
             AddSequence( innerAssembler =>
                          {
+                             // The text is assembled into a buffer first: the assembler may have sent
+                             // part of the code when it reports an error, and it hands over its callee
+                             // list only after the code.
+                             var buffer = new BufferedExchanger();
+                             var errors = new StringWriter();
+                             var calleeIndices = new Dictionary<uint, uint>();
+                             int errorCount = Assembler.Compile( assembler, new AssemblerOutput
+                             {
+                                 Exchanger = buffer,
+                                 ErrorWriter = errors,
+                                 // Each entry of the text's callee list joins the function's list; its
+                                 // index there replaces the text's index in the calls.
+                                 CalleeListConsumer = ( index, symbol, blockType, blockNumber, signature ) =>
+                                     calleeIndices[index] = Function.CalleeList.AddForeign(
+                                         CalleeListEntry.NewIntern( (LinkerSymbol)symbol, convertBlockType( blockType ), index, signature, blockNumber ) ).Index
+                             } );
+                             if ( errorCount > 0 )
+                                 throw new BuilderException( $"Inline assembler in '{Function.Name}': {errors.ToString().Trim()}" );
+
+                             // Label ids of jump operators are renumbered into the function's ids.
+                             buffer.WriteBuffer( new LabelRewriter( new CalleeIndexRewriter( innerAssembler, calleeIndices ), Function.GetNextLabelId ) );
                          } );
         }
 
         #endregion
 
         #region HELPER METHODS
+
+        /// <summary>
+        /// Replaces the block immediate of an assembler CALL (operand #3), an index into the text's
+        /// callee list, with the index of that entry in the function's callee list.
+        /// </summary>
+        private sealed class CalleeIndexRewriter : Forwarder
+        {
+            [NotNull]
+            private IReadOnlyDictionary<uint, uint> CalleeIndices { get; }
+
+            private bool IsCall { get; set; }
+
+            public CalleeIndexRewriter( [NotNull] IMC7plusExchange2 output, [NotNull] IReadOnlyDictionary<uint, uint> calleeIndices )
+                : base( output )
+            {
+                CalleeIndices = calleeIndices;
+            }
+
+            public override void BeginInstruction( int uid, PlusOperator plusOperator, PlusCondition condition, bool condFlag, bool enoFlag, bool stwFlag, bool writeFlag, bool noIntFlag, bool negatedFlag )
+            {
+                IsCall = plusOperator == PlusOperator.CALL;
+                base.BeginInstruction( uid, plusOperator, condition, condFlag, enoFlag, stwFlag, writeFlag, noIntFlag, negatedFlag );
+            }
+
+            public override void AddImmediate( int uid, PlusType type, ulong constant )
+            {
+                if ( IsCall && CurrentOperandIndex == 2 )
+                {
+                    if ( !CalleeIndices.TryGetValue( (uint)constant, out uint index ) )
+                        throw new BuilderException( $"Inline assembler CALL of callee {constant}, which its callee list does not hold." );
+                    constant = index;
+                }
+
+                base.AddImmediate( uid, type, constant );
+            }
+        }
 
         [NotNull]
         private NativeSlot RegrantInstance( uint instanceByteSize, [NotNull] NativeSlot instance )
