@@ -112,19 +112,20 @@ namespace AX.MC7plus.Example
             var ts = module.TypeSystem;
             var root = module.GetDebugInfoBuilder().GetRootScope();
             root.AddScalarDI(ts.Int16, "INT");
-            var pointInfo = root.AddStructDI(point, At(1));
+            var demo = root.AddNamespaceDI("Demo");
+            var pointInfo = demo.AddStructDI(point, At(1));
             pointInfo.AddMemberDI("x", At(1));
             pointInfo.AddMemberDI("y", At(1));
             pointInfo.Build();
-            root.AddGlobalVariableDI("Demo.counter", ts.Int16, At(1));
-            root.AddGlobalVariableDI("Demo.origin", point, At(1));
-            var scaleInfo = root.AddFunctionDI(scale, At(2));
+            demo.AddGlobalVariableDI("Demo.counter", ts.Int16, At(1));
+            demo.AddGlobalVariableDI("Demo.origin", point, At(1));
+            var scaleInfo = demo.AddFunctionDI(scale, At(2));
             scaleInfo.AddParameterDI("value", ts.Int16, At(2));
             scaleInfo.AddParameterDI("factor", ts.Int16, At(2));
             scaleInfo.AddReturnDI("Scale", ts.Int16, At(2));
             scaleInfo.AddLocalVariableDI("product", ts.Int16, At(2));
             scaleInfo.Build();
-            var mainInfo = root.AddFunctionDI(main, At(6));
+            var mainInfo = demo.AddFunctionDI(main, At(6));
             mainInfo.AddLocalVariableDI("tmp", ts.Int16, At(6));
             mainInfo.Build();
         }

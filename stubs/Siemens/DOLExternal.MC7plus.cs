@@ -213,7 +213,7 @@ namespace Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus
         Signed = 105,
     }
 
-    /// <summary>Instruction operators: the assembler mnemonics, then the code generator's own operators. JT..JZ enclose the plain jumps; the numbered members are fixed.</summary>
+    /// <summary>Instruction operators: the assembler mnemonics, then the code generator's own operators. JT..JZ enclose the plain jumps; the numbered members are fixed. With no optimizer, the target's TCS point (WFTCS) and sequence start (AWNO) are the TCS_ARRAYS and TCS_ARRAYS_END its TIS hint collector reads.</summary>
     public enum PlusOperator
     {
         NADDR_EXTERN_MEMORY = 63,
@@ -682,7 +682,7 @@ namespace Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus
         GET_ERROR = 856,
         ADO = 857,
         ADOG = 858,
-        AWNO = 859,
+        AWNO = TCS_ARRAYS_END,
         Abs = 860,
         Ac2ao = 861,
         AcAo = 862,
@@ -806,7 +806,7 @@ namespace Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus
         TCS_ARRAYS = 979,
         TCS_ARRAYS_END = 980,
         UnequalOrEqual = 981,
-        WFTCS = 982,
+        WFTCS = TCS_ARRAYS,
         ExclusiveOr = Xor,
         Xor = 983,
         CALL_SFB = 984,

@@ -15,7 +15,7 @@ namespace AX.Target.MC7plus.Code
     internal partial class BasicBlockBuilder : IBasicBlockBuilder
     {
         [NotNull] private IMC7plusTypeSystem TypeSystem { get; }
-        [CanBeNull] private ICodeBodyDIBuilder DebugInfoBuilder { get; }
+        [CanBeNull] private ICodeBodyDIBuilder DebugInfoBuilder => Function.CodeBodyDIBuilder;
         [NotNull] private Intrinsics Intrinsics { get; }
 
         [NotNull] private IMC7plusFunction Function { get; }
@@ -30,7 +30,6 @@ namespace AX.Target.MC7plus.Code
             [NotNull] Intrinsics intrinsics, [NotNull] IMC7plusFunction function, [NotNull] IMC7PlusLabel label)
         {
             TypeSystem = typeSystem;
-            DebugInfoBuilder = debugInfoBuilder;
             Intrinsics = intrinsics;
 
             Function = function;

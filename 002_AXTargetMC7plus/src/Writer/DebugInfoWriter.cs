@@ -53,7 +53,7 @@ namespace AX.Target.MC7plus.Writer
       }
       if (BlockNumberProvider != null)
       {
-        // Functions left unlinked get their FC number here; GetBlockNumber throws a
+        // Functions left unlinked get their OB or FC number here; GetBlockNumber throws a
         // BuilderException for a symbol that never had a number allocated or reserved.
         ResolveMissingBlockNumbers();
       }
@@ -210,8 +210,9 @@ namespace AX.Target.MC7plus.Writer
       foreach (var item in DebugContext.UnlinkedFunctions)
       {
         var linkerSymbol = item.Key;
-        // All unlinked functions are treated as FC blocks.
-        item.Value.Block.BlockNr = BlockNumberProvider.GetBlockNumber(BlockType.FC, linkerSymbol);
+        // Entry functions are numbered as OBs, all others as FCs.
+        var blockType = item.Value.Block.BlockType == DIBlock.Types.BlockType.Ob ? BlockType.OB : BlockType.FC;
+        item.Value.Block.BlockNr = BlockNumberProvider.GetBlockNumber(blockType, linkerSymbol);
       }
     }
   }

@@ -30,8 +30,17 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto {
         /// </summary>
         public static DINativeAddress.Types.SlotKind ToProto(this Location slotLocation) {
             switch (slotLocation) {
+                // The pointer slot holds the accumulator state (see NativeSlot.GetSpillBitSize).
+                case Location.Accu:
                 case Location.Accumulator:
                     return DINativeAddress.Types.SlotKind.Accumulator;
+                // Value slots are numbered per width class, which the variable's type gives.
+                case Location.Bit:
+                case Location.Byte:
+                case Location.Word:
+                case Location.DWord:
+                case Location.LWord:
+                case Location.Real:
                 case Location.Address:
                     return DINativeAddress.Types.SlotKind.Address;
                 case Location.AddressRegister:
