@@ -39,7 +39,7 @@ namespace AX.MC7plus.Tests
         {
             var streams = Compile(OutputFormat.Binary | OutputFormat.Text);
 
-            Assert.Equal(new[] { "AWNL VOID, Label 1", "Assign WORD, L[0.0], INT 7", "Return VOID, REAL 1" }, Lines(streams, "M.Main@1_OB123.txt"));
+            Assert.Equal(new[] { "AWNL VOID, Label 1", "Assign WORD, LOCAL[0.0], INT 7", "Return VOID, REAL 1" }, Lines(streams, "M.Main@1_OB123.txt"));
         }
 
         [Fact]
