@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
+using Attribute = AX.Target.Builder.Itf.Attribute;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -60,6 +61,7 @@ namespace AX.MC7plus.Tests
             var globals = Block(streams, "TGlobalVariablesDB");
             Assert.Equal((1u, 2u, 123u), (first.GetProperty("number").GetUInt32(), second.GetProperty("number").GetUInt32(), main.GetProperty("number").GetUInt32()));
             Assert.Equal(streams.GetStream(first.GetProperty("binaryLocation").GetString()).Length, first.GetProperty("binaryLength").GetUInt32());
+            Assert.True(main.GetProperty("binaryLength").GetUInt32() > first.GetProperty("binaryLength").GetUInt32());
             Assert.Equal(56, Convert.FromBase64String(first.GetProperty("signature").GetString()).Length);
             Assert.Equal(new[] { "Fc 1", "Fc 2", "Db 2" }, main.GetProperty("callees").EnumerateArray()
                 .Select(c => $"{c.GetProperty("type").GetString()} {c.GetProperty("number").GetUInt32()}"));
@@ -68,6 +70,16 @@ namespace AX.MC7plus.Tests
             Assert.Equal(new byte[] { 5, 0 }, realm.GetProperty("initialValues")[0].GetProperty("value").GetBytesFromBase64());
             Assert.Equal(protectedBlocks, main.GetProperty("mac").GetString().Length > 0);
             Assert.Contains("target-meta-mc7p.json", streams.Streams.Keys);
+        }
+
+        [Fact]
+        public void AnAttributeAddedTwiceToAFunctionIsRejected()
+        {
+            IModule module = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams { PlcTarget = PlcTarget.None }).AddModule("M");
+            var function = (IAttributable)module.AddFunction("M.F");
+            function.AddAttribute(new Attribute("inline"));
+
+            Assert.Throws<BuilderException>(() => function.AddAttribute(new Attribute("inline")));
         }
     }
 }

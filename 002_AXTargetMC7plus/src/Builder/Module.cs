@@ -387,7 +387,7 @@ namespace AX.Target.MC7plus.Builder
 
             IMC7PlusValue condition = basicBlockBuilder.CreateIsNativePointerNotNull(nullTest);
 
-            basicBlockBuilder.CreateIfThenElse(condition, instanceCastBlockBuilder.Label, instanceCastBlockBuilder.Label);
+            basicBlockBuilder.CreateIfThenElse(condition, instanceCastBlockBuilder.Label, skipCastBlockBuilder.Label);
             interfaceShimFunction.AddBasicBlock(basicBlockBuilder.Build());
 
             var interfaceCastResult = (NativeSlot)instanceCastBlockBuilder.CreateCastInterfaceToClass(classType,
