@@ -42,9 +42,7 @@ namespace AX.Target.MC7plus.Writer
         {
             if (plcTarget == PlcTarget.KeyProvidedAsIs)
             {
-                Key = simaticKeyOverride is { Length: > 0 }
-                    ? simaticKeyOverride
-                    : throw new ArgumentException($"{nameof(PlcTarget.KeyProvidedAsIs)} needs a key.", nameof(simaticKeyOverride));
+                Key = simaticKeyOverride;
                 return;
             }
 
