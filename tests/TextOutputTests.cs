@@ -13,7 +13,7 @@ namespace AX.MC7plus.Tests
     /// <summary>Text output of the code blocks, memory dumps, and assembler text printed through the plug-in.</summary>
     public class TextOutputTests
     {
-        /// <summary>A global with an initial value and an entry function with one local.</summary>
+        /// <summary>A global with an initial value, a BOOL global after it and an entry function with one local.</summary>
         private static MemoryStreamFactory Compile(OutputFormat outputFormat, bool dump = false)
         {
             var streams = new MemoryStreamFactory();
@@ -21,6 +21,7 @@ namespace AX.MC7plus.Tests
             IModule module = new Mc7PlusBuilder(streams, builderParams).AddModule("M");
             var ts = module.TypeSystem;
             module.CreateGlobalVariable("M.counter", ts.Int16, ts.CreateScalarInitializer(ts.Int16, new byte[] { 5, 0 }));
+            module.CreateGlobalVariable("M.flag", ts.Bool, null);
             var main = module.AddEntryFunction("M.Main", Scheduling.Cyclic());
             var body = main.CreateBasicBlockBuilder();
             body.CreateAssign(ts.Int16, main.CreateNamedValue("x", ts.Int16), main.CreateImmediate(ts.Int16, new byte[] { 7, 0 }));
@@ -65,8 +66,12 @@ namespace AX.MC7plus.Tests
             var function = Lines(streams, "M.Main@1_OB123_dump.txt");
             Assert.StartsWith("OB 123 - M.Main, Symbol: M.Main$, CRC: 0x", function[0]);
             Assert.Contains("[0.0 (0)]/[0.0 (0)]: x : INT", function);
-            Assert.Equal(new[] { "DB 2 - TGlobalVariablesDB", "[0.0 (0)]/[0.0 (0)]: M.counter : INT = 5" },
-                Lines(streams, "TGlobalVariablesDB_dump.txt").Where(l => l.StartsWith("DB") || l.StartsWith("[")));
+            var globals = Lines(streams, "TGlobalVariablesDB_dump.txt");
+            Assert.Equal(new[] { "DB 2 - TGlobalVariablesDB", "[0.0 (0)]/[0.0 (0)]: M.counter : INT = 5", "[2.0 (16)]/[2.0 (16)]: M.flag : BOOL" },
+                globals.Where(l => l.StartsWith("DB") || l.StartsWith("[")));
+            // The last BOOL starts a third byte, which both the dump's size and the block's length count.
+            Assert.Contains("Size [bytes]: 3", globals);
+            Assert.Equal(3u, LoadableTests.Block(streams, "TGlobalVariablesDB").GetProperty("realms")[0].GetProperty("length").GetUInt32());
         }
 
         [Fact]

@@ -234,7 +234,7 @@ namespace AX.Target.MC7plus.Memory
             // freezes the memory.
             MC7plusSignature signature = this.Signature ?? CalculateSignature(this.GetAllocations());
             writer.WriteLine("Signature: {0} (CRC: 0x{1:X})", signature.ToString(), CRCProvider.GetCRC(signature.SignatureBytes));
-            writer.WriteLine("Size [bytes]: {0}", this.BitSize / 8U);
+            writer.WriteLine("Size [bytes]: {0}", (this.BitSize + 7U) / 8U);
             writer.WriteLine("--------------------------------");
             writer.WriteLine();
             // Allocations are grouped by memory area, and each group is listed by ascending bit

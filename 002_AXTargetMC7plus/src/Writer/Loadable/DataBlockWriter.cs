@@ -40,9 +40,9 @@ namespace AX.Target.MC7plus.Writer.Loadable
         {
             const string blockSignature = "";
 
-            // BitSize is divided down to whole bytes, so trailing bits short of a full byte are
-            // dropped; for example 20 bits gives a length of 2.
-            var length = memory.BitSize / 8U;
+            // BitSize is rounded up to whole bytes, so a started byte counts as a whole one; for
+            // example 20 bits gives a length of 3.
+            var length = (memory.BitSize + 7U) / 8U;
             var chunks = new List<InitialValue>();
             foreach (var (offset, bytes) in memory.GetInitialValues())
             {
