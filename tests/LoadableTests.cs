@@ -73,6 +73,17 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AKeyOverrideIsTheBaseOfTheTargetsKey()
+        {
+            string Mac(PlcTarget target, byte key) =>
+                Block(Compile(new BuilderParams { PlcTarget = target, SimaticKeyOverride = key == 0 ? null : Enumerable.Repeat(key, 32).ToArray() }), "M.Main").GetProperty("mac").GetString();
+
+            var macs = new[] { Mac(PlcTarget.S7_1500_PLC, 0), Mac(PlcTarget.S7_1500_PLC, 1), Mac(PlcTarget.S7_1500_PLC, 2), Mac(PlcTarget.S7_1500_VPLC, 1) };
+
+            Assert.Equal(macs.Length, macs.Distinct().Count());
+        }
+
+        [Fact]
         public void AnAttributeAddedTwiceToAFunctionIsRejected()
         {
             IModule module = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams { PlcTarget = PlcTarget.None }).AddModule("M");

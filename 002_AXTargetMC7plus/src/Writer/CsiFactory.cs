@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal;
@@ -36,7 +37,8 @@ namespace AX.Target.MC7plus.Writer
         /// <summary>
         /// Takes the key of the target: <see cref="PlcTarget.KeyProvidedAsIs"/> uses
         /// <paramref name="simaticKeyOverride"/> as it is, every other target the key the
-        /// <paramref name="keyKeeper"/> derives from the target's name.
+        /// <paramref name="keyKeeper"/> derives from the target's name or, when an override is
+        /// given, the HMAC-SHA256 of the target's name under the override.
         /// </summary>
         public void Initialize([NotNull] KeyKeeper keyKeeper, PlcTarget plcTarget, [CanBeNull] byte[] simaticKeyOverride)
         {
@@ -46,7 +48,9 @@ namespace AX.Target.MC7plus.Writer
                 return;
             }
 
-            Key = keyKeeper.GetKey(plcTarget.ToString());
+            Key = simaticKeyOverride == null
+                ? keyKeeper.GetKey(plcTarget.ToString())
+                : HMACSHA256.HashData(simaticKeyOverride, Encoding.UTF8.GetBytes(plcTarget.ToString()));
         }
 
         public CsiStream CreateCsiStream(Stream output)
