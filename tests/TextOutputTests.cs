@@ -13,8 +13,9 @@ namespace AX.MC7plus.Tests
     /// <summary>Text output of the code blocks, memory dumps, and assembler text printed through the plug-in.</summary>
     public class TextOutputTests
     {
-        /// <summary>A global with an initial value, a BOOL global after it and an entry function with one local.</summary>
-        private static MemoryStreamFactory Compile(OutputFormat outputFormat, bool dump = false)
+        /// <summary>A global with an initial value, a BOOL global after it and an entry function with one local, then the given code.</summary>
+        private static MemoryStreamFactory Compile(OutputFormat outputFormat, bool dump = false,
+            Action<IModule, IFunction, IBasicBlockBuilder> addCode = null)
         {
             var streams = new MemoryStreamFactory();
             var builderParams = new BuilderParams { PlcTarget = PlcTarget.None, OutputFormat = outputFormat, DumpMemoryLayout = dump };
@@ -25,6 +26,7 @@ namespace AX.MC7plus.Tests
             var main = module.AddEntryFunction("M.Main", Scheduling.Cyclic());
             var body = main.CreateBasicBlockBuilder();
             body.CreateAssign(ts.Int16, main.CreateNamedValue("x", ts.Int16), main.CreateImmediate(ts.Int16, new byte[] { 7, 0 }));
+            addCode?.Invoke(module, main, body);
             body.CreateReturn();
             main.AddBasicBlock(body.Build());
             ((IFinishable)main).Finish();
@@ -72,6 +74,32 @@ namespace AX.MC7plus.Tests
             // The last BOOL starts a third byte, which both the dump's size and the block's length count.
             Assert.Contains("Size [bytes]: 3", globals);
             Assert.Equal(3u, LoadableTests.Block(streams, "TGlobalVariablesDB").GetProperty("realms")[0].GetProperty("length").GetUInt32());
+        }
+
+        [Fact]
+        public void AStructEndingInABoolIsMovedGrantedAndSizedInWholeBytes()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, dump: true, (module, main, body) =>
+            {
+                var ts = module.TypeSystem;
+                var valve = ts.CreateStructuredTypeBuilder("M.Valve").AddMember("id", ts.Int16).AddMember("open", ts.Bool).Build();
+                var pumpBuilder = ts.CreateStructuredTypeBuilder("M.Pump").AddMember("rpm", ts.Int16).AddMember("running", ts.Bool);
+                pumpBuilder.GetClassDescriptorBuilder().Build();
+                var pump = pumpBuilder.Build();
+                ts.AddType(valve);
+                ts.AddType(pump);
+                var v1 = module.CreateGlobalVariable("M.v1", valve);
+                module.CreateGlobalVariable("M.pump", pump);
+                body.CreateAssign(valve, module.CreateGlobalVariable("M.v2", valve), v1);
+                body.CreateAssign(ts.Bool, body.CreateMemberAccess(valve, v1, "open"), main.CreateImmediate(ts.Bool, new byte[] { 1 }));
+            });
+
+            // Valve holds 17 bits: its copy moves 3 bytes, and its BOOL is granted 1 byte.
+            var text = Lines(streams, "M.Main@1_OB123.txt");
+            Assert.Contains(text, l => l.StartsWith("MoveBlock2 BYTE, ") && l.EndsWith(", LWORD 3"));
+            Assert.Contains(text, l => l.StartsWith("ADOG VOID, ") && l.EndsWith(", UDINT 16, UDINT 1"));
+            // A Pump instance ends in its BOOL at bit 144, so it takes 19 bytes.
+            Assert.Contains("    [16.0 (128)]/[16.0 (128)]: $inst_byte_size : UDINT = 19", Lines(streams, "VTablesDB_dump.txt"));
         }
 
         [Fact]

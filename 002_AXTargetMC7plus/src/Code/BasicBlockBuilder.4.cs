@@ -434,7 +434,7 @@ namespace AX.Target.MC7plus.Code
 							{
 								// Use 'unsafe' block move for complex types.
 								// Move one byte per default (optimizer has to mach registers to datatype size).
-								uint size = mcType.BitSize / 8u;
+								uint size = (mcType.BitSize + 7u) / 8u;
 								if (size > 0)
 								{
 									Instructions

@@ -219,16 +219,15 @@ namespace AX.Target.MC7plus.Code
 		private NativeSlot CreateAddOff([NotNull] NativeSlot nativePointer, [NotNull] IMC7PlusValue offset,
 			[NotNull] IMC7plusType newType, uint? bitSize = null)
 		{
-			// Without an explicit size the new type's size is used; it must be a multiple of 8 for
-			// the byte count to be exact.
+			// Without an explicit size the new type's size is used.
 			bitSize ??= newType.BitSize;
 			NativeSlot result = this.Function.CreatePointer(newType, bitSize.Value);
 			result.IsGranted = nativePointer.IsGranted;
 			// Granted pointers use ADOG, which also takes the byte size of the target, e.g. a
-			// 32-bit type gives 4; ungranted ones use plain ADO without a size.
+			// 32-bit type gives 4 and a BOOL 1; ungranted ones use plain ADO without a size.
 			if (result.IsGranted)
 			{
-				Immediate size = Immediate.Create(PlusType.InternalPointer, bitSize.Value / 8);
+				Immediate size = Immediate.Create(PlusType.InternalPointer, (bitSize.Value + 7) / 8);
 				this.Instructions
 					.Add(this.SequenceUid, PlusOperator.ADOG, PlusType.Void, PlusCondition.None, false)
 					.WithOperand(result)
@@ -259,7 +258,7 @@ namespace AX.Target.MC7plus.Code
 				this.SequenceUid, PlusOperator.L, PlusCondition.None, false, false, false, true, false, false);
 
 			this.Instructions
-				.WithOperand(Immediate.Create(PlusType.InternalPointer, pointer.BitSize / 8))
+				.WithOperand(Immediate.Create(PlusType.InternalPointer, (pointer.BitSize + 7) / 8))
 				.WithOperand(nativePointer)
 				.WithOperand(new DirectArea(pointer.Address.Area, pointer.Address.Offset.OffsetBits,
 					pointer.Type, pointer.BitSize));
@@ -299,7 +298,7 @@ namespace AX.Target.MC7plus.Code
 				false, false);
 
 			// Size operand rounds the bit size up to whole bytes, so a 1-bit pointee gives 1 and
-			// 17 bits give 3, unlike the truncating division in the direct case.
+			// 17 bits give 3, as in the direct case.
 			this.Instructions
 				.WithOperand(Immediate.Create(PlusType.InternalPointer, (pointer.BitSize + 7) / 8))
 				.WithOperand(Immediate.Create(PlusType.Byte32, symbol.Index))

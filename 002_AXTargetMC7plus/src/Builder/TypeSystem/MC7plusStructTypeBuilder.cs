@@ -179,9 +179,9 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             Struct.SetBody(layoutedMembers, paddedBitSize);
 
             // This runs only when GetClassDescriptorBuilder().Build() has already set a class
-            // descriptor. The byte size uses integer division, so for example 100 bits gives 12
-            // bytes.
-            Struct.ClassDescriptor?.InitializeInstanceByteSize(TypeSystem, Struct.BitSize / 8);
+            // descriptor. The byte size counts a started byte as a whole one, so for example 100
+            // bits gives 13 bytes.
+            Struct.ClassDescriptor?.InitializeInstanceByteSize(TypeSystem, (Struct.BitSize + 7) / 8);
 
             Struct.DefaultInitializer = (IMemoryInitializer) TypeSystem.CreateStructuredTypeInitializer(Struct, Array.Empty <(FullyQualifiedName, IInitializer)>());
 
