@@ -224,7 +224,7 @@ namespace AX.Target.MC7plus.Code
 			NativeSlot result = this.Function.CreatePointer(newType, bitSize.Value);
 			result.IsGranted = nativePointer.IsGranted;
 			// Granted pointers use ADOG, which also takes the byte size of the target, e.g. a
-			// 32-bit type gives 4 and a BOOL 1; ungranted ones use plain ADO without a size.
+			// 32-bit type gives 4; ungranted ones use plain ADO without a size.
 			if (result.IsGranted)
 			{
 				Immediate size = Immediate.Create(PlusType.InternalPointer, (bitSize.Value + 7) / 8);
