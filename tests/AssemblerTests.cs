@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AX.MC7plus.Assembler;
 using AX.MC7plus.Assembler.Checks;
+using AX.MC7plus.Assembler.Mc7Plus;
 using AX.MC7plus.Assembler.Parser;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
@@ -40,6 +41,7 @@ namespace AX.MC7plus.Tests
                 "PRE_CALLEE_LIST 'MyFc' BLOCK_FC 12, LW#16#1; 'Lib' BLOCK_SFB; END_PRE\n" +
                 "LD_BOOL VIRTUAL SLOTBIT 0; A_BOOL VIRTUAL SLOTBIT 1; ST VIRTUAL SLOTBIT 2;\n" +
                 "MOVE INT, 5, VIRTUAL SLOT16 3; MOVE REAL, 1.5, VIRTUAL SLOT32 4; MOVE TIME, T#1s, VIRTUAL SLOT32 5; MOVE WORD, W#16#FF, VIRTUAL SLOT16 6;\n" +
+                "MOVE BOOL, DB 5 DBX [2.3], L[4.1];\n" +
                 "ADD INT, VIRTUAL SLOT16 3, 2, VIRTUAL SLOT16 7;\n" +
                 "LD_CMP GT, F_NOT, INT, VIRTUAL SLOT16 7, 10;\n" +
                 "JMP F_COND, 1; LABEL 1;\n" +
@@ -62,6 +64,7 @@ namespace AX.MC7plus.Tests
                 "MOVE None cc=False not=False", "type REAL", "imm REAL 1069547520", "native VIRTUAL SLOT32 4",
                 "MOVE None cc=False not=False", "type TIME", "imm TIME 1000", "native VIRTUAL SLOT32 5",
                 "MOVE None cc=False not=False", "type WORD", "imm WORD 255", "native VIRTUAL SLOT16 6",
+                "MOVE None cc=False not=False", "type BOOL", "db 5 DBX 19", "area L 33",
                 "ADD None cc=False not=False", "type INT", "native VIRTUAL SLOT16 3", "imm ULINT 2", "native VIRTUAL SLOT16 7",
                 "LD_CMP GT cc=False not=True", "type INT", "native VIRTUAL SLOT16 7", "imm ULINT 10",
                 "JMP None cc=True not=False", "imm ULINT 1",
@@ -69,6 +72,17 @@ namespace AX.MC7plus.Tests
                 "CALL None cc=False not=False", "type WORD", "imm ULINT 0", "imm BLOCK_FC 12",
             }, recorder.Calls);
             Assert.Equal(new[] { "0 MyFc BLOCK_FC 12 8", "1 Lib BLOCK_SFB  0" }, callees);
+        }
+
+        [Fact]
+        public void ARuleWithNullParametersOrAnUnknownConditionRuleAllowsNoRelation()
+        {
+            var errors = new Errors { errorStream = new StringWriter() };
+            foreach (var rule in new[] { new StatementRule(PlusOperator.NOP, false, (DescribedParameter[])null), new StatementRule(PlusOperator.NOP, false, "unknown") })
+            {
+                Assert.True(rule.CheckStatement(new Statement(1, 1) { Operator = PlusOperator.NOP }, errors));
+                Assert.False(rule.CheckStatement(new Statement(1, 1) { Operator = PlusOperator.NOP, Condition = PlusCondition.EQ }, errors));
+            }
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace AX.MC7plus.Tests
             Assert.Equal(0b1010UL, _literals.BitString(T("BYTE#2#1010"), Literals.Range.Byte));
             Assert.Equal(0x3F800000UL, _literals.Float(T("1.0"), Literals.Range.Real, true));
             Assert.Equal(1000UL, _literals.Duration(T("T#1S"), Literals.Range.Time, false));
+            Assert.Equal(10_000UL, _literals.Duration(T("T#1_0S"), Literals.Range.Time, false));
             Assert.Equal(0x0250UL, _literals.Duration(T("S5T#2500MS"), Literals.Range.Time, false));
             Assert.Equal(1UL, _literals.Date(T("D#1990-01-02"), Literals.Range.Date));
             Assert.Equal(3_600_000UL, _literals.PointInTime(T("TOD#01:00:00"), Literals.Range.TOD, false));

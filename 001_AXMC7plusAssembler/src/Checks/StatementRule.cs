@@ -75,7 +75,7 @@ namespace AX.MC7plus.Assembler.Checks
         /// <summary>
         /// The conditions that are allowed.
         /// </summary>
-        public IList<PlusCondition> Conditions { get; }
+        public IList<PlusCondition> Conditions { get; } = Array.Empty<PlusCondition>();
 
         /// <summary>
         /// The minimum amount of operands required. (inclusive) Optional operands don't count.
@@ -156,13 +156,13 @@ namespace AX.MC7plus.Assembler.Checks
             AllowedFlags = flags;
 
             // With null parameters the constructor stops here: no operands are added, both counts
-            // stay 0, and Conditions stays null, which CheckCondition would then dereference.
+            // stay 0, and Conditions stays empty.
             if (parameters == null)
             {
                 return;
             }
 
-            // Any condition rule other than "rel", "con" or null also leaves Conditions null.
+            // Any condition rule other than "rel", "con" or null also leaves Conditions empty.
             switch (conditionRule)
             {
                 case "rel":

@@ -189,8 +189,8 @@ namespace AX.MC7plus.Assembler.Checks
 
         private static bool IsOffsetAllowed(PlusType type, Offset offset)
         {
-            // Array, Unknown and Any accept bit offsets; every other type needs BitOffset 0.
-            return type == Array || type == Unknown || type == Any || offset.BitOffset == 0;
+            // Bool, Array, Unknown and Any accept bit offsets; every other type needs BitOffset 0.
+            return type == Bool || type == Array || type == Unknown || type == Any || offset.BitOffset == 0;
         }
 
         private bool IsConvertible(ImmediateOperand immediate, PlusType destType, PlusOperator plusOperator)

@@ -46,7 +46,7 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 			{ PlusType.TIME_OF_DAY, 32 },
 			{ PlusType.D_TOD, 32 },
 			{ PlusType.DT, 64 },
-			{ PlusType.DATE_AND_TIME, 80 },
+			{ PlusType.DATE_AND_TIME, 64 },
 			{ PlusType.TIME, 32 },
 			{ PlusType.S5TIME, 16 },
 			{ PlusType.LTIME, 64 },

@@ -361,7 +361,7 @@ namespace AX.MC7plus.Assembler.Parser
                 bool isNegative = match.Groups["Sign"].Value == "-";
 
                 // Each unit is scaled to nanoseconds and added to, or subtracted from, the running
-                // decimal total.
+                // decimal total. A count whose nanoseconds would not fit a long is reported.
                 void Act(Group group, (ulong, ulong) r, ulong factor)
                 {
                     if (!group.Success)
@@ -369,7 +369,7 @@ namespace AX.MC7plus.Assembler.Parser
                         return;
                     }
 
-                    long val = (long) (ParseUnsigned(token.line, token.col, group.Value, r) * factor);
+                    long val = (long) (ParseUnsigned(token.line, token.col, group.Value, (r.Item1, r.Item2 / factor)) * factor);
 
                     if (isNegative)
                     {
@@ -399,7 +399,7 @@ namespace AX.MC7plus.Assembler.Parser
                 }
 
                 // S5T literals bypass the caller's range and are encoded against S5Time instead.
-                if (match.Groups["Kind"].Value.StartsWith("S5T"))
+                if (match.Groups["Kind"].Value.StartsWith("S5T", StringComparison.OrdinalIgnoreCase))
                 {
                     return (ulong) ToS5Time(token, value);
                 }
@@ -528,7 +528,7 @@ namespace AX.MC7plus.Assembler.Parser
                     // which is 1000000000 ns.
                     result = (long) (((decimal) new DateTime(year, month, day, hour, minute, second,
                                          DateTimeKind.Utc).Ticks - _1970_1_1.Ticks) * TicksToNanos);
-                    result += nanos;
+                    result = checked(result + nanos);
 
                     if (result < range.Item1)
                     {
@@ -544,7 +544,7 @@ namespace AX.MC7plus.Assembler.Parser
                 catch (OverflowException)
                 {
                     ReportOutOfRange(token.line, token.col, token.val, range);
-                    result = (long) range.Item1;
+                    result = (long) range.Item2;
                 }
                 catch (ArgumentOutOfRangeException)
                 {
@@ -795,13 +795,14 @@ namespace AX.MC7plus.Assembler.Parser
                 if (nanos)
                 {
                     // The numerator is limited to 9 digits for nanoseconds and 3 for milliseconds.
-                    // More digits than that are reported and replaced by the maximum.
+                    // More digits than that are reported and replaced by the maximum. The quotient
+                    // is taken in decimal, exactly; past 28 digits it truncates to 0 either way.
                     return (long) (ParseUnsigned(token.line, token.col, fracString, (0, 999999999), 10)
-                                   / Math.Pow(10, digits) * 1000000000);
+                                   * 1000000000M / (decimal) Math.Pow(10, Math.Min(digits, 28)));
                 }
 
                 return (long) (ParseUnsigned(token.line, token.col, fracString, (0, 999), 10)
-                               / Math.Pow(10, digits) * 1000);
+                               * 1000M / (decimal) Math.Pow(10, Math.Min(digits, 28)));
             }
 
             return 0;
@@ -821,10 +822,10 @@ namespace AX.MC7plus.Assembler.Parser
         {
             try
             {
-                string s = value;
+                string s = value.Replace("_", string.Empty);
                 if (@base == 10)
                 {
-                    s = value.TrimStart(new[] {'0'});
+                    s = s.TrimStart(new[] {'0'});
                 }
 
                 // An empty string, or one made only of zeros, yields 0 without a range check, even
@@ -868,7 +869,7 @@ namespace AX.MC7plus.Assembler.Parser
             if (millis > S5Time.Item2)
             {
                 ReportOutOfRange(token.line, token.col, token.val, S5Time);
-                return (int) (S5Time.Item2);
+                millis = S5Time.Item2;
             }
 
             // Each pass divides by 10, so the time bases are 10 ms, 100 ms, 1 s and 10 s.
