@@ -58,5 +58,32 @@ namespace AX.MC7plus.Tests
             Assert.Equal((functions["Inc"].Id, 3), (codeLocation.Scope, codeLocation.Location.Line));
             Assert.True(codeLocation.Sac > 0);
         }
+
+        [Fact]
+        public void UnreachableBlockDoesNotStopLifetimes()
+        {
+            var streams = new MemoryStreamFactory();
+            var module = new Mc7PlusBuilder(streams, new BuilderParams { PlcTarget = PlcTarget.None, GenerateDebuggableCode = true })
+                .AddModule(new FullyQualifiedName("T"));
+            var ts = module.TypeSystem;
+            var main = module.AddEntryFunction("T.Main", Scheduling.Cyclic());
+            var a = main.CreateNamedValue("a", ts.Int16);
+            var at = new DebugLocation("t.st", new byte[] { 1 }, 3, 1);
+            var info = module.GetDebugInfoBuilder().GetRootScope().AddFunctionDI(main, at);
+            info.AddLocalVariableDI("a", ts.Int16, at);
+            info.Build();
+            // Nothing reaches the block after the assembler's return.
+            main.AddBasicBlock(main.CreateAssemblerBlock("RET;"));
+            var body = main.CreateBasicBlockBuilder();
+            body.SetCurrentInstructionLocation(at);
+            body.CreateAssign(ts.Int16, a, main.CreateImmediate(ts.Int16, new byte[] { 1, 0 }));
+            body.CreateReturn();
+            main.AddBasicBlock(body.Build());
+            ((IFinishable)main).Finish();
+            ((IFinishable)module).Finish();
+
+            var container = DIContainer.Parser.ParseFrom(streams.GetStream("debuginfo.dat"));
+            Assert.NotEmpty(container.Variables.Single(v => v.Name == "a").Lifetimes);
+        }
     }
 }

@@ -78,12 +78,11 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         {
             using (var predecessors = solutionOfCurrentBlock.BasicBlock.Predecessors.GetEnumerator())
             {
-                // A block without predecessors keeps its previous In, which is null on the first
-                // visit.
+                // solve Reaching Definitions first; no definition reaches a block without
+                // predecessors.
+                solutionOfCurrentBlock.In = new HashSet<DataAddressDefinition>();
                 if (predecessors.MoveNext())
                 {
-                    // solve Reaching Definitions first
-                    solutionOfCurrentBlock.In = new HashSet<DataAddressDefinition>();
                     // In is the union of all predecessor Outs; a predecessor not yet solved adds
                     // its empty initial Out.
                     do
