@@ -252,10 +252,8 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
             {
                 switch (valueToCheck)
                 {
-                    case DirectArea directArea:
-                        // A direct area at a non-zero offset addresses a part of a variable rather
-                        // than the whole of it, so it is treated like an indirect access.
-                        return directArea.Offset != 0;
+                    case DirectArea _:
+                        return false;
                     case IndirectConst _:
                         return true;
                     case NativeSlot nativeSlot:
