@@ -139,7 +139,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
         public override string ToString()
         {
-            if (IsPhi)
+            if (IsPhi && DataAddress != null)
             {
                 var addresses = string.Join(",", DataAddress);
                 return "Phi: " + string.Join(", ", Lifetimes.Select(x=>$"[{x.StartSac}, {x.EndSac}) -> {{{addresses}}}]"));
