@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
+using AX.Target.MC7plus.Builder;
 using Attribute = AX.Target.Builder.Itf.Attribute;
 using Xunit;
 
@@ -81,6 +82,20 @@ namespace AX.MC7plus.Tests
             var macs = new[] { Mac(PlcTarget.S7_1500_PLC, 0), Mac(PlcTarget.S7_1500_PLC, 1), Mac(PlcTarget.S7_1500_PLC, 2), Mac(PlcTarget.S7_1500_VPLC, 1) };
 
             Assert.Equal(macs.Length, macs.Distinct().Count());
+        }
+
+        [Fact]
+        public void RemovingCalleeEntriesRemovesTheEntriesNamed()
+        {
+            var list = new CalleeList();
+            foreach (var symbol in new[] { "M.A", "M.B", "M.C" })
+            {
+                list.GetOrAddInternSymbol(symbol, BlockType.FC, new byte[8]);
+            }
+
+            list.RemoveEntries(new uint[] { 0, 1 });
+
+            Assert.Equal(new[] { "M.C" }, list.Select(e => e.LinkerSymbol.Text));
         }
 
         [Fact]

@@ -73,12 +73,12 @@ namespace AX.Target.MC7plus.Builder
 
 
         /// <summary>
-        /// Removing an intern entry shifts later positions, so intern indices after it no longer
-        /// match list positions; indices are materialized first to avoid lazy re-enumeration.
+        /// Removing an intern entry shifts later positions, so the indices are removed from the
+        /// highest down, each still naming the entry it named before any removal.
         /// </summary>
         public void RemoveEntries(IEnumerable<uint> calleeListEntryIndices)
         {
-            var entryIndices = calleeListEntryIndices.ToList();
+            var entryIndices = calleeListEntryIndices.OrderByDescending(index => index).ToList();
             entryIndices.ForEach(index =>
             {
                 var (i, e) = GetEntryIndex(index);
