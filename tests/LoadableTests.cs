@@ -99,6 +99,19 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AnExternCalleeAddedAfterARemovalGetsAnIndexOfItsOwn()
+        {
+            var list = new CalleeList();
+            var first = list.GetOrAddExternSymbol("M.A");
+            list.GetOrAddExternSymbol("M.B");
+            list.RemoveEntries(new[] { first.Index });
+
+            var added = list.GetOrAddExternSymbol("M.C");
+
+            Assert.Equal("M.C", list.GetAt(added.Index).LinkerSymbol.Text);
+        }
+
+        [Fact]
         public void AnAttributeAddedTwiceToAFunctionIsRejected()
         {
             IModule module = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams { PlcTarget = PlcTarget.None }).AddModule("M");

@@ -51,8 +51,10 @@ namespace AX.Target.MC7plus.Builder
 
         public CalleeListEntry GetOrAddExternSymbol(LinkerSymbol externSymbol)
         {
+            // Removal leaves gaps in the extern indices, so a new one is taken past the highest held.
             return GetOrAddDependency(externSymbol,
-                createFunc: index => CalleeListEntry.NewExtern(externSymbol, index + StartIndexExternEntries),
+                createFunc: index => CalleeListEntry.NewExtern(externSymbol,
+                    ExternEntries.Select(e => e.Index + 1).Append(index + StartIndexExternEntries).Max()),
                 ExternEntries
             );
         }
@@ -116,7 +118,7 @@ namespace AX.Target.MC7plus.Builder
                 return collection[foundIndex];
             }
 
-            // New entries always go at the end, so the index equals the list count at creation.
+            // New entries always go at the end, so the index passed on is the list count at creation.
             var newIndex = collection.Count;
             var newEntry = createFunc((uint) newIndex);
             collection.Insert(newIndex, newEntry);
