@@ -4,6 +4,7 @@ using System.Text.Json;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
 using AX.Target.MC7plus.Builder;
+using AX.Target.MC7plus.Writer.Loadable;
 using Attribute = AX.Target.Builder.Itf.Attribute;
 using Xunit;
 
@@ -109,6 +110,15 @@ namespace AX.MC7plus.Tests
             var added = list.GetOrAddExternSymbol("M.C");
 
             Assert.Equal("M.C", list.GetAt(added.Index).LinkerSymbol.Text);
+        }
+
+        [Fact]
+        public void AllocatedBlockNumbersSkipReservedOnes()
+        {
+            var numbers = new BlockNumberProvider();
+            numbers.Reserve(BlockType.FC, "M.Reserved", 1);
+
+            Assert.Equal(2u, numbers.AllocateNextBlockNumber(BlockType.FC, "M.F"));
         }
 
         [Fact]

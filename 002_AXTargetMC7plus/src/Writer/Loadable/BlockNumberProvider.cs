@@ -57,8 +57,13 @@ namespace AX.Target.MC7plus.Writer.Loadable
 
       public uint AllocateNumber(in LinkerSymbol linkerSymbol)
       {
-        // The counter advances even when Reserve throws, and it never skips numbers taken earlier
-        // through Reserve, so a later allocation can produce a number that is already used.
+        // The counter advances even when Reserve throws; numbers taken earlier through Reserve
+        // are skipped.
+        while (AllocatedNumbers.Values.Contains(Current))
+        {
+          Current++;
+        }
+
         var number = Current++;
         Reserve(linkerSymbol, number);
         return number;
