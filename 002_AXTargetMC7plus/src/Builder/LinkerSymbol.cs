@@ -9,8 +9,8 @@ namespace AX.Target.MC7plus.Builder
     internal readonly struct LinkerSymbol : IEquatable<LinkerSymbol>
     {
         /// <summary>
-        /// A default instance of this struct has a null Text despite the annotation; equality and
-        /// hashing still work through the ordinal comparer.
+        /// A default instance of this struct has a null Text despite the annotation; equality still
+        /// works through the ordinal comparer, and hashing gives 0.
         /// </summary>
         public LinkerSymbol([NotNull] string text)
         {
@@ -39,7 +39,7 @@ namespace AX.Target.MC7plus.Builder
         /// </summary>
         public override int GetHashCode()
         {
-            return StringComparer.Ordinal.GetHashCode(Text);
+            return Text == null ? 0 : StringComparer.Ordinal.GetHashCode(Text);
         }
 
         /// <summary>
