@@ -25,7 +25,7 @@ namespace AX.Target.MC7plus.Writer
 
       var constructorMC7PlusASCIIWriter = Mc7PlusTextWriterAssembly
         .GetType("AX.Dev.MC7plusText.MC7PlusASCIIWriter")
-        .GetConstructor(new[] { typeof(TextWriter) });
+        ?.GetConstructor(new[] { typeof(TextWriter) });
       if (constructorMC7PlusASCIIWriter == null)
       {
         return NullExchanger.Instance;
