@@ -129,7 +129,7 @@ namespace AX.Target.MC7plus
         {
             Version libraryVersion;
 
-            var metaStream = library.OpenResource(MC7plusTargetMeta.ResourceName);
+            using var metaStream = library.OpenResource(MC7plusTargetMeta.ResourceName);
             if (metaStream == null)
             {
                 // Missing meta in library assumes v1.0.0
