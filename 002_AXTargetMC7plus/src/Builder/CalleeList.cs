@@ -51,8 +51,10 @@ namespace AX.Target.MC7plus.Builder
 
         public CalleeListEntry GetOrAddExternSymbol(LinkerSymbol externSymbol)
         {
+            // Removal leaves gaps in the extern indices, so a new one is taken past the highest held.
             return GetOrAddDependency(externSymbol,
-                createFunc: index => CalleeListEntry.NewExtern(externSymbol, index + StartIndexExternEntries),
+                createFunc: index => CalleeListEntry.NewExtern(externSymbol,
+                    ExternEntries.Select(e => e.Index + 1).Append(index + StartIndexExternEntries).Max()),
                 ExternEntries
             );
         }
@@ -73,12 +75,12 @@ namespace AX.Target.MC7plus.Builder
 
 
         /// <summary>
-        /// Removing an intern entry shifts later positions, so intern indices after it no longer
-        /// match list positions; indices are materialized first to avoid lazy re-enumeration.
+        /// Removing an intern entry shifts later positions, so the indices are removed from the
+        /// highest down, each still naming the entry it named before any removal.
         /// </summary>
         public void RemoveEntries(IEnumerable<uint> calleeListEntryIndices)
         {
-            var entryIndices = calleeListEntryIndices.ToList();
+            var entryIndices = calleeListEntryIndices.OrderByDescending(index => index).ToList();
             entryIndices.ForEach(index =>
             {
                 var (i, e) = GetEntryIndex(index);
@@ -116,7 +118,7 @@ namespace AX.Target.MC7plus.Builder
                 return collection[foundIndex];
             }
 
-            // New entries always go at the end, so the index equals the list count at creation.
+            // New entries always go at the end, so the index passed on is the list count at creation.
             var newIndex = collection.Count;
             var newEntry = createFunc((uint) newIndex);
             collection.Insert(newIndex, newEntry);
