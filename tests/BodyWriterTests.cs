@@ -1,14 +1,18 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
 using AX.Target.MC7plus.Builder;
+using AX.Target.MC7plus.Exchange;
+using AX.Target.MC7plus.Exchange.CFG;
 using AX.Target.MC7plus.Reader.Library;
 using AX.Target.MC7plus.Writer;
 using AX.Target.MC7plus.Writer.BlockSignature;
 using Siemens.Simatic.Lang.CodeGenPlus.DOL.MC7plus;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 using Siemens.Simatic.Lang.PlusOptimizer.Interop;
 using Xunit;
@@ -64,6 +68,25 @@ namespace AX.MC7plus.Tests
             Assert.Equal(expected.Calls, actual.Calls);
             Assert.Equal(expected.Signature, actual.Signature);
             Assert.Equal(expected.OptiInfo, actual.OptiInfo);
+        }
+
+        [Fact]
+        public void JumpOutReturnsToTheBlockAfterAJumpThatOpensABlock()
+        {
+            var buffer = new BufferedExchanger();
+            var cfgBuilder = new ControlFlowGraphBuilder(buffer, buffer);
+            // The body starts with a jump through slot 7 to label 1, whose block jumps out through slot 7.
+            foreach (var (op, operands) in new[] { (PlusOperator.JMP, new ulong[] { 7, 1 }), (PlusOperator.DESTINATION, new ulong[] { 2 }),
+                         (PlusOperator.RET, new ulong[0]), (PlusOperator.DESTINATION, new ulong[] { 1 }), (PlusOperator.JMP_OUT, new ulong[] { 7 }) })
+            {
+                cfgBuilder.BeginInstruction(0, op, PlusCondition.None, false, false, false, false, false, false);
+                foreach (var operand in operands)
+                {
+                    cfgBuilder.AddImmediate(0, PlusType.ULINT, operand);
+                }
+            }
+
+            Assert.Equal(new[] { 2 }, cfgBuilder.BuildControlFlowGraph().GetBlock(1).Successors.Select(b => b.Id));
         }
 
         [Fact]

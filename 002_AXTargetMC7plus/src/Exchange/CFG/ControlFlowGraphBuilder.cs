@@ -96,11 +96,12 @@ namespace AX.Target.MC7plus.Exchange.CFG
                         });
                     break;
                 case PlusOperator.JMP:
-                    // Operand 0 of JMP is remembered as a slot number; the next block started is
-                    // recorded as that slot's jump-out target.
+                    // Operand 0 of JMP is remembered as a slot number; once the JMP's own block is
+                    // finished, the next block started is recorded as that slot's jump-out target.
+                    var jumpOutSlotNr = 0;
                     this.AtOperandIndex(
                         operandIndex: 0,
-                        slotNr => this.JumpOutSlotNumber = slotNr);
+                        slotNr => jumpOutSlotNr = slotNr);
 
                     if (condFlag)
                     {
@@ -114,6 +115,10 @@ namespace AX.Target.MC7plus.Exchange.CFG
                             operandIndex: 1,
                             labelId => this.FinishBasicBlockAtUnconditionalJump(labelId, uid));
                     }
+
+                    this.AtOperandIndex(
+                        operandIndex: 1,
+                        _ => this.JumpOutSlotNumber = jumpOutSlotNr);
                     break;
                 case PlusOperator.JMP_IN:
                     if (condFlag)
