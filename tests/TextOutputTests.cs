@@ -6,6 +6,7 @@ using AX.Dev.MC7plusText;
 using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
+using AX.Target.MC7plus.Builder.TypeSystem;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -100,6 +101,18 @@ namespace AX.MC7plus.Tests
             Assert.Contains(text, l => l.StartsWith("ADOG VOID, ") && l.EndsWith(", UDINT 16, UDINT 1"));
             // A Pump instance ends in its BOOL at bit 144, so it takes 19 bytes.
             Assert.Contains("    [16.0 (128)]/[16.0 (128)]: $inst_byte_size : UDINT = 19", Lines(streams, "VTablesDB_dump.txt"));
+        }
+
+        [Fact]
+        public void AFreeMemberFollowsAFixedMemberWhoseTypeWasBuiltLater()
+        {
+            var ts = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams()).AddModule("M").TypeSystem;
+            var headBuilder = ts.CreateStructuredTypeBuilder("M.Head");
+            var frameBuilder = ts.CreateStructuredTypeBuilder("M.Frame").AddStartMember("head", headBuilder.GetForwardDeclaration()).AddMember("crc", ts.Int16);
+            headBuilder.AddMember("id", ts.Int32).Build();
+
+            // The head takes 32 bits once built, so crc starts behind it.
+            Assert.Equal(32u, ((IMC7plusStruct)frameBuilder.Build()).Members.Single(m => m.Name == "crc").RelativeBitOffset);
         }
 
         [Fact]

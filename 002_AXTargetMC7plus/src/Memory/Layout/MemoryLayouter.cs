@@ -33,9 +33,9 @@ namespace AX.Target.MC7plus.Memory.Layout
                 uint bitSize = AlignmentProvider.GetBitSize(member.Type);
                 var m2 = new MC7plusTypeMember(member.FullyQualifiedName, member.Type, member.RelativeBitOffset, bitSize, member.DefaultInitializer);
                 relativeBitOffset = member.RelativeBitOffset.Value;
-                // Uses the member's own BitSize, not the provider's size, so the free area starts
-                // after the member as declared.
-                bitSizeOfLastExplicitLayoutMember = member.BitSize;
+                // Uses the provider's size, as laid out above, so the free area starts after the
+                // member as placed.
+                bitSizeOfLastExplicitLayoutMember = bitSize;
                 yield return m2;
             }
 
