@@ -116,6 +116,20 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AnArrayOfArraysAlignsToItsElementWidth()
+        {
+            var streams = Compile(OutputFormat.Binary, dump: true, (module, main, body) =>
+            {
+                var ts = module.TypeSystem;
+                var row = ts.CreateArrayTypeBuilder("M.Row", ts.Int16).AddDimension(0, 2).Build();
+                module.CreateGlobalVariable("M.grid", ts.CreateArrayTypeBuilder("M.Grid", row).AddDimension(0, 1).Build());
+            });
+
+            // After the BOOL at bit 16, the next INT boundary is bit 32.
+            Assert.Contains(Lines(streams, "TGlobalVariablesDB_dump.txt"), l => l.StartsWith("[4.0 (32)]/[4.0 (32)]: M.grid : "));
+        }
+
+        [Fact]
         public void AssembledStatementsArePrintedInTheAssemblersSyntax()
         {
             var statements = new[]

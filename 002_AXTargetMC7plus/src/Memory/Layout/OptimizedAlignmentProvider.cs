@@ -130,6 +130,13 @@ namespace AX.Target.MC7plus.Memory.Layout
                     yield return type;
                 }
             }
+            else if (arrayType.ElementType is IMC7plusArray elementArrayType)
+            {
+                foreach (IMC7plusType type in GetDeepMembers(elementArrayType))
+                {
+                    yield return type;
+                }
+            }
             else
             {
                 yield return arrayType.ElementType;
