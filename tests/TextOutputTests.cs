@@ -7,6 +7,7 @@ using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
 using AX.Target.MC7plus.Builder.TypeSystem;
+using AX.Target.MC7plus.Writer.Loadable;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -127,6 +128,22 @@ namespace AX.MC7plus.Tests
 
             // After the BOOL at bit 16, the next INT boundary is bit 32.
             Assert.Contains(Lines(streams, "TGlobalVariablesDB_dump.txt"), l => l.StartsWith("[4.0 (32)]/[4.0 (32)]: M.grid : "));
+        }
+
+        [Fact]
+        public void AnAllocationBelowEarlierOnesLeavesTheNextBehindTheHighest()
+        {
+            var int16 = (IMC7plusType)new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams()).AddModule("M").TypeSystem.Int16;
+            var memory = new DataBlock("M.D").VolatileMemory;
+            memory.Allocate("high", int16, new Offset(32ul));
+            memory.Allocate("low", int16, new Offset(0ul));
+            memory.Allocate("next", int16);
+            var dump = new StringWriter();
+            memory.Dump(dump);
+
+            var lines = dump.ToString().Split(Environment.NewLine);
+            Assert.Contains("[6.0 (48)]/[6.0 (48)]: next : INT", lines);
+            Assert.Contains("Size [bytes]: 8", lines);
         }
 
         [Fact]

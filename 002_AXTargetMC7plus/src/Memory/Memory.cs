@@ -64,11 +64,10 @@ namespace AX.Target.MC7plus.Memory
             this.CheckImmutable();
             var size = this.AlignmentProvider.GetBitSize(type);
             var pointer = this.PointerFactory.Invoke(name, type, offset, size);
-            // The running offset moves to the end of this allocation, not to the furthest end seen
-            // so far. An explicit allocation placed below earlier ones pulls it back, and the next
-            // aligned allocation starts right after it. For example, an explicit 16-bit allocation
-            // at bit 32 sets the offset to 48.
-            this.Offset = (uint)offset.OffsetBits + size;
+            // The running offset moves to the furthest end seen so far. An explicit allocation
+            // placed below earlier ones leaves it where it is. For example, an explicit 16-bit
+            // allocation at bit 32 sets the offset to 48, unless it was already higher.
+            this.Offset = Math.Max(this.Offset, (uint)offset.OffsetBits + size);
             // A missing initializer falls back to the type's default. If neither exists, the
             // allocation is rejected before anything is recorded.
             if (initializer is null)
@@ -98,8 +97,8 @@ namespace AX.Target.MC7plus.Memory
         public Pointer Allocate(string name, IMC7plusType type, IMemoryInitializer initializer = null)
         {
             var alignedType = this.AlignmentProvider.GetAllocatedType(type);
-            // The aligned offset is derived from the running offset. That offset is the end of the
-            // last allocation, not necessarily the highest one.
+            // The aligned offset is derived from the running offset, the highest end of all
+            // allocations so far.
             var offset = this.AlignmentProvider.GetAlignedOffset(alignedType, this.Offset);
             return this.AllocateInternal(name, alignedType, new Offset(offset), initializer);
         }
