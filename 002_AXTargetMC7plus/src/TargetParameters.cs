@@ -52,7 +52,7 @@ namespace AX.Target.MC7plus
             [Location.Static] = 32, // same as static data blocks
             [Location.Param] = 32, // Device Descriptions, Distinction between data and code block in L stack: # 16
             [Location.Timer] = 8, // Max. number of available timers: 2 048 
-            [Location.Counter] = 6, // Max. number of available counters: 2 048 
+            [Location.Counter] = 8, // Max. number of available counters: 2 048 
             [Location.ForeignDB] = 32, // same as global data blocks
         },
         NativeBlockSlots = new Dictionary<Location, uint>
