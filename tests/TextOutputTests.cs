@@ -6,6 +6,8 @@ using AX.Dev.MC7plusText;
 using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
+using AX.Target.MC7plus.Builder.TypeSystem;
+using AX.Target.MC7plus.Writer.Loadable;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -100,6 +102,48 @@ namespace AX.MC7plus.Tests
             Assert.Contains(text, l => l.StartsWith("ADOG VOID, ") && l.EndsWith(", UDINT 16, UDINT 1"));
             // A Pump instance ends in its BOOL at bit 144, so it takes 19 bytes.
             Assert.Contains("    [16.0 (128)]/[16.0 (128)]: $inst_byte_size : UDINT = 19", Lines(streams, "VTablesDB_dump.txt"));
+        }
+
+        [Fact]
+        public void AFreeMemberFollowsAFixedMemberWhoseTypeWasBuiltLater()
+        {
+            var ts = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams()).AddModule("M").TypeSystem;
+            var headBuilder = ts.CreateStructuredTypeBuilder("M.Head");
+            var frameBuilder = ts.CreateStructuredTypeBuilder("M.Frame").AddStartMember("head", headBuilder.GetForwardDeclaration()).AddMember("crc", ts.Int16);
+            headBuilder.AddMember("id", ts.Int32).Build();
+
+            // The head takes 32 bits once built, so crc starts behind it.
+            Assert.Equal(32u, ((IMC7plusStruct)frameBuilder.Build()).Members.Single(m => m.Name == "crc").RelativeBitOffset);
+        }
+
+        [Fact]
+        public void AnArrayOfArraysAlignsToItsElementWidth()
+        {
+            var streams = Compile(OutputFormat.Binary, dump: true, (module, main, body) =>
+            {
+                var ts = module.TypeSystem;
+                var row = ts.CreateArrayTypeBuilder("M.Row", ts.Int16).AddDimension(0, 2).Build();
+                module.CreateGlobalVariable("M.grid", ts.CreateArrayTypeBuilder("M.Grid", row).AddDimension(0, 1).Build());
+            });
+
+            // After the BOOL at bit 16, the next INT boundary is bit 32.
+            Assert.Contains(Lines(streams, "TGlobalVariablesDB_dump.txt"), l => l.StartsWith("[4.0 (32)]/[4.0 (32)]: M.grid : "));
+        }
+
+        [Fact]
+        public void AnAllocationBelowEarlierOnesLeavesTheNextBehindTheHighest()
+        {
+            var int16 = (IMC7plusType)new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams()).AddModule("M").TypeSystem.Int16;
+            var memory = new DataBlock("M.D").VolatileMemory;
+            memory.Allocate("high", int16, new Offset(32ul));
+            memory.Allocate("low", int16, new Offset(0ul));
+            memory.Allocate("next", int16);
+            var dump = new StringWriter();
+            memory.Dump(dump);
+
+            var lines = dump.ToString().Split(Environment.NewLine);
+            Assert.Contains("[6.0 (48)]/[6.0 (48)]: next : INT", lines);
+            Assert.Contains("Size [bytes]: 8", lines);
         }
 
         [Fact]
