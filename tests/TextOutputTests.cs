@@ -103,6 +103,15 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AnInitializerSetLaterOnALocalIsWrittenByTheEntryCode()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+                main.SetValueInitializer("x", module.TypeSystem.CreateScalarInitializer(module.TypeSystem.Int16, new byte[] { 9, 0 })));
+
+            Assert.Contains("Assign WORD, LOCAL[0.0], WORD 9", Lines(streams, "M.Main@1_OB123.txt"));
+        }
+
+        [Fact]
         public void AssembledStatementsArePrintedInTheAssemblersSyntax()
         {
             var statements = new[]

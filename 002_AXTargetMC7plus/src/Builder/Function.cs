@@ -441,10 +441,11 @@ namespace AX.Target.MC7plus.Builder
 
             if (memory != null)
             {
-                // can be static memory or a pointer
-                if (value is Pointer pointer && pointer.Address.Area == Area.ExtSource)
+                // can be local, extern, static or retain memory
+                if ((value is Pointer pointer && pointer.Address.Area == Area.ExtSource) || memory == LocalMemory)
                 {
-                    // Since extern variables live in the source DB location isn't fully qualified here.
+                    // Extern variables live in the source DB and locals are allocated under their plain name, so
+                    // the name isn't fully qualified here.
                     memory.SetInitializer(name, (IMemoryInitializer)initializer);
                 }
                 else
