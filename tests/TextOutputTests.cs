@@ -6,6 +6,7 @@ using AX.Dev.MC7plusText;
 using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
+using AX.Target.MC7plus.Code;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -109,6 +110,22 @@ namespace AX.MC7plus.Tests
                 main.SetValueInitializer("x", module.TypeSystem.CreateScalarInitializer(module.TypeSystem.Int16, new byte[] { 9, 0 })));
 
             Assert.Contains("Assign WORD, LOCAL[0.0], WORD 9", Lines(streams, "M.Main@1_OB123.txt"));
+        }
+
+        [Fact]
+        public void ABlockThatFirstLoadsALongImmediateStartsWithItsLabel()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+            {
+                var block = (BasicBlockBuilder)main.CreateBasicBlockBuilder();
+                block.EmitTcsAndLoadValue(main.CreateImmediate(module.TypeSystem.CreateStringType("STRING[2]", module.TypeSystem.Char, 2), new byte[] { 65, 66 }));
+                block.CreateReturn();
+                main.AddBasicBlock(block.Build());
+            });
+
+            var text = Lines(streams, "M.Main@1_OB123.txt");
+            Assert.Equal("AWNL VOID, Label 2", text[3]);
+            Assert.StartsWith("LAR1 ", text[4]);
         }
 
         [Fact]

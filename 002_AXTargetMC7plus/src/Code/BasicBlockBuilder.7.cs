@@ -355,12 +355,15 @@ namespace AX.Target.MC7plus.Code
 		[NotNull]
 		public IValue EmitTcsAndLoadValue([NotNull] IValue value)
 		{
-			IMC7PlusValue loadedValue = this.LoadValue(value);
 			string? valueName = this.GetValueNameFromDebugInfo(value);
 			// The value is loaded before the trace point is emitted, so the trace watches the
 			// loaded operand rather than the original value.
-			this.AddSequence(() => this.EmitTcsPoint(valueName, loadedValue));
-			return loadedValue;
+			return this.AddSequence<IValue>(() =>
+			{
+				IMC7PlusValue loadedValue = this.LoadValue(value);
+				this.EmitTcsPoint(valueName, loadedValue);
+				return loadedValue;
+			});
 		}
 
 		private (IValue lhs, IValue rhs) EmitTcsAndLoadValue(IValue lhs, IValue rhs)
