@@ -129,6 +129,18 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void EqualReferencesCompareEveryFieldForEquality()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+            {
+                var refInt = module.TypeSystem.CreatePointerType("REF_TO INT", module.TypeSystem.Int16);
+                body.CreateCompareEqual(refInt, main.CreateNamedValue("a", refInt), main.CreateNamedValue("b", refInt));
+            });
+
+            Assert.Equal(4, Lines(streams, "M.Main@1_OB123.txt").Count(l => l.StartsWith("Equal UnequalOrEqual, ")));
+        }
+
+        [Fact]
         public void AssembledStatementsArePrintedInTheAssemblersSyntax()
         {
             var statements = new[]

@@ -75,9 +75,7 @@ namespace AX.Target.MC7plus.Code
             IMC7plusTypeMember pointer = MC7plusPersRefType.Signature;
             IValue lhspointer = loadMember(pointer, lhsReference, ref a);
             IValue rhspointer = loadMember(pointer, rhsReference, ref a);
-            // The signature is the first compare in the chain, so it uses UnequalOrEqual as its
-            // operator while the later fields use Equal.
-            Instructions.Add(SequenceUid, PlusOperator.UnequalOrEqual, pointer.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhspointer).WithOperand(rhspointer);
+            Instructions.Add(SequenceUid, PlusOperator.Equal, pointer.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhspointer).WithOperand(rhspointer);
 
             IMC7plusTypeMember area = MC7plusPersRefType.Area;
             IValue lhsarea = loadMember(area, lhsReference, ref a);
