@@ -7,6 +7,8 @@ using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
 using AX.Target.MC7plus.Code;
+using AX.Target.MC7plus.Extensions;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -138,6 +140,16 @@ namespace AX.MC7plus.Tests
             });
 
             Assert.Equal(4, Lines(streams, "M.Main@1_OB123.txt").Count(l => l.StartsWith("Equal UnequalOrEqual, ")));
+        }
+
+        [Fact]
+        public void ABBoolAwareBinaryOperationKeepsItsSecondOperand()
+        {
+            var text = new StringWriter();
+
+            new MC7PlusASCIIWriter(text).AddBBoolAware(0, PlusOperator.Add, Immediate.Create(PlusType.Bool, 1), Immediate.Create(PlusType.Bool, 0));
+
+            Assert.Equal("Add BOOL 1, BOOL 0", text.ToString());
         }
 
         [Fact]

@@ -65,8 +65,12 @@ namespace AX.Target.MC7plus.Extensions {
             if (@operator == PlusOperator.Move)
                 return AddMoveBoolOperation(ex, uid, condition, operand, operands[0]);
 
-            // Every other operator emits exactly one operand, and any extra operands are not used.
-            return AddUnaryOperation(ex, uid, @operator, condition, operand);
+            // Every other operator picks its BBOOL variant from the first operand; extra operands
+            // follow it.
+            IMC7plusExchange2 instruction = AddUnaryOperation(ex, uid, @operator, condition, operand);
+            foreach (IValue extraOperand in operands)
+                instruction.WithOperand(extraOperand);
+            return instruction;
         }
 
         private static IMC7plusExchange2 AddUnaryOperation(
