@@ -37,6 +37,29 @@ namespace AX.MC7plus.Tests
             return streams;
         }
 
+        /// <summary>Interface M.IA with one method, and class M.C that implements it with M.C.F.</summary>
+        private static (IType refIa, IType c, IType refC) AddClassWithInterface(IModule module)
+        {
+            var ts = module.TypeSystem;
+            var (ia, iaResolver) = ts.CreateInterfaceTypeBuilder("M.IA").SetFunctionCount(1).Build();
+            var refIa = ts.CreatePointerType("REF_TO M.IA", ia);
+            iaResolver.ResolveVirtualFunctions(new[] { (0, module.AddPrototypeFunction("M.IA.F", null, new[] { new Parameter(refIa, "this", ParameterDirection.In, ParameterPassing.ByValue) { IsInstance = true } })) });
+            var classBuilder = ts.CreateStructuredTypeBuilder("M.C").AddMember("v", ts.Int16);
+            var descriptorBuilder = classBuilder.GetClassDescriptorBuilder();
+            var implementations = descriptorBuilder.AddInterface(ia);
+            descriptorBuilder.Build();
+            var c = classBuilder.Build();
+            ts.AddType(c);
+            var refC = ts.CreatePointerType("REF_TO M.C", c);
+            var method = module.AddFunction("M.C.F", null, new[] { new Parameter(refC, "this", ParameterDirection.In, ParameterPassing.ByValue) { IsInstance = true } });
+            var body = method.CreateBasicBlockBuilder();
+            body.CreateReturn();
+            method.AddBasicBlock(body.Build());
+            ((IFinishable)method).Finish();
+            implementations.BindImplementations(ia, new[] { (0, method) });
+            return (refIa, c, refC);
+        }
+
         private static string[] Lines(MemoryStreamFactory streams, string name) =>
             new StreamReader(streams.GetStream(name)).ReadToEnd().Split(Environment.NewLine);
 
@@ -150,6 +173,19 @@ namespace AX.MC7plus.Tests
             new MC7PlusASCIIWriter(text).AddBBoolAware(0, PlusOperator.Add, Immediate.Create(PlusType.Bool, 1), Immediate.Create(PlusType.Bool, 0));
 
             Assert.Equal("Add BOOL 1, BOOL 0", text.ToString());
+        }
+
+        [Fact]
+        public void AConstantClassReferenceConvertsToAnInterfaceAsTheClassDoes()
+        {
+            Compile(OutputFormat.Binary, addCode: (module, main, body) =>
+            {
+                var (refIa, c, refC) = AddClassWithInterface(module);
+                var instance = module.CreateGlobalVariable("M.instance", c);
+                var convert = module.GetCompileTimeBuilder();
+
+                Assert.Equal(convert.CreateInstanceConvert(refIa, c, instance), convert.CreateInstanceConvert(refIa, refC, instance));
+            });
         }
 
         [Fact]

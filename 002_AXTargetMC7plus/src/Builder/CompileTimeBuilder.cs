@@ -70,10 +70,8 @@ namespace AX.Target.MC7plus.Builder
               break;
             case IMC7plusStruct structFrom:
               return CreateCastClassToInterface(interfaceTo, structFrom, constClassInstance);
-            case MC7plusPointerType {Pointee: IMC7plusStruct}:
-              // A pointer to a struct passes through unchanged as an interface pointer, with no
-              // offset added.
-              return constClassInstance;
+            case MC7plusPointerType {Pointee: IMC7plusStruct classFrom}:
+              return CreateCastClassToInterface(interfaceTo, classFrom, constClassInstance);
           }
 
           break;
