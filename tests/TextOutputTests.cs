@@ -189,6 +189,15 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AnInterfaceShimSkipsTheCastOfANullInstance()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) => AddClassWithInterface(module));
+
+            var shim = Lines(streams, streams.Streams.Keys.Single(k => k.StartsWith("$M.IA_F_M.C@") && k.EndsWith(".txt")));
+            Assert.Equal(new[] { "Jmc GLOBAL SLOTBIT 0, Label 2", "Bra VOID, Label 3", "AWNL VOID, Label 2" }, shim[3..6]);
+        }
+
+        [Fact]
         public void AssembledStatementsArePrintedInTheAssemblersSyntax()
         {
             var statements = new[]
