@@ -51,6 +51,24 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void TheNarrowStringSetAtTakesAByteWidePosition()
+        {
+            var streams = new MemoryStreamFactory();
+            IModule module = new Mc7PlusBuilder(streams, new BuilderParams { PlcTarget = PlcTarget.None, OutputFormat = OutputFormat.Binary | OutputFormat.Text }).AddModule(new FullyQualifiedName("Demo"));
+            ITypeSystem ts = module.TypeSystem;
+            IType text = ts.CreateStringType("STRING[10]", ts.Char, 10);
+            IFunction use = module.AddFunction("Use", null, new[] { new Parameter(text, "s", ParameterDirection.In, ParameterPassing.ByReference) });
+            IBasicBlockBuilder b = use.CreateBasicBlockBuilder();
+            b.CreateIntrinsicCall(KnownIntrinsics.StringSetAt, new[] { new Argument("src", use.CreateNamedValue("s", text)), new Argument("pos", use.CreateImmediate(ts.UInt8, new byte[] { 1 })), new Argument("value", use.CreateImmediate(ts.Char, new byte[] { 65 })) });
+            b.CreateReturn();
+            use.AddBasicBlock(b.Build());
+            ((IFinishable)use).Finish();
+            ((IFinishable)module).Finish();
+
+            Assert.Contains("Assign BYTE, GLOBAL SLOT8 0, USINT 1", new StreamReader(streams.GetStream("Use@1_FC1.txt")).ReadToEnd().Split(System.Environment.NewLine));
+        }
+
+        [Fact]
         public void GeneratedLibrariesReadBackToTheEmbeddedFunctions()
         {
             foreach (string name in IntrinsicLibraries.Names)
