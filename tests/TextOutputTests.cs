@@ -7,7 +7,10 @@ using AX.MC7plus.Assembler;
 using AX.Target.Builder.Itf;
 using AX.Target.MC7plus;
 using AX.Target.MC7plus.Builder.TypeSystem;
+using AX.Target.MC7plus.Code;
+using AX.Target.MC7plus.Extensions;
 using AX.Target.MC7plus.Writer.Loadable;
+using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Xunit;
 
 namespace AX.MC7plus.Tests
@@ -34,6 +37,29 @@ namespace AX.MC7plus.Tests
             ((IFinishable)main).Finish();
             ((IFinishable)module).Finish();
             return streams;
+        }
+
+        /// <summary>Interface M.IA with one method, and class M.C that implements it with M.C.F.</summary>
+        private static (IType refIa, IType c, IType refC) AddClassWithInterface(IModule module)
+        {
+            var ts = module.TypeSystem;
+            var (ia, iaResolver) = ts.CreateInterfaceTypeBuilder("M.IA").SetFunctionCount(1).Build();
+            var refIa = ts.CreatePointerType("REF_TO M.IA", ia);
+            iaResolver.ResolveVirtualFunctions(new[] { (0, module.AddPrototypeFunction("M.IA.F", null, new[] { new Parameter(refIa, "this", ParameterDirection.In, ParameterPassing.ByValue) { IsInstance = true } })) });
+            var classBuilder = ts.CreateStructuredTypeBuilder("M.C").AddMember("v", ts.Int16);
+            var descriptorBuilder = classBuilder.GetClassDescriptorBuilder();
+            var implementations = descriptorBuilder.AddInterface(ia);
+            descriptorBuilder.Build();
+            var c = classBuilder.Build();
+            ts.AddType(c);
+            var refC = ts.CreatePointerType("REF_TO M.C", c);
+            var method = module.AddFunction("M.C.F", null, new[] { new Parameter(refC, "this", ParameterDirection.In, ParameterPassing.ByValue) { IsInstance = true } });
+            var body = method.CreateBasicBlockBuilder();
+            body.CreateReturn();
+            method.AddBasicBlock(body.Build());
+            ((IFinishable)method).Finish();
+            implementations.BindImplementations(ia, new[] { (0, method) });
+            return (refIa, c, refC);
         }
 
         private static string[] Lines(MemoryStreamFactory streams, string name) =>
@@ -105,6 +131,95 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
+        public void AnInitializerSetLaterOnALocalIsWrittenByTheEntryCode()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+                main.SetValueInitializer("x", module.TypeSystem.CreateScalarInitializer(module.TypeSystem.Int16, new byte[] { 9, 0 })));
+
+            Assert.Contains("Assign WORD, LOCAL[0.0], WORD 9", Lines(streams, "M.Main@1_OB123.txt"));
+        }
+
+        [Fact]
+        public void ABlockThatFirstLoadsALongImmediateStartsWithItsLabel()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+            {
+                var block = (BasicBlockBuilder)main.CreateBasicBlockBuilder();
+                block.EmitTcsAndLoadValue(main.CreateImmediate(module.TypeSystem.CreateStringType("STRING[2]", module.TypeSystem.Char, 2), new byte[] { 65, 66 }));
+                block.CreateReturn();
+                main.AddBasicBlock(block.Build());
+            });
+
+            var text = Lines(streams, "M.Main@1_OB123.txt");
+            Assert.Equal("AWNL VOID, Label 2", text[3]);
+            Assert.StartsWith("LAR1 ", text[4]);
+        }
+
+        [Fact]
+        public void EqualReferencesCompareEveryFieldForEquality()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) =>
+            {
+                var refInt = module.TypeSystem.CreatePointerType("REF_TO INT", module.TypeSystem.Int16);
+                body.CreateCompareEqual(refInt, main.CreateNamedValue("a", refInt), main.CreateNamedValue("b", refInt));
+            });
+
+            Assert.Equal(4, Lines(streams, "M.Main@1_OB123.txt").Count(l => l.StartsWith("Equal UnequalOrEqual, ")));
+        }
+
+        [Fact]
+        public void ABBoolAwareBinaryOperationKeepsItsSecondOperand()
+        {
+            var text = new StringWriter();
+
+            new MC7PlusASCIIWriter(text).AddBBoolAware(0, PlusOperator.Add, Immediate.Create(PlusType.Bool, 1), Immediate.Create(PlusType.Bool, 0));
+
+            Assert.Equal("Add BOOL 1, BOOL 0", text.ToString());
+        }
+
+        [Fact]
+        public void AConstantClassReferenceConvertsToAnInterfaceAsTheClassDoes()
+        {
+            Compile(OutputFormat.Binary, addCode: (module, main, body) =>
+            {
+                var (refIa, c, refC) = AddClassWithInterface(module);
+                var instance = module.CreateGlobalVariable("M.instance", c);
+                var convert = module.GetCompileTimeBuilder();
+
+                Assert.Equal(convert.CreateInstanceConvert(refIa, c, instance), convert.CreateInstanceConvert(refIa, refC, instance));
+            });
+        }
+
+        [Fact]
+        public void AnInterfaceShimSkipsTheCastOfANullInstance()
+        {
+            var streams = Compile(OutputFormat.Binary | OutputFormat.Text, addCode: (module, main, body) => AddClassWithInterface(module));
+
+            var shim = Lines(streams, streams.Streams.Keys.Single(k => k.StartsWith("$M.IA_F_M.C@") && k.EndsWith(".txt")));
+            Assert.Equal(new[] { "Jmc GLOBAL SLOTBIT 0, Label 2", "Bra VOID, Label 3", "AWNL VOID, Label 2" }, shim[3..6]);
+        }
+
+        [Fact]
+        public void AssembledStatementsArePrintedInTheAssemblersSyntax()
+        {
+            var statements = new[]
+            {
+                "MOVE INT, GLOBAL SLOT16 1, BLOCK SLOT16 2", "MOVE DINT, DB5 DBX [2.0], L[4.0]",
+                "ADD F_ENO, INT, GLOBAL SLOT16 1, INT 5, GLOBAL SLOT16 3", "LD_CMP GT, INT, GLOBAL SLOT16 3, INT 100",
+                "JMP_BOOL F_NOT, GLOBAL SLOTBIT 0, UINT 1", "MOVE DINT, TYPE_SAFE GRANTED GLOBAL L 2[16], GLOBAL SLOT32 4", "RET"
+            };
+            var text = new StringWriter();
+            var errors = new StringWriter();
+
+            int count = Assembler.Assembler.Compile(string.Join(";\n", statements) + ";",
+                new AssemblerOutput { Exchanger = new MC7PlusASCIIWriter(text), ErrorWriter = errors });
+
+            Assert.Equal("", errors.ToString());
+            Assert.Equal(0, count);
+            Assert.Equal(statements, text.ToString().Split(Environment.NewLine));
+        }
+
+        [Fact]
         public void AFreeMemberFollowsAFixedMemberWhoseTypeWasBuiltLater()
         {
             var ts = new Mc7PlusBuilder(new MemoryStreamFactory(), new BuilderParams()).AddModule("M").TypeSystem;
@@ -144,26 +259,6 @@ namespace AX.MC7plus.Tests
             var lines = dump.ToString().Split(Environment.NewLine);
             Assert.Contains("[6.0 (48)]/[6.0 (48)]: next : INT", lines);
             Assert.Contains("Size [bytes]: 8", lines);
-        }
-
-        [Fact]
-        public void AssembledStatementsArePrintedInTheAssemblersSyntax()
-        {
-            var statements = new[]
-            {
-                "MOVE INT, GLOBAL SLOT16 1, BLOCK SLOT16 2", "MOVE DINT, DB5 DBX [2.0], L[4.0]",
-                "ADD F_ENO, INT, GLOBAL SLOT16 1, INT 5, GLOBAL SLOT16 3", "LD_CMP GT, INT, GLOBAL SLOT16 3, INT 100",
-                "JMP_BOOL F_NOT, GLOBAL SLOTBIT 0, UINT 1", "MOVE DINT, TYPE_SAFE GRANTED GLOBAL L 2[16], GLOBAL SLOT32 4", "RET"
-            };
-            var text = new StringWriter();
-            var errors = new StringWriter();
-
-            int count = Assembler.Assembler.Compile(string.Join(";\n", statements) + ";",
-                new AssemblerOutput { Exchanger = new MC7PlusASCIIWriter(text), ErrorWriter = errors });
-
-            Assert.Equal("", errors.ToString());
-            Assert.Equal(0, count);
-            Assert.Equal(statements, text.ToString().Split(Environment.NewLine));
         }
     }
 }
