@@ -86,30 +86,21 @@ namespace AX.MC7plus.Tests
         }
 
         [Fact]
-        public void RemovingCalleeEntriesRemovesTheEntriesNamed()
+        public void RemovingCalleeEntriesRemovesTheEntriesNamedAndLeavesIndicesUnique()
         {
             var list = new CalleeList();
             foreach (var symbol in new[] { "M.A", "M.B", "M.C" })
             {
                 list.GetOrAddInternSymbol(symbol, BlockType.FC, new byte[8]);
             }
+            var first = list.GetOrAddExternSymbol("M.X");
+            list.GetOrAddExternSymbol("M.Y");
 
-            list.RemoveEntries(new uint[] { 0, 1 });
+            list.RemoveEntries(new uint[] { 0, 1, first.Index });
+            var added = list.GetOrAddExternSymbol("M.Z");
 
-            Assert.Equal(new[] { "M.C" }, list.Select(e => e.LinkerSymbol.Text));
-        }
-
-        [Fact]
-        public void AnExternCalleeAddedAfterARemovalGetsAnIndexOfItsOwn()
-        {
-            var list = new CalleeList();
-            var first = list.GetOrAddExternSymbol("M.A");
-            list.GetOrAddExternSymbol("M.B");
-            list.RemoveEntries(new[] { first.Index });
-
-            var added = list.GetOrAddExternSymbol("M.C");
-
-            Assert.Equal("M.C", list.GetAt(added.Index).LinkerSymbol.Text);
+            Assert.Equal(new[] { "M.C", "M.Y", "M.Z" }, list.Select(e => e.LinkerSymbol.Text));
+            Assert.Equal("M.Z", list.GetAt(added.Index).LinkerSymbol.Text);
         }
 
         [Fact]
