@@ -118,7 +118,7 @@ namespace AX.Target.MC7plus.Builder
                 return collection[foundIndex];
             }
 
-            // New entries always go at the end, so the index passed on is the list count at creation.
+            // New entries always go at the end, so the index equals the list count at creation.
             var newIndex = collection.Count;
             var newEntry = createFunc((uint) newIndex);
             collection.Insert(newIndex, newEntry);

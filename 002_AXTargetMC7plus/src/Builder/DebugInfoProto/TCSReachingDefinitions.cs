@@ -78,8 +78,8 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         {
             using (var predecessors = solutionOfCurrentBlock.BasicBlock.Predecessors.GetEnumerator())
             {
-                // solve Reaching Definitions first; no definition reaches a block without
-                // predecessors.
+                // A block without predecessors starts from an empty In: no definition reaches it.
+                // solve Reaching Definitions first
                 solutionOfCurrentBlock.In = new HashSet<DataAddressDefinition>();
                 if (predecessors.MoveNext())
                 {
