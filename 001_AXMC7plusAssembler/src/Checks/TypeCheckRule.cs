@@ -61,14 +61,13 @@ namespace AX.MC7plus.Assembler.Checks
             var acceptedType = AcceptedByType(allowed, nativeAccess.BitWidth);
             // A SlotRef whose own width matches nothing is also accepted if some allowed type is
             // 32 bits wide.
-            if (acceptedType == 0 && nativeAccess.Location == Location.SlotRef)
+            if (acceptedType == Unknown && nativeAccess.Location == Location.SlotRef)
             {
                 acceptedType = AcceptedByType(allowed, 32);
             }
 
-            // AcceptedByType returns Unknown when nothing matches, and this comparison with 0
-            // treats that value as "no match".
-            if (acceptedType != 0)
+            // AcceptedByType returns Unknown when nothing matches.
+            if (acceptedType != Unknown)
             {
                 return true;
             }
@@ -226,7 +225,7 @@ namespace AX.MC7plus.Assembler.Checks
 
             // Only short immediates carry a value that can be range-checked; other immediates fall
             // through to a width comparison.
-            if (immediate is ImmediateShortOperand immediate3)
+            if (immediate is ImmediateShortOperand shortImmediate)
             {
                 try
                 {
@@ -235,9 +234,9 @@ namespace AX.MC7plus.Assembler.Checks
                     if (destType >= Bcd8 && destType <= Bcd64
                                          && srcType >= Bcd8 && srcType <= Bcd64)
                     {
-                        return IsBcdConvertible((long) immediate3.Value, srcType, destType);
+                        return IsBcdConvertible((long) shortImmediate.Value, srcType, destType);
                     }
-                    else if (IsIntConvertible(srcType, destType, immediate3.Value))
+                    else if (IsIntConvertible(srcType, destType, shortImmediate.Value))
                     {
                         return true;
                     }

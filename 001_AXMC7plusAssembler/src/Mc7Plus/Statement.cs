@@ -24,11 +24,11 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 			sb.Append(Operator).Append(" ");
 			
 			// Zero flags and conditions are omitted from the printed form.
-			if (Flags != 0) {
+			if (Flags != PlusFlag.NONE) {
 				sb.Append(Flags).Append(", ");
 			}
 			
-			if (Condition != 0) {
+			if (Condition != PlusCondition.None) {
 				sb.Append(Condition).Append(", ");
 			}
 
