@@ -14,7 +14,7 @@ namespace AX.MC7plus.Assembler.Mc7Plus
 		/// <summary>
 		/// Prefers the constant when set; null if neither was given.
 		/// </summary>
-		public Operand Operand => IsConstant ? (Operand)Const : Variable;
+		public Operand Operand => IsConstant ? Const : Variable;
 
 		private IndirectOffset() {
 
