@@ -325,12 +325,12 @@ namespace AX.MC7plus.Assembler.Parser
         /// The sign applies to the whole duration. An input with no units still matches and gives
         /// 0.
         /// </summary>
-        private static Regex DurationPatten { get; } = new Regex(
+        private static Regex DurationPattern { get; } = new Regex(
             @"(?<Kind>.+?)\#(?<Sign>[\+\-])?(?:(?<D>\d(?:_?\d)*)D_?)?(?:(?<H>\d(?:_?\d)*)H_?)?(?:(?<M>\d(?:_?\d)*)M(?!S)_?)?(?:(?<S>\d(?:_?\d)*)S_?)?(?:(?<MS>\d(?:_?\d)*)MS_?)?(?:(?<US>\d(?:_?\d)*)US_?)?(?:(?<NS>\d(?:_?\d)*)NS_?)?",
             RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture |
             RegexOptions.IgnoreCase);
 
-        private static Regex DatePatten { get; } =
+        private static Regex DatePattern { get; } =
             new Regex(@".+?\#(?<Y>\d(_?\d)*)-(?<M>\d(_?\d)*)-(?<D>\d(_?\d)*)",
                 RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture |
                 RegexOptions.IgnoreCase);
@@ -355,14 +355,14 @@ namespace AX.MC7plus.Assembler.Parser
         {
             decimal value = 0M;
 
-            var match = DurationPatten.Match(token.val);
+            var match = DurationPattern.Match(token.val);
             if (match.Success)
             {
                 bool isNegative = match.Groups["Sign"].Value == "-";
 
                 // Each unit is scaled to nanoseconds and added to, or subtracted from, the running
                 // decimal total. A count whose nanoseconds would not fit a long is reported.
-                void Act(Group group, (ulong, ulong) r, ulong factor)
+                void AddUnit(Group group, (ulong, ulong) r, ulong factor)
                 {
                     if (!group.Success)
                     {
@@ -383,13 +383,13 @@ namespace AX.MC7plus.Assembler.Parser
 
                 // D must be matched before M and MS only because the regex fixes the order of the
                 // units. Here the order of the calls does not change the sum.
-                Act(match.Groups["D"], (ulong.MinValue, long.MaxValue), DToNs);
-                Act(match.Groups["H"], (ulong.MinValue, long.MaxValue), HToNs);
-                Act(match.Groups["M"], (ulong.MinValue, long.MaxValue), MinToNs);
-                Act(match.Groups["S"], (ulong.MinValue, long.MaxValue), SToNs);
-                Act(match.Groups["MS"], (ulong.MinValue, long.MaxValue), MsToNs);
-                Act(match.Groups["US"], (ulong.MinValue, long.MaxValue), UsToNs);
-                Act(match.Groups["NS"], (ulong.MinValue, long.MaxValue), 1);
+                AddUnit(match.Groups["D"], (ulong.MinValue, long.MaxValue), DToNs);
+                AddUnit(match.Groups["H"], (ulong.MinValue, long.MaxValue), HToNs);
+                AddUnit(match.Groups["M"], (ulong.MinValue, long.MaxValue), MinToNs);
+                AddUnit(match.Groups["S"], (ulong.MinValue, long.MaxValue), SToNs);
+                AddUnit(match.Groups["MS"], (ulong.MinValue, long.MaxValue), MsToNs);
+                AddUnit(match.Groups["US"], (ulong.MinValue, long.MaxValue), UsToNs);
+                AddUnit(match.Groups["NS"], (ulong.MinValue, long.MaxValue), 1);
 
                 // Without nanos the result is in milliseconds. For example, T#1S is 1000000000 ns,
                 // which becomes 1000.
@@ -436,7 +436,7 @@ namespace AX.MC7plus.Assembler.Parser
         public ulong Date(Token token, (ulong, ulong) range)
         {
             ulong result = default;
-            var match = DatePatten.Match(token.val);
+            var match = DatePattern.Match(token.val);
             if (match.Success)
             {
                 // Years outside 1990..2169 are reported here, and the clamped value still reaches
@@ -880,14 +880,14 @@ namespace AX.MC7plus.Assembler.Parser
             {
                 if (millis <= 999)
                 {
-                    var z = (ushort) (millis % 10);
-                    // y and x are the tens and hundreds digits before they are shifted down.
-                    // Decimal remainder keeps the fractional part of millis in z.
-                    var y = (ushort) ((millis - z) % 100);
-                    var x = (ushort) (millis - y - z);
-                    y /= 10;
-                    x /= 100;
-                    value = (ushort) ((code << 12) | (x << 8) | (y << 4) | z);
+                    var ones = (ushort) (millis % 10);
+                    // tens and hundreds hold the tens and hundreds before they are shifted down.
+                    // Decimal remainder keeps the fractional part of millis in ones.
+                    var tens = (ushort) ((millis - ones) % 100);
+                    var hundreds = (ushort) (millis - tens - ones);
+                    tens /= 10;
+                    hundreds /= 100;
+                    value = (ushort) ((code << 12) | (hundreds << 8) | (tens << 4) | ones);
                     return value;
                 }
 
