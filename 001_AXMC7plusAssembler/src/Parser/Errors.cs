@@ -790,9 +790,6 @@ case 737: s = "MTIME expected"; break;
 case 738: s = "LTIME expected"; break;
 case 739: s = "LDT expected"; break;
 case 740: s = "LTOD expected"; break;
-// From here on each number stands for a point where none of a rule's alternatives matched, not for
-// a missing single token. Some rules have more than one such point, so two numbers can print the
-// same text. Line and column still tell them apart.
 case 741: s = "DT expected"; break;
 case 742: s = "DTL expected"; break;
 case 743: s = "S5COUNT expected"; break;
@@ -827,6 +824,9 @@ case 771: s = "MTH expected"; break;
 case 772: s = "TRIGGER expected"; break;
 case 773: s = "\"lreal#\" expected"; break;
 case 774: s = "??? expected"; break;
+// From here on each number stands for a point where none of a rule's alternatives matched, not for
+// a missing single token. Some rules have more than one such point, so two numbers can print the
+// same text. Line and column still tell them apart.
 case 775: s = "invalid BlockType"; break;
 case 776: s = "invalid ImmediateConst"; break;
 case 777: s = "invalid ImmediateConst"; break;
