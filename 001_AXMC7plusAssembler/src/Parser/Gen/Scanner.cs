@@ -154,11 +154,11 @@ public class Scanner {
 		else if (IsDigit(ch)) t.kind = Number(false);
 		else if ((ch == '+' || ch == '-') && IsDigit(Ch(pos))) t.kind = Number(true);
 		else switch (ch) {
-			case ';': t.kind = 1; break;
-			case '[': t.kind = 2; break;
-			case ']': t.kind = 3; break;
-			case ',': t.kind = 4; break;
-			case '.': t.kind = 5; break;
+			case ';': t.kind = Parser._SEMICOLON; break;
+			case '[': t.kind = Parser._OPEN_BRACKET; break;
+			case ']': t.kind = Parser._CLOSE_BRACKET; break;
+			case ',': t.kind = Parser._COMMA; break;
+			case '.': t.kind = Parser._DOT; break;
 			case '\'': t.kind = ScanString(); break;
 			default: t.kind = noSym; break;
 		}
