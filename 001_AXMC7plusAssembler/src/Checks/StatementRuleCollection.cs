@@ -37,7 +37,7 @@ namespace AX.MC7plus.Assembler.Checks
                 };
 
         /// <summary>
-        /// The mnemonics whose operands the files do not show take any flags and any operands.
+        /// The remaining mnemonics take any flags and any operands.
         /// </summary>
         static StatementRuleCollection()
         {
