@@ -706,19 +706,19 @@ namespace AX.Target.MC7plus.Builder
                     }
                 }
 
-                var callParameter = SlotProvider.CreateNativeSlot(Scope.Block, location, mc7plusType, bitSize, referencedSlot);
+                var blockSlot = SlotProvider.CreateNativeSlot(Scope.Block, location, mc7plusType, bitSize, referencedSlot);
                 // Tracks the slot number the provider actually returned, which may differ from the
                 // requested one.
-                if (callParameter.Location == Location.Reference)
+                if (blockSlot.Location == Location.Reference)
                 {
-                    lastBlockPointerNumber = callParameter.Number;
+                    lastBlockPointerNumber = blockSlot.Number;
                 }
 
                 // The caller-side slot reuses the block slot's number so both sides of a call
                 // refer to the same position.
-                var callSlot = SlotProvider.CreateNativeSlot(Scope.Caller, location, mc7plusType, bitSize, callParameter.Number);
+                var callSlot = SlotProvider.CreateNativeSlot(Scope.Caller, location, mc7plusType, bitSize, blockSlot.Number);
 
-                return new CallParameter(formalParameter, callSlot, callParameter, mc7plusType);
+                return new CallParameter(formalParameter, callSlot, blockSlot, mc7plusType);
             }
 
             // The return parameter is laid out before the instance and the other parameters, so a
@@ -830,10 +830,10 @@ namespace AX.Target.MC7plus.Builder
                 return (value, LocalMemory);
             }
 
-            var value2 = ExternMemory.GetAllocation(nameFqn);
-            if (value2 != null)
+            var externValue = ExternMemory.GetAllocation(nameFqn);
+            if (externValue != null)
             {
-                return (value2, ExternMemory);
+                return (externValue, ExternMemory);
             }
             value = StaticMemory.GetAllocation($"{Name}.{name}");
             if (value != null)

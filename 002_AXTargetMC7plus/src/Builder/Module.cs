@@ -383,9 +383,9 @@ namespace AX.Target.MC7plus.Builder
             var callBlockBuilder = (BasicBlockBuilder)interfaceShimFunction.CreateBasicBlockBuilder();
 
             NativeSlot thisRef = interfaceFunction.InstanceParameter.BlockSlot;
-            var nullTest = (NativeSlot)basicBlockBuilder.CreateDereference(thisRef.Type, thisRef);
+            var instancePointer = (NativeSlot)basicBlockBuilder.CreateDereference(thisRef.Type, thisRef);
 
-            IMC7PlusValue condition = basicBlockBuilder.CreateIsNativePointerNotNull(nullTest);
+            IMC7PlusValue condition = basicBlockBuilder.CreateIsNativePointerNotNull(instancePointer);
 
             basicBlockBuilder.CreateIfThenElse(condition, instanceCastBlockBuilder.Label, skipCastBlockBuilder.Label);
             interfaceShimFunction.AddBasicBlock(basicBlockBuilder.Build());
@@ -394,7 +394,7 @@ namespace AX.Target.MC7plus.Builder
                                                                                                     descriptorInstance,
                                                                                                     thisRef);
 
-            instanceCastBlockBuilder.CreateAssignNativePointers(nullTest, interfaceCastResult);
+            instanceCastBlockBuilder.CreateAssignNativePointers(instancePointer, interfaceCastResult);
             instanceCastBlockBuilder.CreateGoto(callBlockBuilder.Label);
             interfaceShimFunction.AddBasicBlock(instanceCastBlockBuilder.Build());
 
@@ -405,7 +405,7 @@ namespace AX.Target.MC7plus.Builder
             // pointer.
             IValue result = callBlockBuilder.CreateCall(implementingFunction, implementingFunction.CallParameters.Select(p =>
             {
-                IValue argumentValue = p.Parameter.IsInstance ? nullTest : p.BlockSlot;
+                IValue argumentValue = p.Parameter.IsInstance ? instancePointer : p.BlockSlot;
                 return new Argument(p.Name, argumentValue);
             }).ToArray());
 

@@ -44,8 +44,8 @@ namespace AX.Target.MC7plus.Builder
         public void LinkSymbol([NotNull] LinkableAllocation memoryDefinition)
         {
             Pointer allocationPointer = memoryDefinition.Allocation;
-            Pointer offset = allocationPointer.AddOff(Reference.Address.Offset, Reference.Type);
-            Reference = offset.AddOff(new Offset((ulong)Reference.RelativeOffset), Reference.Type);
+            Pointer pointerAtOffset = allocationPointer.AddOff(Reference.Address.Offset, Reference.Type);
+            Reference = pointerAtOffset.AddOff(new Offset((ulong)Reference.RelativeOffset), Reference.Type);
             Symbol = memoryDefinition.Allocation.Address.Symbol.GetValueOrDefault();
         }
 
