@@ -32,10 +32,10 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto {
                 throw new ArgumentNullException(nameof(location));
             }
 
-            var ddc = new ProtoMethodDIBuilder(DebugContext, (IMC7plusFunction)method, Module, location, BuilderParams.GenerateDebuggableCode);
+            var methodDIBuilder = new ProtoMethodDIBuilder(DebugContext, (IMC7plusFunction)method, Module, location, BuilderParams.GenerateDebuggableCode);
 
-            MethodDIBuilders.Add(ddc);
-            return ddc;
+            MethodDIBuilders.Add(methodDIBuilder);
+            return methodDIBuilder;
         }
 
         public override void Build()

@@ -72,7 +72,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         /// control word.
         /// </remarks>
         [NotNull]
-        private List<(string name, IMC7PlusValue type)> QueuedTcsWrites { get; } = new List<(string, IMC7PlusValue)>();
+        private List<(string name, IMC7PlusValue value)> QueuedTcsWrites { get; } = new List<(string, IMC7PlusValue)>();
 
         /// <summary>
         /// Gets all break statements with a given UID that do not have debug locations.
@@ -181,11 +181,11 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         {
             // The indexer throws KeyNotFoundException if AddUnresolvedCodeLocation was never
             // called for this UID.
-            DebugLocation unresolvedComment = UnresolvedBreakStatements[uid];
+            DebugLocation breakLocation = UnresolvedBreakStatements[uid];
             DICodeLocation currentLocation = new DICodeLocation
             {
                 Id = DebugContext.GetNextId(),
-                Location = DebugContext.CreateSourceLocation(unresolvedComment),
+                Location = DebugContext.CreateSourceLocation(breakLocation),
                 Scope = Function.Id,
                 Sac = sac
             };
@@ -236,9 +236,9 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
             return QueuedTcsWrites;
         }
 
-        public void EnqueueTcsWrite((string, IMC7PlusValue) valueTuple)
+        public void EnqueueTcsWrite((string, IMC7PlusValue) variableAccess)
         {
-            QueuedTcsWrites.Add(valueTuple);
+            QueuedTcsWrites.Add(variableAccess);
         }
 
         public void ClearTcsWrites()
@@ -371,16 +371,16 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
                 string name = dataDescription.Key;
                 IEnumerable<IMC7PlusValue> values =
                     dataDescription.Select(g => g.DataAddress).ToArray();
-                int callSiteOperand =
+                int blockStartSac =
                     solution.BasicBlock.StartSac;
 
                 if (values.Count() > 1)
                 {
-                    variableLifetimes[name].StartPhiLifetime(callSiteOperand, values);
+                    variableLifetimes[name].StartPhiLifetime(blockStartSac, values);
                 }
                 else
                 {
-                    variableLifetimes[name].StartLifetime(callSiteOperand, values.Single());
+                    variableLifetimes[name].StartLifetime(blockStartSac, values.Single());
                 }
             }
 

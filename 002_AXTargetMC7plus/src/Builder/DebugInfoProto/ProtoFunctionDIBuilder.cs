@@ -121,7 +121,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
             string name,
             IType type,
             DebugLocation location,
-            Func<string, IValue> func,
+            Func<string, IValue> resolveValue,
             DIFlag flag = DIFlag.None)
         {
             if (name == null)
@@ -141,7 +141,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
 
             // Resolution happens at once, so an unknown name fails here rather than later in
             // Build.
-            IValue value = func(name);
+            IValue value = resolveValue(name);
             if (value == null)
             {
                 throw new BuilderException(

@@ -35,13 +35,13 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
         {
             // Fixed-point iteration: sweeps all blocks again while any block's Out set changed,
             // and stops after a full sweep with no change.
-            var solved = true;
-            while (solved)
+            var changed = true;
+            while (changed)
             {
-                solved = false;
+                changed = false;
                 foreach (var solution in BasicBlockSolutions.Values)
                 {
-                    solved |= SolveDataflowEquation(solution);
+                    changed |= SolveDataflowEquation(solution);
                 }
             }
             return BasicBlockSolutions;
@@ -133,14 +133,14 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
                 var definition = statementSolution.Gen;
                 // A definition kills every reaching one with the same data address or the same
                 // value name, which is wider than equality, where both must match.
-                foreach (var tcsPoint in accumulator)
+                foreach (var reachingDefinition in accumulator)
                 {
-                    if (Equals(tcsPoint.DataAddress, definition.DataAddress) ||
-                        Equals(tcsPoint.TcsPoint.ValueName, definition.TcsPoint.ValueName))
+                    if (Equals(reachingDefinition.DataAddress, definition.DataAddress) ||
+                        Equals(reachingDefinition.TcsPoint.ValueName, definition.TcsPoint.ValueName))
                     {
                         // If ValueNames correspond we could assume that the variable in question was optimized away;
                         //  if the DataAddresses correspond, we could argue, that the (possibly anonymous) TCS point was optimized away
-                        statementSolution.Kill.Add(tcsPoint);
+                        statementSolution.Kill.Add(reachingDefinition);
                     }
                 }
                 accumulator.ExceptWith(statementSolution.Kill);
