@@ -314,7 +314,7 @@ namespace AX.Target.MC7plus.Builder
     [NotNull]
     private Lazy<BasicBlock[]> ReadBasicBlocksFromBinary()
     {
-      var basicBlocksLazy = new Lazy<BasicBlock[]>(() =>
+      return new Lazy<BasicBlock[]>(() =>
       {
         // The stored bytes are copied into a fresh stream, so decoding never touches the stored
         // array.
@@ -352,7 +352,6 @@ namespace AX.Target.MC7plus.Builder
           return result;
         }
       });
-      return basicBlocksLazy;
     }
 
     void IAttributable.AddAttribute(in Attribute attribute)

@@ -535,7 +535,7 @@ namespace AX.Target.MC7plus.Builder
             // Copied into a read-only list so that the mangling sees a stable collection. A null
             // parameter list stays null.
             IReadOnlyCollection<Parameter>? asReadOnlyList = parameters?.ToList().AsReadOnly();
-            return (LinkerSymbol)Mangling.MangleFunction(ref fullyQualifiedName, asReadOnlyList);
+            return Mangling.MangleFunction(ref fullyQualifiedName, asReadOnlyList);
         }
 
         [NotNull]

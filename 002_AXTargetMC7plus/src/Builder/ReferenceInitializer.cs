@@ -45,7 +45,7 @@ namespace AX.Target.MC7plus.Builder
         {
             Pointer allocationPointer = memoryDefinition.Allocation;
             Pointer pointerAtOffset = allocationPointer.AddOff(Reference.Address.Offset, Reference.Type);
-            Reference = pointerAtOffset.AddOff(new Offset((ulong)Reference.RelativeOffset), Reference.Type);
+            Reference = pointerAtOffset.AddOff(new Offset(Reference.RelativeOffset), Reference.Type);
             Symbol = memoryDefinition.Allocation.Address.Symbol.GetValueOrDefault();
         }
 

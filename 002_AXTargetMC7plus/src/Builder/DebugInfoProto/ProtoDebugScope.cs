@@ -57,7 +57,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto {
 
             // A null result, or an address in an area not handled below that is also not extern,
             // ends in the BuilderException after the switch.
-            Pointer? globalVariable = Module.GetGlobalValue((FullyQualifiedName)name);
+            Pointer? globalVariable = Module.GetGlobalValue(name);
             if (globalVariable != null) {
                 // These three areas have a fixed bit offset at build time, so the variable gets a
                 // direct address; other areas can only be described by linkage to an extern

@@ -406,7 +406,7 @@ namespace AX.Target.MC7plus.Builder.DebugInfoProto
                     ? solution.BasicBlock.Successors.First().StartSac
                     : (int?)null;
                 variableLifetimes[outDefinition.TcsPoint.ValueName].EndLifetime(
-                    (int)solution.BasicBlock.EndSac + 1,
+                    solution.BasicBlock.EndSac + 1,
                     overrideEnd);
             }
         }
