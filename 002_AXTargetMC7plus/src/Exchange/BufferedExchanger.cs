@@ -35,9 +35,9 @@ namespace AX.Target.MC7plus.Exchange
         /// </summary>
         public void WriteBuffer([NotNull] IMC7plusExchange2 output)
         {
-            foreach (var buffer in Buffer)
+            foreach (var action in Buffer)
             {
-                buffer(output);
+                action(output);
             }
         }
 

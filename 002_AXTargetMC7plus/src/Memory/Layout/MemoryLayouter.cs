@@ -31,12 +31,12 @@ namespace AX.Target.MC7plus.Memory.Layout
             foreach (var member in membersInStruct)
             {
                 uint bitSize = AlignmentProvider.GetBitSize(member.Type);
-                var m2 = new MC7plusTypeMember(member.FullyQualifiedName, member.Type, member.RelativeBitOffset, bitSize, member.DefaultInitializer);
+                var laidOutMember = new MC7plusTypeMember(member.FullyQualifiedName, member.Type, member.RelativeBitOffset, bitSize, member.DefaultInitializer);
                 relativeBitOffset = member.RelativeBitOffset.Value;
                 // Uses the provider's size, as laid out above, so the free area starts after the
                 // member as placed.
                 bitSizeOfLastExplicitLayoutMember = bitSize;
-                yield return m2;
+                yield return laidOutMember;
             }
 
             // When no member has a fixed offset, both values are still zero, so free placement
@@ -52,9 +52,9 @@ namespace AX.Target.MC7plus.Memory.Layout
                 // are never put into gaps between fixed members.
                 relativeBitOffset = GetAlignedOffset(member.Type, relativeBitOffset);
                 uint bitSize = AlignmentProvider.GetBitSize(member.Type);
-                var m2 = new MC7plusTypeMember(member.FullyQualifiedName, member.Type, relativeBitOffset, bitSize, member.DefaultInitializer);
+                var laidOutMember = new MC7plusTypeMember(member.FullyQualifiedName, member.Type, relativeBitOffset, bitSize, member.DefaultInitializer);
                 relativeBitOffset += bitSize;
-                yield return m2;
+                yield return laidOutMember;
             }
         }
 

@@ -93,9 +93,9 @@ namespace AX.Target.MC7plus.Memory.Layout
 
         private static IEnumerable<IMC7plusType> GetDeepMembers(IMC7plusStruct structuredType)
         {
-            foreach (var memberType in structuredType.Members)
+            foreach (var member in structuredType.Members)
             {
-                switch (memberType.Type)
+                switch (member.Type)
                 {
                     case IMC7plusStruct structMemberType:
                         foreach (var containedType in GetDeepMembers(structMemberType))
@@ -112,7 +112,7 @@ namespace AX.Target.MC7plus.Memory.Layout
 
                         break;
                     default:
-                        yield return memberType.Type;
+                        yield return member.Type;
                         break;
                 }
             }
