@@ -297,7 +297,7 @@ namespace AX.Target.MC7plus.Memory
                 // variable is not shown for simple types.
                 var value = initialValues.FirstOrDefault(i => i.offset.OffsetBits == offsetAbs).value;
                 return value is { } && type.IsImmediateCodable
-                    ? $" = {Immediate.Create(type, (IReadOnlyList<byte>)value).Value}"
+                    ? $" = {Immediate.Create(type, value).Value}"
                     : null;
             }
 
@@ -334,7 +334,7 @@ namespace AX.Target.MC7plus.Memory
             foreach (var m in @struct.Members)
             {
                 // A member without a relative offset is printed at offset 0 of its struct.
-                var relativeOffset = new Offset((ulong)m.RelativeBitOffset.GetValueOrDefault());
+                var relativeOffset = new Offset(m.RelativeBitOffset.GetValueOrDefault());
                 var absOffset = new Offset(baseOffset.OffsetBits + relativeOffset.OffsetBits);
                 DumpType(m.Name, m.Type, absOffset, relativeOffset, indent, initialValues, writer);
             }
@@ -374,7 +374,7 @@ namespace AX.Target.MC7plus.Memory
             {
                 // The length field follows the max-length field, one character width in. That is
                 // bit 8 for byte strings and bit 16 for wide strings.
-                var offset = new Offset((ulong)charType.BitSize);
+                var offset = new Offset(charType.BitSize);
                 var absOffset = new Offset(baseOffset.OffsetBits + offset.OffsetBits);
                 // The current length is the piece count minus the two header pieces.
                 DumpDetail(indent, "[1] Length", absOffset, offset, uintType, $"#{initialBytes.Length - 2}", writer);

@@ -90,7 +90,7 @@ namespace AX.Target.MC7plus.Memory
                 return false;
             }
 
-            return Equals((IMC7PlusValue)(Pointer)obj);
+            return Equals((Pointer)obj);
         }
 
         public override int GetHashCode()
