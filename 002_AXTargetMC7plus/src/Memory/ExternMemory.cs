@@ -31,7 +31,7 @@ namespace AX.Target.MC7plus.Memory
             // The factory ignores the computed offset and size; the allocation name becomes the
             // linker symbol of the address.
             Impl = new Memory(new ExternAlignmentProvider(), new PointerFactory((name, type, offset, size) =>
-                new Pointer(new Address((LinkerSymbol) name), type)
+                new Pointer(new Address(name), type)
             ));
         }
 
@@ -48,7 +48,7 @@ namespace AX.Target.MC7plus.Memory
             {
                 // Initializers are keyed by symbol because there are no offsets to key them by; a
                 // later allocation with the same name replaces the earlier initializer.
-                Initializers[(LinkerSymbol) name] = initializer;
+                Initializers[name] = initializer;
             }
 
             return ptr;
@@ -73,7 +73,7 @@ namespace AX.Target.MC7plus.Memory
                 {
                     // Allocations without a recorded initializer yield null here rather than
                     // failing.
-                    Initializers.TryGetValue((LinkerSymbol) a.name.ToString(), out var init);
+                    Initializers.TryGetValue(a.name.ToString(), out var init);
                     return (a.name, a.pointer, init);
                 });
 
@@ -86,7 +86,7 @@ namespace AX.Target.MC7plus.Memory
 
         public void SetInitializer(FullyQualifiedName name, IMemoryInitializer initializer)
         {
-            Initializers[(LinkerSymbol) name.ToString()] = initializer;
+            Initializers[name.ToString()] = initializer;
         }
 
         public IReadOnlyCollection<(Offset, IMemoryInitializer?)> GetInitializers()
