@@ -179,8 +179,7 @@ namespace AX.Target.MC7plus.Memory
         /// </summary>
         public IReadOnlyCollection<(Offset offset, byte[] bytes)> GetInitialValues()
         {
-            var result = this.Initializers.SelectMany(i => i.initializer.GetInitialBytes(i.offset)).ToArray();
-            return result;
+            return this.Initializers.SelectMany(i => i.initializer.GetInitialBytes(i.offset)).ToArray();
         }
 
         /// <summary>
