@@ -110,14 +110,14 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             var baseInterfaceQueue = new Queue<(MC7plusInterfaceDescriptor, bool)>();
             // The interface itself is the root and is never collected.
             baseInterfaceQueue.Enqueue((InterfaceDecl, false));
-            var virtualFunctions = new List<MC7plusInterfaceDescriptor>();
+            var inheritanceLattice = new List<MC7plusInterfaceDescriptor>();
 
             while (baseInterfaceQueue.Count > 0)
             {
                 var (descriptor, isSecondary) = baseInterfaceQueue.Dequeue();
                 if (isSecondary)
                 {
-                    virtualFunctions.Add(descriptor);
+                    inheritanceLattice.Add(descriptor);
                 }
 
                 for (var i = 0; i < descriptor.BaseInterfaces.Count; ++i)
@@ -137,7 +137,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             var int16Type = TypeSystem.UInt16;
             // Slots are typed UInt16.
             var vTable = VTableType.New($"$vTable_{InterfaceDecl.Name}", int16Type, FunctionCount);
-            InterfaceDecl.SetBody(TypeSystem, vTable, virtualFunctions);
+            InterfaceDecl.SetBody(TypeSystem, vTable, inheritanceLattice);
             return vTable;
         }
 

@@ -234,12 +234,12 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             {
                 if (baseClass == null)
                     throw new ArgumentNullException(nameof(baseClass));
-                if (!(baseClass is IMC7plusStruct hsBaseClass))
+                if (!(baseClass is IMC7plusStruct baseStruct))
                     throw new BuilderException($"{baseClass} is no struct");
 
                 StructBuilder.CheckBuildingFinished();
 
-                BaseClass = hsBaseClass;
+                BaseClass = baseStruct;
                 return this;
             }
 
