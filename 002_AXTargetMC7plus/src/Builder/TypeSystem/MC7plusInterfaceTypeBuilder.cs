@@ -134,9 +134,8 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                 }
             }
 
-            var int16Type = TypeSystem.UInt16;
             // Slots are typed UInt16.
-            var vTable = VTableType.New($"$vTable_{InterfaceDecl.Name}", int16Type, FunctionCount);
+            var vTable = VTableType.New($"$vTable_{InterfaceDecl.Name}", TypeSystem.UInt16, FunctionCount);
             InterfaceDecl.SetBody(TypeSystem, vTable, inheritanceLattice);
             return vTable;
         }

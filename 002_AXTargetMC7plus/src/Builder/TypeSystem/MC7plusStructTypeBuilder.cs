@@ -372,9 +372,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                 FullyQualifiedName vTableName = StructBuilder.Struct.Name;
                 VTableType vTable = VTableType.New($"$VTable_{vTableName}", TypeSystem.UInt16, VirtualFunctionCount);
 
-                MC7plusClassDescriptor classDescriptor = MC7plusClassDescriptor.New(StructBuilder.TypeSystem, ClassDescriptorTypeName, vTable, baseClassDescriptorInstance);
-
-                return classDescriptor;
+                return MC7plusClassDescriptor.New(StructBuilder.TypeSystem, ClassDescriptorTypeName, vTable, baseClassDescriptorInstance);
             }
 
             private void AddInterfaceDescriptorMembers(ref uint offsetBits, [NotNull] Pointer classDescriptorInstance)

@@ -14,16 +14,13 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
         public static MC7plusInterfaceTableEntry Declare([NotNull] IMC7plusTypeSystem typeSystem)
         {
             var builder = typeSystem.CreateStructuredTypeBuilder(new FullyQualifiedName("$InterfaceTableEntry"));
-            var offsetAttribute = new Attribute("offset", "0");
-            var typeIdAttribute = new Attribute("offset", "32");
-            var descriptorAttribute = new Attribute("offset", "64");
             builder
                 .AddMember("$offset", typeSystem.UInt32, null)
-                .AddMemberAttribute(ref offsetAttribute, "$offset")
+                .AddMemberAttribute(new Attribute("offset", "0"), "$offset")
                 .AddMember("$type_id", typeSystem.UInt32, null)
-                .AddMemberAttribute(ref typeIdAttribute, "$type_id")
+                .AddMemberAttribute(new Attribute("offset", "32"), "$type_id")
                 .AddMember("$itf_desc", typeSystem.PersBytePtr, null)
-                .AddMemberAttribute(ref descriptorAttribute, "$itf_desc");
+                .AddMemberAttribute(new Attribute("offset", "64"), "$itf_desc");
 
             return new MC7plusInterfaceTableEntry((MC7plusStruct)builder.Build());
         }

@@ -16,12 +16,10 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
             var dimensions = new[] { new Dimension(0, Math.Max(virtualFunctionCount - 1, 0)) };
             // Each slot is one function pointer wide, so the table is funcPtrType.BitSize times
             // the slot count.
-            var t = new VTableType(name, dimensions, funcPtrType, funcPtrType.BitSize) {
+            return new VTableType(name, dimensions, funcPtrType, funcPtrType.BitSize) {
                 VirtualFunctions = new IMC7plusFunction[virtualFunctionCount],
                 DefaultInitializer = NullInitializer.Instance,
             };
-
-            return t;
         }
 
         private VTableType([NotNull] string name, [NotNull] IReadOnlyList<Dimension> dimensions, [NotNull] IMC7plusType elementType, uint bitSizeOfElementType) : base(new FullyQualifiedName(name), dimensions, elementType, bitSizeOfElementType) {
