@@ -245,7 +245,7 @@ namespace AX.Target.MC7plus.Extensions {
 
             // The label is written as an immediate of type Label carrying its ID, with operand uid
             // 0.
-            ex.AddImmediate(0, PlusType.Label, (ulong)mc7PlusLabel.ID);
+            ex.AddImmediate(0, PlusType.Label, mc7PlusLabel.ID);
             return ex;
         }
     }
@@ -270,7 +270,7 @@ namespace AX.Target.MC7plus.Extensions {
             // field that is neither an interface nor a persistent reference to one gives false.
             return
                 member.FieldAsInterface() is MC7plusInterfaceDescriptor fDesc
-                && ((object)fDesc == @interface || fDesc.IsDerivedFrom(@interface))
+                && (fDesc == @interface || fDesc.IsDerivedFrom(@interface))
                 && fDesc.GetRelativeIndexOfInheritanceLatticeMember(@interface) == null;
         }
     }

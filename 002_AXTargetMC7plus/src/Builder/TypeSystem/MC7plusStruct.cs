@@ -95,7 +95,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
 			// reference. If none in the chain is it, the result is null.
 			while (posType != null && !ReferenceEquals(posType, descriptorInstance.ImplementingType))
 			{
-				posType = posType.BaseType ?? null;
+				posType = posType.BaseType;
 			}
 
 			IMC7plusTypeMember memberPtrType = null;

@@ -325,9 +325,9 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                     // The base part is placed at offset 0 so a pointer to this object is also a
                     // valid pointer to its base. The base's own first member then lies at offset 0
                     // as well.
-                    StructBuilder.AddMember("$base", BaseClass, ((IMC7plusType)BaseClass).DefaultInitializer);
+                    StructBuilder.AddMember("$base", BaseClass, BaseClass.DefaultInitializer);
                     StructBuilder.AddMemberAttribute(new Attribute("offset", "0"), "$base");
-                    currentOffsetBits += ((IMC7plusType)BaseClass).BitSize;
+                    currentOffsetBits += BaseClass.BitSize;
                 }
                 else
                 {

@@ -44,7 +44,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
         /// The name is the enum member's own text, so renaming a PlusType member changes the
         /// emitted type name.
         /// </summary>
-        public FullyQualifiedName Name => (FullyQualifiedName) s_PlusTypesByName[PlusType];
+        public FullyQualifiedName Name => s_PlusTypesByName[PlusType];
         public IMemoryInitializer DefaultInitializer { get; set; }
         public DebugInfoRef TypeDebugInfoRef { get; set; }
 

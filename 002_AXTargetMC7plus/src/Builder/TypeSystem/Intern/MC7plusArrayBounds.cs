@@ -18,7 +18,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
         public const uint CountDINTs = 13;
         public const uint StaticBitSize = CountDINTs * 32;
 
-        private MC7plusArrayBounds() : base((FullyQualifiedName)"$ArrayBounds") { }
+        private MC7plusArrayBounds() : base("$ArrayBounds") { }
 
         public static MC7plusArrayBounds Instance { get; }
 

@@ -9,7 +9,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
 {
     internal partial class MC7plusClassDescriptor : PredeclaredStruct, IVTableHolder
     {
-        private MC7plusClassDescriptor(string name, VTableType vTable) : base((FullyQualifiedName)name) => VTable = vTable;
+        private MC7plusClassDescriptor(string name, VTableType vTable) : base(name) => VTable = vTable;
 
         /// <summary>
         /// Layout: base descriptor pointer at bit 0 (128 bits), instance byte size, interface

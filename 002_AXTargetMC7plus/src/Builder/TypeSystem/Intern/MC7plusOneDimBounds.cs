@@ -10,7 +10,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
     [DebuggerDisplay("{Name}")]
     internal partial class MC7plusOneDimBounds : PredeclaredStruct
     {
-        private MC7plusOneDimBounds() : base((FullyQualifiedName)"$OneDimBounds") { }
+        private MC7plusOneDimBounds() : base("$OneDimBounds") { }
 
         /// <summary>
         /// Every instance shares the static Lower and Upper member objects.

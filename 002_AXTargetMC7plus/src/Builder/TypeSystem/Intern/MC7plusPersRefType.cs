@@ -15,7 +15,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
         /// </summary>
         public const uint StaticBitSize = 128u;
 
-        protected MC7plusPersRefType([NotNull] IMC7plusType pointee, [NotNull] Func<DebugInfoRef> debugInfoRef) : base((FullyQualifiedName)$"REF_TO {pointee.Name}") {
+        protected MC7plusPersRefType([NotNull] IMC7plusType pointee, [NotNull] Func<DebugInfoRef> debugInfoRef) : base($"REF_TO {pointee.Name}") {
             Pointee = pointee;
             DebugInfoRef = debugInfoRef;
         }
@@ -48,7 +48,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember Signature { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"Signature",
+            "Signature",
             new MC7plusType(PlusType.LWord, 64),
             0,
             64,
@@ -56,7 +56,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember Area { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"Area",
+            "Area",
             new MC7plusType(PlusType.Byte, 8),
             64,
             8,
@@ -64,7 +64,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BlockNumber { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BlockNumber",
+            "BlockNumber",
             new MC7plusType(PlusType.Int, 16),
             80,
             16,
@@ -72,7 +72,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember Offset { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"Offset",
+            "Offset",
             new MC7plusType(PlusType.DInt, 32),
             96,
             32,

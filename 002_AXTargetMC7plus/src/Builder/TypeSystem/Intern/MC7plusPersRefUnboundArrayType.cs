@@ -57,7 +57,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember DimensionCount { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"DimensionCount",
+            "DimensionCount",
             new MC7plusType(PlusType.UDInt, 32),
             MC7plusPersRefType.StaticBitSize,
             32,
@@ -69,7 +69,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
         /// </summary>
         [NotNull]
         public static IMC7plusTypeMember BoundsDim1 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim1",
+            "BoundsDim1",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 32,
             64,
@@ -77,7 +77,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BoundsDim2 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim2",
+            "BoundsDim2",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 96,
             64,
@@ -85,7 +85,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BoundsDim3 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim3",
+            "BoundsDim3",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 160,
             64,
@@ -93,7 +93,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BoundsDim4 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim4",
+            "BoundsDim4",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 224,
             64,
@@ -101,7 +101,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BoundsDim5 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim5",
+            "BoundsDim5",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 288,
             64,
@@ -109,7 +109,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern {
 
         [NotNull]
         public static IMC7plusTypeMember BoundsDim6 { get; } = new MC7plusTypeMember(
-            (FullyQualifiedName)"BoundsDim6",
+            "BoundsDim6",
             MC7plusOneDimBounds.New(),
             MC7plusPersRefType.StaticBitSize + 352,
             64,
