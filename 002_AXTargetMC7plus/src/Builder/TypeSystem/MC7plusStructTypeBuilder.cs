@@ -404,7 +404,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                     // bits, whatever the persistent reference type's reported size is. The next
                     // slot is then aligned from there. For example, a first slot at bit 64 makes
                     // the next candidate offset 192, before alignment.
-                    offsetBits += 128;
+                    offsetBits += MC7plusPersRefType.StaticBitSize;
                 }
 
                 StructBuilder.Struct.InterfaceDescriptorInstances = allInterfaceDescriptorInstances;

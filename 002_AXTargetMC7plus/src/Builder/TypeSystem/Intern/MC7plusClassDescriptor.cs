@@ -26,7 +26,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
             if (baseClassDescriptorInstance != null)
                 baseCdInit = (IMemoryInitializer)typeSystem.CreateReferenceInitializer(typeSystem.PersBytePtr, baseClassDescriptorInstance);
             var baseCdMember = new MC7plusTypeMember("$base_cd",
-                typeSystem.PersBytePtr, 0 * 32 + bitOffset, 4 * 32, baseCdInit);
+                typeSystem.PersBytePtr, 0 * 32 + bitOffset, MC7plusPersRefType.StaticBitSize, baseCdInit);
             bitOffset += baseCdMember.BitSize;
 
             var instanceByteSizeMember = new MC7plusTypeMember("$inst_byte_size",
@@ -40,7 +40,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
             bitOffset = 8 * 32;
 
             var interfaceTableMember = new MC7plusTypeMember("$itf_table",
-                typeSystem.PersBytePtr, bitOffset, 4 * 32, typeSystem.PersBytePtr.DefaultInitializer);
+                typeSystem.PersBytePtr, bitOffset, MC7plusPersRefType.StaticBitSize, typeSystem.PersBytePtr.DefaultInitializer);
             bitOffset += interfaceTableMember.BitSize;
 
             var vTableMember = new MC7plusTypeMember("$vTable",

@@ -37,9 +37,9 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
 
             SetBody(new[]
             {
-                new MC7plusTypeMember("$cd", typeSystem.PersBytePtr, 0, 4 * 32, typeSystem.PersBytePtr.DefaultInitializer),
-                new MC7plusTypeMember("$vTable", vTable, 4 * 32, vTable.BitSize, vTable.DefaultInitializer),
-            }, 4 * 32 + vTable.BitSize);
+                new MC7plusTypeMember("$cd", typeSystem.PersBytePtr, 0, MC7plusPersRefType.StaticBitSize, typeSystem.PersBytePtr.DefaultInitializer),
+                new MC7plusTypeMember("$vTable", vTable, MC7plusPersRefType.StaticBitSize, vTable.BitSize, vTable.DefaultInitializer),
+            }, MC7plusPersRefType.StaticBitSize + vTable.BitSize);
 
             MultiInheritanceLattice = inheritanceLattice;
             DefaultInitializer = (IMemoryInitializer)typeSystem.CreateStructuredTypeInitializer(this, Array.Empty<(FullyQualifiedName fullyQualifiedName, IInitializer initializer)>());
