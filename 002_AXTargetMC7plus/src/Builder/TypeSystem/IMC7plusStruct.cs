@@ -52,8 +52,8 @@ namespace AX.Target.MC7plus.Builder.TypeSystem {
     internal interface IMC7plusStructTypeBuilder : IStructuredTypeBuilder {
         new IMC7plusStruct Build();
         /// <summary>
-        /// The initializer is optional; when it is null, the member's default initializer is
-        /// presumably used.
+        /// The initializer is optional; when it is null, the default initializer of the member's
+        /// allocated type is used.
         /// </summary>
         new IMC7plusStructTypeBuilder AddMember(string name, IMC7plusType memberType, Memory.Initializer.IMemoryInitializer initializer = null);
     }

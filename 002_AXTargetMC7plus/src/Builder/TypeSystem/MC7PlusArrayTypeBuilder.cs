@@ -58,7 +58,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             BitSizeOfElementType = AlignmentProvider.GetAlignedOffset(ElementType, ElementType.BitSize);
         }
 
-        #region IInterfaceArrayBuilder
+        #region IArrayTypeBuilder
 
         /// <inheritdoc />
         public IArrayTypeBuilder AddAttribute(in Attribute attribute)

@@ -60,7 +60,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
         public IMemoryInitializer DefaultInitializer { get; set; }
         public DebugInfoRef TypeDebugInfoRef { get; set; }
 
-        #region IInterfaceString
+        #region IType
 
         IInitializer IType.DefaultInitializer => DefaultInitializer;
 
