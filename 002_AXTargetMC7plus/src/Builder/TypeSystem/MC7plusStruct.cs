@@ -98,13 +98,13 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
 				posType = posType.BaseType;
 			}
 
-			IMC7plusTypeMember memberPtrType = null;
+			IMC7plusTypeMember descriptorMember = null;
 			if (posType != null)
 			{
-				memberPtrType = posType.GetOffsetToInterfaceDescriptor(descriptorInstance.Descriptor);
+				descriptorMember = posType.GetOffsetToInterfaceDescriptor(descriptorInstance.Descriptor);
 			}
 
-			return memberPtrType;
+			return descriptorMember;
 		}
 
 		public IMC7plusTypeMember GetOffsetToInterfaceDescriptor(MC7plusInterfaceDescriptor descriptor)

@@ -14,7 +14,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
     {
         [NotNull]
         public static MC7plusInterfaceTable New([NotNull] IMC7plusTypeSystem typeSystem, [NotNull] string name,
-            [NotNull] IReadOnlyList<(uint descriptorOffset, uint typeInfo, InterfaceDescriptorInstance descriptorPointer)> entries)
+            [NotNull] IReadOnlyList<(uint descriptorOffset, uint typeInfo, InterfaceDescriptorInstance descriptorInstance)> entries)
         {
             var elementType = typeSystem.InterfaceTableEntryType;
             // An empty entry list gives the bounds 0..-1.
@@ -26,7 +26,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem.Intern
                 {
                     (elementType.DescriptorOffset.FullyQualifiedName, typeSystem.CreateScalarInitializer(elementType.DescriptorOffset.Type, BitConverter.GetBytes(e.descriptorOffset))),
                     (elementType.TypeInfo.FullyQualifiedName, typeSystem.CreateScalarInitializer(elementType.TypeInfo.Type, BitConverter.GetBytes(e.typeInfo))),
-                    (elementType.DescriptorInstance.FullyQualifiedName, typeSystem.CreateReferenceInitializer(elementType.DescriptorInstance.Type, e.descriptorPointer.Instance))
+                    (elementType.DescriptorInstance.FullyQualifiedName, typeSystem.CreateReferenceInitializer(elementType.DescriptorInstance.Type, e.descriptorInstance.Instance))
                 })
             );
 
