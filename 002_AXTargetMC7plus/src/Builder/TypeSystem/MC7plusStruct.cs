@@ -95,16 +95,16 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
 			// reference. If none in the chain is it, the result is null.
 			while (posType != null && !ReferenceEquals(posType, descriptorInstance.ImplementingType))
 			{
-				posType = posType.BaseType ?? null;
+				posType = posType.BaseType;
 			}
 
-			IMC7plusTypeMember memberPtrType = null;
+			IMC7plusTypeMember descriptorMember = null;
 			if (posType != null)
 			{
-				memberPtrType = posType.GetOffsetToInterfaceDescriptor(descriptorInstance.Descriptor);
+				descriptorMember = posType.GetOffsetToInterfaceDescriptor(descriptorInstance.Descriptor);
 			}
 
-			return memberPtrType;
+			return descriptorMember;
 		}
 
 		public IMC7plusTypeMember GetOffsetToInterfaceDescriptor(MC7plusInterfaceDescriptor descriptor)

@@ -234,12 +234,12 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
             {
                 if (baseClass == null)
                     throw new ArgumentNullException(nameof(baseClass));
-                if (!(baseClass is IMC7plusStruct hsBaseClass))
+                if (!(baseClass is IMC7plusStruct baseStruct))
                     throw new BuilderException($"{baseClass} is no struct");
 
                 StructBuilder.CheckBuildingFinished();
 
-                BaseClass = hsBaseClass;
+                BaseClass = baseStruct;
                 return this;
             }
 
@@ -325,9 +325,9 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                     // The base part is placed at offset 0 so a pointer to this object is also a
                     // valid pointer to its base. The base's own first member then lies at offset 0
                     // as well.
-                    StructBuilder.AddMember("$base", BaseClass, ((IMC7plusType)BaseClass).DefaultInitializer);
+                    StructBuilder.AddMember("$base", BaseClass, BaseClass.DefaultInitializer);
                     StructBuilder.AddMemberAttribute(new Attribute("offset", "0"), "$base");
-                    currentOffsetBits += ((IMC7plusType)BaseClass).BitSize;
+                    currentOffsetBits += BaseClass.BitSize;
                 }
                 else
                 {
@@ -372,9 +372,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                 FullyQualifiedName vTableName = StructBuilder.Struct.Name;
                 VTableType vTable = VTableType.New($"$VTable_{vTableName}", TypeSystem.UInt16, VirtualFunctionCount);
 
-                MC7plusClassDescriptor classDescriptor = MC7plusClassDescriptor.New(StructBuilder.TypeSystem, ClassDescriptorTypeName, vTable, baseClassDescriptorInstance);
-
-                return classDescriptor;
+                return MC7plusClassDescriptor.New(StructBuilder.TypeSystem, ClassDescriptorTypeName, vTable, baseClassDescriptorInstance);
             }
 
             private void AddInterfaceDescriptorMembers(ref uint offsetBits, [NotNull] Pointer classDescriptorInstance)
@@ -406,7 +404,7 @@ namespace AX.Target.MC7plus.Builder.TypeSystem
                     // bits, whatever the persistent reference type's reported size is. The next
                     // slot is then aligned from there. For example, a first slot at bit 64 makes
                     // the next candidate offset 192, before alignment.
-                    offsetBits += 128;
+                    offsetBits += MC7plusPersRefType.StaticBitSize;
                 }
 
                 StructBuilder.Struct.InterfaceDescriptorInstances = allInterfaceDescriptorInstances;
