@@ -158,12 +158,12 @@ namespace AX.Target.MC7plus.Writer.Loadable
                 var blockWithAddress = (LinkableAllocation) definitionsTable.GetDefinition((LinkerSymbol) f.Name.LocalName);
                 var addr = blockWithAddress.Allocation.Address;
 
-                var obType = (DataBlock) definitionsTable.GetDefinition(addr.Symbol.Value);
+                var dataBlock = (DataBlock) definitionsTable.GetDefinition(addr.Symbol.Value);
 
                 // BitConverter gives the host's byte order, 4 bytes for a uint; an OB number 123
                 // is written as those 4 bytes.
                 var bytes = BitConverter.GetBytes(obNumber);
-                obType.VolatileMemory.SetInitializer(addr.Offset, new ScalarInitializer(bytes));
+                dataBlock.VolatileMemory.SetInitializer(addr.Offset, new ScalarInitializer(bytes));
             }
         }
         
@@ -332,19 +332,19 @@ namespace AX.Target.MC7plus.Writer.Loadable
         private (CodeBlock block, int languageLevel) WriteEntryFunction([NotNull] IMC7plusFunction function)
         {
             uint blockNumber = BlockNumberProvider.GetBlockNumber(BlockType.OB, function.Symbol);
-            ICodeBlockWriter dataBlockWriter;
+            ICodeBlockWriter obWriter;
             if (function.Scheduling != null)
             {
-                dataBlockWriter = LoadableWriterFactory.CreateOBWriter(function.Scheduling.Value);
+                obWriter = LoadableWriterFactory.CreateOBWriter(function.Scheduling.Value);
             }
             else
             {
-                dataBlockWriter = LoadableWriterFactory.CreateOBWriter(function.TaskConfiguration);
+                obWriter = LoadableWriterFactory.CreateOBWriter(function.TaskConfiguration);
             }
 
             // Entry blocks are named "<name>@<n>_OB<number>", for example "Main@1_OB123".
             var blockName = $"{GetUniqueName(function.Name)}_OB{blockNumber}";
-            return (dataBlockWriter.Write(function, blockNumber, blockName));
+            return (obWriter.Write(function, blockNumber, blockName));
         }
 
         private (CodeBlock block, int languageLevel) WriteDefaultFunction([NotNull] IMC7plusFunction function)
@@ -420,8 +420,8 @@ namespace AX.Target.MC7plus.Writer.Loadable
 
                         // A pointer to extern memory is linked to its allocation first, and then
                         // every reference, extern or not, also gets the DB number of its symbol.
-                        uint obNumber = BlockNumberProvider.GetBlockNumber(BlockType.DB, referenceInitializer.Symbol);
-                        referenceInitializer.LinkSymbol(obNumber);
+                        uint dbNumber = BlockNumberProvider.GetBlockNumber(BlockType.DB, referenceInitializer.Symbol);
+                        referenceInitializer.LinkSymbol(dbNumber);
                     }
                     else
                     {
