@@ -77,7 +77,7 @@ namespace AX.Target.MC7plus.Writer.Loadable
       IMC7plusBinaryWriter binaryWriter = null;
       Stream textStream = null;
       StreamWriter streamWriter = null;
-      byte[] codeBytes, baseAddendum;
+      byte[] signature, baseAddendum;
       byte[] immediateLongTableValues = null;
 
       var languageLevelDetector = Mc7PlusFactory.CreateMc7PlusUsedLanguageLevelDetector();
@@ -131,7 +131,7 @@ namespace AX.Target.MC7plus.Writer.Loadable
 
           // Create the stuff.
           BodyWriter bodyWriter = new BodyWriter(Mc7PlusFactory, OptimizerFactory, BuilderParams, binaryWriter);
-          (codeBytes, baseAddendum) = bodyWriter.Write(function, exchange);
+          (signature, baseAddendum) = bodyWriter.Write(function, exchange);
         }
         finally
         {
@@ -172,7 +172,7 @@ namespace AX.Target.MC7plus.Writer.Loadable
 
         // Return the instance of the created MC7+ function execution block.
         var loadableCodeBlock = new Function(function.Name.ToString(), number, fileName, (uint) (binaryWriter?.GetCurrentSAC() ?? 0),
-          BitConverter.ToInt64(function.Signature, 0), calleeList, mac, additionalMac, codeBytes, baseAddendum, immediateLongTableValues,
+          BitConverter.ToInt64(function.Signature, 0), calleeList, mac, additionalMac, signature, baseAddendum, immediateLongTableValues,
           BitConverter.ToInt64(currentCodeBlockSignature, 0));
         return (loadableCodeBlock, languageLevelDetector.HighestLanguageLevel);
       }
@@ -236,9 +236,7 @@ namespace AX.Target.MC7plus.Writer.Loadable
       // Write the table to get content.
       immediateLongTable.Write(memoryStream);
       // The returned bytes are the serialized table, not the raw immediate memory.
-      immediateLongTableValues = memoryStream.ToArray();
-
-      return immediateLongTableValues;
+      return memoryStream.ToArray();
     }
 
     [NotNull]
