@@ -38,7 +38,7 @@ namespace AX.Target.MC7plus.Reader.Library
                 var calleeList = ReadCalleeList(root.GetProperty("callee_list"));
                 var parameterSlots = ReadParameterSlots(root.GetProperty("params"));
                 var binaryData = ReadBinaryData(root.GetProperty("binary"));
-                var iv = binaryData.binaryKey;
+                var iv = binaryData.initVector;
                 var binaryDataDecrypted = new ExternFunction.BinaryData(
                                                                         binaryData.binaryData.CallSignature,
                                                                         binaryData.binaryData.Binary.DecryptUsingAES(iv),
@@ -62,10 +62,9 @@ namespace AX.Target.MC7plus.Reader.Library
         [NotNull]
         private static ICalleeList ReadCalleeList(in JsonElement calleeList)
         {
-            var iter = calleeList.EnumerateArray();
             var internalCallees = new List<CalleeListEntry>();
             var externalCallees = new List<CalleeListEntry>();
-            foreach (var calleeListEntry in iter)
+            foreach (var calleeListEntry in calleeList.EnumerateArray())
             {
                 var index = calleeListEntry.GetProperty("idx").GetUInt32();
                 var symbol = calleeListEntry.GetProperty("symbol").GetString();
@@ -104,13 +103,13 @@ namespace AX.Target.MC7plus.Reader.Library
         [NotNull]
         private static NativeSlot ReadParameterSlot(in JsonProperty parameter)
         {
-            var type = parameter.Value.EnumerateObject();
-            var typeProperty = default(JsonProperty);
+            var properties = parameter.Value.EnumerateObject();
+            var locationProperty = default(JsonProperty);
             Location location = default;
-            while (location == Location.Null && type.MoveNext())
+            while (location == Location.Null && properties.MoveNext())
             {
-                typeProperty = type.Current;
-                location = typeProperty.Name switch
+                locationProperty = properties.Current;
+                location = locationProperty.Name switch
                            {
                                "Bit" => Location.Bit,
                                "Byte" => Location.Byte,
@@ -129,24 +128,23 @@ namespace AX.Target.MC7plus.Reader.Library
             }
 
             var size = parameter.Value.GetProperty("size").GetUInt32();
-            return new NativeSlot(Scope.ClassicParameter, location, typeProperty.Value.GetUInt32(), NativeSlot.TypeFromLocation(location), size);
+            return new NativeSlot(Scope.ClassicParameter, location, locationProperty.Value.GetUInt32(), NativeSlot.TypeFromLocation(location), size);
         }
 
         private static BlockType ReadBlockType(in JsonElement root)
         {
-            var type = (BlockType) System.Enum.Parse(typeof(BlockType), root.GetProperty("type").GetString(), true);
-            return type;
+            return (BlockType) System.Enum.Parse(typeof(BlockType), root.GetProperty("type").GetString(), true);
         }
 
-        private static (ExternFunction.BinaryData binaryData, byte[] binaryKey) ReadBinaryData(in JsonElement binaryJson)
+        private static (ExternFunction.BinaryData binaryData, byte[] initVector) ReadBinaryData(in JsonElement binaryJson)
         {
             var callSignature = CallSignatureData.Unpack(binaryJson.GetProperty("sig").GetBytesFromBase64());
-            var binary = binaryJson.GetProperty("opti").GetBytesFromBase64();
+            var optiInfo = binaryJson.GetProperty("opti").GetBytesFromBase64();
             var immediateLongs = binaryJson.GetProperty("immLong").GetBytesFromBase64();
-            var optiInfo = binaryJson.GetProperty("code").GetBytesFromBase64();
+            var binary = binaryJson.GetProperty("code").GetBytesFromBase64();
             var iv = binaryJson.GetProperty("iv").GetBytesFromBase64();
 
-            return (new ExternFunction.BinaryData(callSignature, optiInfo, binary, immediateLongs), iv);
+            return (new ExternFunction.BinaryData(callSignature, binary, optiInfo, immediateLongs), iv);
         }
 
         [NotNull]
