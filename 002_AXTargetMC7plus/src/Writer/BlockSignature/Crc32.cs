@@ -31,9 +31,9 @@ namespace AX.Target.MC7plus.Writer.BlockSignature
 
         public void Add(byte number)
         {
-            var num = number;
-            num ^= (byte) (Result >> 24);
-            Result = Table[num] ^ Result << 8;
+            var index = number;
+            index ^= (byte) (Result >> 24);
+            Result = Table[index] ^ Result << 8;
         }
 
         public uint Crc32 => Result;
