@@ -62,8 +62,7 @@ namespace AX.Target.MC7plus.Writer
       // file includes them.
       BuildDebugInfos(module);
 
-      var debugSymbols = WriteDebugInfoProtobufFormat();
-      return debugSymbols;
+      return WriteDebugInfoProtobufFormat();
     }
 
     private DebugSymbols WriteDebugInfoProtobufFormat()
@@ -94,8 +93,7 @@ namespace AX.Target.MC7plus.Writer
               LLVMDwarfFormatter.Format(DebugContext.Container, streamWriter);
             }
           }
-          var ddiSymbols = new DebugSymbols(debugInfoFileName, hasher.Hash);
-          return ddiSymbols;
+          return new DebugSymbols(debugInfoFileName, hasher.Hash);
         }
       }
     }

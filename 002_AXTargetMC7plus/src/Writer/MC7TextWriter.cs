@@ -31,8 +31,7 @@ namespace AX.Target.MC7plus.Writer
         return NullExchanger.Instance;
       }
       // Returns null if the constructed object does not implement IMC7plusExchange2.
-      var textWriter = constructorMC7PlusASCIIWriter.Invoke(new object[] { streamWriter }) as IMC7plusExchange2;
-      return textWriter;
+      return constructorMC7PlusASCIIWriter.Invoke(new object[] { streamWriter }) as IMC7plusExchange2;
     }
 
     /// <summary>
@@ -54,8 +53,7 @@ namespace AX.Target.MC7plus.Writer
     static Assembly GetAssemblyFromAppDomain()
     {
       var path = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "AX.Dev.MC7plusText.dll");
-      var assembly = Assembly.LoadFile(path);
-      return assembly;
+      return Assembly.LoadFile(path);
     }
   }
 }
