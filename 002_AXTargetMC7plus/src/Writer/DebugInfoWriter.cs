@@ -87,10 +87,10 @@ namespace AX.Target.MC7plus.Writer
           // binary file.
           if (BuilderParams.OutputFormat.HasFlag(OutputFormat.Text))
           {
-            const string ddilTextFileName = "debuginfo.txt";
-            using (var streamWriter = StreamFactory.Create(ddilTextFileName))
+            const string debugInfoTextFileName = "debuginfo.txt";
+            using (var textStream = StreamFactory.Create(debugInfoTextFileName))
             {
-              LLVMDwarfFormatter.Format(DebugContext.Container, streamWriter);
+              LLVMDwarfFormatter.Format(DebugContext.Container, textStream);
             }
           }
           return new DebugSymbols(debugInfoFileName, hasher.Hash);
