@@ -62,8 +62,7 @@ namespace AX.Target.MC7plus.Writer
       // file includes them.
       BuildDebugInfos(module);
 
-      var debugSymbols = WriteDebugInfoProtobufFormat();
-      return debugSymbols;
+      return WriteDebugInfoProtobufFormat();
     }
 
     private DebugSymbols WriteDebugInfoProtobufFormat()
@@ -88,14 +87,13 @@ namespace AX.Target.MC7plus.Writer
           // binary file.
           if (BuilderParams.OutputFormat.HasFlag(OutputFormat.Text))
           {
-            const string ddilTextFileName = "debuginfo.txt";
-            using (var streamWriter = StreamFactory.Create(ddilTextFileName))
+            const string debugInfoTextFileName = "debuginfo.txt";
+            using (var textStream = StreamFactory.Create(debugInfoTextFileName))
             {
-              LLVMDwarfFormatter.Format(DebugContext.Container, streamWriter);
+              LLVMDwarfFormatter.Format(DebugContext.Container, textStream);
             }
           }
-          var ddiSymbols = new DebugSymbols(debugInfoFileName, hasher.Hash);
-          return ddiSymbols;
+          return new DebugSymbols(debugInfoFileName, hasher.Hash);
         }
       }
     }
