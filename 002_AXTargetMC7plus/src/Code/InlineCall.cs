@@ -32,7 +32,7 @@ namespace AX.Target.MC7plus.Code {
         private const PlusOperator ReturnOperator = PlusOperator.Return;
 
         [CanBeNull]
-        public static AX.Target.MC7plus.Exchange.BufferedExchanger TryInline([ItemNotNull, NotNull] IEnumerable<System.Action<IMC7plusExchange2>> callToInline, [NotNull] IMC7plusFunction caller, [NotNull] IMC7plusFunction callee)
+        public static BufferedExchanger TryInline([ItemNotNull, NotNull] IEnumerable<System.Action<IMC7plusExchange2>> callToInline, [NotNull] IMC7plusFunction caller, [NotNull] IMC7plusFunction callee)
         {
             // Only a callee with exactly one basic block is spliced; anything else returns null
             // and the call is left as it is.
@@ -40,23 +40,23 @@ namespace AX.Target.MC7plus.Code {
             {
                 return null;
             }
-            BasicBlock basicBlock = Enumerable.First<BasicBlock>(callee.BasicBlocks);
+            BasicBlock basicBlock = callee.BasicBlocks.First();
             // The checker replays the block into a NullExchanger, so nothing is written; it only
             // records whether every operand is supported.
-            InlineCall.CallInlineChecker callInlineChecker = new InlineCall.CallInlineChecker();
+            CallInlineChecker callInlineChecker = new CallInlineChecker();
             basicBlock.WriteTo(callInlineChecker);
             if (!callInlineChecker.CanInline)
             {
                 return null;
             }
-            AX.Target.MC7plus.Exchange.BufferedExchanger bufferedExchanger = new AX.Target.MC7plus.Exchange.BufferedExchanger();
-            InlineCall.CallInliner inlineCall = new InlineCall.CallInliner(bufferedExchanger, caller, callee, basicBlock);
+            BufferedExchanger bufferedExchanger = new BufferedExchanger();
+            CallInliner callInliner = new CallInliner(bufferedExchanger, caller, callee, basicBlock);
             // The recorded call is replayed through the inliner. Argument setup before the call
             // operator fills the shared slot map before the callee block is spliced in, so this
             // order matters.
-            foreach (System.Action<IMC7plusExchange2> x in callToInline)
+            foreach (System.Action<IMC7plusExchange2> action in callToInline)
             {
-                x(inlineCall);
+                action(callInliner);
             }
             return bufferedExchanger;
         }
@@ -70,7 +70,7 @@ namespace AX.Target.MC7plus.Code {
             public bool CanInline { get; private set; } = true;
 
             public CallInlineChecker()
-                : base((IMC7plusExchange2)AX.Target.MC7plus.Exchange.NullExchanger.Instance)
+                : base(NullExchanger.Instance)
             {
             }
 
@@ -102,7 +102,7 @@ namespace AX.Target.MC7plus.Code {
             /// values the callee's parameter slots read.
             /// </summary>
             [NotNull]
-            private IDictionary<NativeSlot, NativeSlot> NativesMap { get; } = (IDictionary<NativeSlot, NativeSlot>)new Dictionary<NativeSlot, NativeSlot>();
+            private IDictionary<NativeSlot, NativeSlot> NativesMap { get; } = new Dictionary<NativeSlot, NativeSlot>();
 
             [NotNull]
             private BasicBlock CodeToInline { get; }
@@ -121,8 +121,8 @@ namespace AX.Target.MC7plus.Code {
                 // call instruction itself, so only the spliced code reaches the output.
                 if (plusOperator == CallOperator || plusOperator == CallWithResultOperator)
                 {
-                    InlineCall.BlockSlotToVirtualMapper BlockSlotToVirtualMapper = new InlineCall.BlockSlotToVirtualMapper(this.Output, this.Caller, this.Callee, this.NativesMap);
-                    this.CodeToInline.WriteTo(BlockSlotToVirtualMapper);
+                    BlockSlotToVirtualMapper blockSlotToVirtualMapper = new BlockSlotToVirtualMapper(this.Output, this.Caller, this.Callee, this.NativesMap);
+                    this.CodeToInline.WriteTo(blockSlotToVirtualMapper);
                     this.SkipOnce();
                 }
                 else
@@ -188,12 +188,12 @@ namespace AX.Target.MC7plus.Code {
                     case PrepareCallOperator:
                     case CallCalleeOperator:
                         // For these operators the first immediate is the callee-list index.
-                        this.OperandCalleeListIndex = new int?(0);
+                        this.OperandCalleeListIndex = 0;
                         break;
                     case LoadCalleeSecondOperandOperator:
                         // Here the first immediate passes through unchanged and the second is the
                         // index. The count goes 1, then 0, then it is remapped.
-                        this.OperandCalleeListIndex = new int?(1);
+                        this.OperandCalleeListIndex = 1;
                         break;
                     case BlockEntryOperator:
                     case BeginParametersOperator:
@@ -214,10 +214,8 @@ namespace AX.Target.MC7plus.Code {
             {
                 if (this.OperandCalleeListIndex.HasValue)
                 {
-                    int? operandCalleeListIndex = this.OperandCalleeListIndex;
-                    int num = 0;
                     // True only when the count has a value greater than zero.
-                    if ((operandCalleeListIndex.GetValueOrDefault() > num ? (operandCalleeListIndex.HasValue ? 1 : 0) : 0) != 0)
+                    if (this.OperandCalleeListIndex > 0)
                     {
                         this.OperandCalleeListIndex = this.OperandCalleeListIndex - 1;
                         base.AddImmediate(uid, type, constant);
@@ -231,7 +229,7 @@ namespace AX.Target.MC7plus.Code {
                         base.AddImmediate(uid, type, foreign.Index);
                         // Cleared so later immediates in the same instruction pass through
                         // unchanged.
-                        this.OperandCalleeListIndex = new int?();
+                        this.OperandCalleeListIndex = null;
                     }
                 }
                 else
@@ -254,7 +252,7 @@ namespace AX.Target.MC7plus.Code {
                     default:
                         // The checker accepts only the scopes above, so reaching this means
                         // checking and splicing disagree.
-                        throw new BuilderException(string.Format("Unexpected direct native {0} while inlining call to {1} in {2}.", (object)scope, (object)this.Callee, (object)this.Caller));
+                        throw new BuilderException(string.Format("Unexpected direct native {0} while inlining call to {1} in {2}.", scope, this.Callee, this.Caller));
                 }
 
                 void AddDirectNativeRemappedSlot() {
