@@ -4,7 +4,6 @@ using AX.Target.MC7plus.Exchange;
 using JetBrains.Annotations;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus;
 using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
-using Bit = Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Scope;
 
 namespace AX.Target.MC7plus.Code
 {
@@ -96,20 +95,20 @@ namespace AX.Target.MC7plus.Code
       base.AddType(type);
     }
 
-    public override void AddDirectNative(int uid, Bit scope, Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Location location,
+    public override void AddDirectNative(int uid, Scope scope, Location location,
       uint nr)
     {
       ++OperandNumber;
       base.AddDirectNative(uid, scope, location, nr);
     }
 
-    public override void AddDirectArea(int uid, Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Area area, uint offset)
+    public override void AddDirectArea(int uid, Area area, uint offset)
     {
       ++OperandNumber;
       base.AddDirectArea(uid, area, offset);
     }
 
-    public override void AddDirectDB(int uid, Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Area area, int dbNr, uint offset)
+    public override void AddDirectDB(int uid, Area area, int dbNr, uint offset)
     {
       ++OperandNumber;
       base.AddDirectDB(uid, area, dbNr, offset);
@@ -150,14 +149,14 @@ namespace AX.Target.MC7plus.Code
       base.AddImmediateLong(uid, type, bytes);
     }
 
-    public override void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Bit ptrScope, uint ptrNr, Bit slotScope,
-      Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.Location slotLocation, uint slotNr)
+    public override void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Scope ptrScope, uint ptrNr, Scope slotScope,
+      Location slotLocation, uint slotNr)
     {
       ++OperandNumber;
       base.AddIndirect(uid, typeSafeFlag, grantedFlag, ptrScope, ptrNr, slotScope, slotLocation, slotNr);
     }
 
-    public override void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Bit ptrScope, uint ptrNr, uint offset)
+    public override void AddIndirect(int uid, bool typeSafeFlag, bool grantedFlag, Scope ptrScope, uint ptrNr, uint offset)
     {
       ++OperandNumber;
       base.AddIndirect(uid, typeSafeFlag, grantedFlag, ptrScope, ptrNr, offset);
