@@ -47,7 +47,7 @@ namespace AX.Target.MC7plus.Code
         // immediate passed here must match the one used with ModPtrArrayBound.
         Instructions.Add(SequenceUid, PlusOperator.CopyRegion, PlusType.Unknown, PlusCondition.Undefined, false)
           .WithOperand(new IndirectConst(persistentRef, MC7plusPersRefUnboundArrayType.DimensionCount.RelativeBitOffset.Value, MC7plusArrayBounds.Instance))
-          .WithOperand(Immediate.Create(PlusType.DInt, 13))
+          .WithOperand(Immediate.Create(PlusType.DInt, MC7plusArrayBounds.CountDINTs))
           .WithOperand(nativeRef);
       }
     }
@@ -149,7 +149,7 @@ namespace AX.Target.MC7plus.Code
         var boundsFormalRef = LoadValue(boundsNativeRef);
         Instructions.Add(SequenceUid, PlusOperator.ModPtrArrayBound, PlusType.Unknown, PlusCondition.Undefined)
           .WithOperand(resultPointer)
-          .WithOperand(Immediate.Create(PlusType.UDInt, 13))
+          .WithOperand(Immediate.Create(PlusType.UDInt, MC7plusArrayBounds.CountDINTs))
           .WithOperand(boundsFormalRef);
       }
       // The returned slot is always the resolved result pointer: either a pointer freshly created

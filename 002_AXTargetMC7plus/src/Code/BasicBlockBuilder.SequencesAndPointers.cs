@@ -347,7 +347,7 @@ namespace AX.Target.MC7plus.Code
 			this.Instructions
 				.Add(this.SequenceUid, PlusOperator.TAR1, PlusType.Void, PlusCondition.None, false)
 				.WithOperand(createAndSetArrayBoundsNativePointer)
-				.WithOperand(Immediate.Create(PlusType.InternalPointer, 13))
+				.WithOperand(Immediate.Create(PlusType.InternalPointer, MC7plusArrayBounds.CountDINTs))
 				.WithOperand(srcAdress);
 			return createAndSetArrayBoundsNativePointer;
 		}
