@@ -21,39 +21,39 @@ namespace AX.Target.MC7plus.Code
         /// Interface references are compared by the intrinsic; persistent ones are first loaded
         /// as native pointers to their descriptor instance.
         /// </summary>
-        private IValue CompareFBInterfacePointees(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition c)
+        private IValue CompareFBInterfacePointees(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition condition)
         {
-            var context = new ConditionContext { builder = this, condition = c, lhs = lhs, rhs = rhs };
+            var context = new ConditionContext { builder = this, condition = condition, lhs = lhs, rhs = rhs };
             conditionRemoveInterface(ref context.lhs, ref context);
             conditionRemoveInterface(ref context.rhs, ref context);
             IValue equal = CreateCall(Intrinsics.GetReferenceEquals4Interfaces(),
                 new Argument[] { new("lhs", context.lhs), new("rhs", context.rhs) });
-            return c == PlusCondition.Equal ? equal : CreateBitwiseNegation(TypeSystem.Bool, equal);
+            return condition == PlusCondition.Equal ? equal : CreateBitwiseNegation(TypeSystem.Bool, equal);
         }
 
         /// <summary>
         /// condition() negates for UnequalOrEqual, so NotEqual is passed on as that.
         /// </summary>
-        private IValue CompareMemPointers(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition c)
+        private IValue CompareMemPointers(IMC7PlusValue lhs, IMC7PlusValue rhs, PlusCondition condition)
         {
             var context = new ConditionContext
             {
-                builder = this, condition = c == PlusCondition.NotEqual ? PlusCondition.UnequalOrEqual : c, lhs = lhs, rhs = rhs
+                builder = this, condition = condition == PlusCondition.NotEqual ? PlusCondition.UnequalOrEqual : condition, lhs = lhs, rhs = rhs
             };
-            return condition(ref context);
+            return this.condition(ref context);
         }
 
         /// <summary>
         /// A persistent reference is loaded as a native pointer only (no region copy) before the
         /// null test.
         /// </summary>
-        private IValue CompareNullPointers(IMC7PlusValue value, PlusCondition c)
+        private IValue CompareNullPointers(IMC7PlusValue value, PlusCondition condition)
         {
             NativeSlot pointer = value.Type is MC7plusPersRefType refType
                 ? ReincarnateReference(refType, value, 0u)
                 : ToNativePointerWithOffset(value);
             IValue notNull = CreateIsNativePointerNotNull(pointer);
-            return c == PlusCondition.Equal ? CreateBitwiseNegation(TypeSystem.Bool, notNull) : notNull;
+            return condition == PlusCondition.Equal ? CreateBitwiseNegation(TypeSystem.Bool, notNull) : notNull;
         }
 
         /// <summary>
@@ -61,40 +61,40 @@ namespace AX.Target.MC7plus.Code
         /// offset. Each step is emitted as a chained compare, so the order here is the order the
         /// fields are tested.
         /// </summary>
-        private IValue condition(ref ConditionContext a)
+        private IValue condition(ref ConditionContext context)
         {
             // Either side may be a plain value; it is wrapped into a persistent reference first so
             // both sides share the same member layout.
-            conditionAddReference(ref a.lhs, ref a);
-            conditionAddReference(ref a.rhs, ref a);
+            conditionAddReference(ref context.lhs, ref context);
+            conditionAddReference(ref context.rhs, ref context);
 
             NativeSlot resultReference = Function.CreateValue(TypeSystem.Bool);
-            NativeSlot lhsReference = ToNativePointerWithOffset(a.lhs);
-            NativeSlot rhsReference = ToNativePointerWithOffset(a.rhs);
+            NativeSlot lhsReference = ToNativePointerWithOffset(context.lhs);
+            NativeSlot rhsReference = ToNativePointerWithOffset(context.rhs);
 
-            IMC7plusTypeMember pointer = MC7plusPersRefType.Signature;
-            IValue lhspointer = loadMember(pointer, lhsReference, ref a);
-            IValue rhspointer = loadMember(pointer, rhsReference, ref a);
-            Instructions.Add(SequenceUid, PlusOperator.Equal, pointer.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhspointer).WithOperand(rhspointer);
+            IMC7plusTypeMember signature = MC7plusPersRefType.Signature;
+            IValue lhssignature = loadMember(signature, lhsReference, ref context);
+            IValue rhssignature = loadMember(signature, rhsReference, ref context);
+            Instructions.Add(SequenceUid, PlusOperator.Equal, signature.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhssignature).WithOperand(rhssignature);
 
             IMC7plusTypeMember area = MC7plusPersRefType.Area;
-            IValue lhsarea = loadMember(area, lhsReference, ref a);
-            IValue rhsarea = loadMember(area, rhsReference, ref a);
+            IValue lhsarea = loadMember(area, lhsReference, ref context);
+            IValue rhsarea = loadMember(area, rhsReference, ref context);
             Instructions.Add(SequenceUid, PlusOperator.Equal, area.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsarea).WithOperand(rhsarea);
 
             IMC7plusTypeMember blockNumber = MC7plusPersRefType.BlockNumber;
-            IValue lhsblockNumber = loadMember(blockNumber, lhsReference, ref a);
-            IValue rhsblockNumber = loadMember(blockNumber, rhsReference, ref a);
+            IValue lhsblockNumber = loadMember(blockNumber, lhsReference, ref context);
+            IValue rhsblockNumber = loadMember(blockNumber, rhsReference, ref context);
             Instructions.Add(SequenceUid, PlusOperator.Equal, blockNumber.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsblockNumber).WithOperand(rhsblockNumber);
 
             IMC7plusTypeMember offset = MC7plusPersRefType.Offset;
-            IValue lhsoffset = loadMember(offset, lhsReference, ref a);
-            IValue rhsoffset = loadMember(offset, rhsReference, ref a);
+            IValue lhsoffset = loadMember(offset, lhsReference, ref context);
+            IValue rhsoffset = loadMember(offset, rhsReference, ref context);
             Instructions.Add(SequenceUid, PlusOperator.Equal, offset.Type.PlusType, PlusCondition.UnequalOrEqual).WithOperand(lhsoffset).WithOperand(rhsoffset);
 
             // The chained result is saved as is for equality and negated with Not when the
             // requested condition is UnequalOrEqual.
-            Instructions.Add(SequenceUid, a.condition == PlusCondition.UnequalOrEqual ? PlusOperator.Not : PlusOperator.Save).WithOperand(resultReference);
+            Instructions.Add(SequenceUid, context.condition == PlusCondition.UnequalOrEqual ? PlusOperator.Not : PlusOperator.Save).WithOperand(resultReference);
 
             return resultReference;
         }
@@ -103,7 +103,7 @@ namespace AX.Target.MC7plus.Code
         /// Reads one member by adding its bit offset to the reference slot; the member must have a
         /// relative bit offset or Value throws.
         /// </summary>
-        private IValue loadMember(IMC7plusTypeMember member, NativeSlot pointer, ref ConditionContext a)
+        private IValue loadMember(IMC7plusTypeMember member, NativeSlot pointer, ref ConditionContext context)
         {
             var memberpointer = pointer.AddOff(member.RelativeBitOffset.Value, member.Type);
             return LoadValue(memberpointer);
@@ -113,7 +113,7 @@ namespace AX.Target.MC7plus.Code
         /// Values already typed as a persistent reference or an unbounded array of one are left
         /// unchanged.
         /// </summary>
-        private void conditionAddReference(ref IMC7PlusValue value, ref ConditionContext a)
+        private void conditionAddReference(ref IMC7PlusValue value, ref ConditionContext context)
         {
             if (value.Type is MC7plusPersRefType || value.Type is MC7plusPersRefUnboundArrayType)
             {
@@ -123,15 +123,15 @@ namespace AX.Target.MC7plus.Code
             var exportedType = MC7plusPersRefType.New(value.Type);
             // The temporary reference lives in the function's local memory, and the caller's value
             // is replaced by it through the ref parameter.
-            Pointer compergeBuffer = Function.LocalMemory.Allocate(exportedType, null);
-            var compergeBufferReference = ToNativePointerWithOffset(compergeBuffer);
+            Pointer compareBuffer = Function.LocalMemory.Allocate(exportedType, null);
+            var compareBufferReference = ToNativePointerWithOffset(compareBuffer);
 
-            MakePersistentReference(compergeBufferReference, ToNativePointerWithOffset(value));
+            MakePersistentReference(compareBufferReference, ToNativePointerWithOffset(value));
 
-            value = compergeBufferReference;
+            value = compareBufferReference;
         }
 
-        private void conditionRemoveInterface(ref IMC7PlusValue value, ref ConditionContext a)
+        private void conditionRemoveInterface(ref IMC7PlusValue value, ref ConditionContext context)
         {
             if (value.Type is MC7plusPersRefType refType)
             {
