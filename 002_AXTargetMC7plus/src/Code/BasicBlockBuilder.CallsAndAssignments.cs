@@ -51,8 +51,8 @@ namespace AX.Target.MC7plus.Code
 						if (result != null)
 						{
 							// Success! Substitute Call_SFC / Call_SFB with body of function 'callee'.
-							int endMarker = callEnd - callStart;
-							Instructions.ReplaceRange(firstMarker, endMarker, result);
+							int callLength = callEnd - callStart;
+							Instructions.ReplaceRange(firstMarker, callLength, result);
 
 							// Finish.
 							return returnValue;
@@ -159,9 +159,9 @@ namespace AX.Target.MC7plus.Code
 							$"Virtual call to non virtual function '{callee}' in '{Function.Name}'.");
 					// Each vTable entry has the size of the function pointer type. For example,
 					// index 3 with a 64-bit entry gives a bit offset of 192.
-					uint o = vTableHolder.VTable.FuncPtrType.BitSize;
+					uint entryBitSize = vTableHolder.VTable.FuncPtrType.BitSize;
 					NativeSlot funcPtrSlot = vTableSlot.AddOff(
-						(uint) (vTableIndex * o),
+						(uint) (vTableIndex * entryBitSize),
 						vTableHolder.VTable.FuncPtrType);
 					// The function pointer is loaded before the CALL_REF opener, so the load
 					// instructions come ahead of the call sequence.

@@ -222,11 +222,11 @@ namespace AX.Target.MC7plus.Code
       (lhs, rhs) = EmitTcsAndLoadValue(lhs, rhs);
 
       // The result is stored into a fresh Bool value, so the operands are not overwritten.
-      var reg1 = CreateValue(TypeSystem.Bool);
+      var result = CreateValue(TypeSystem.Bool);
       Instructions.AddBBoolAware(SequenceUid, PlusOperator.Load, lhs);
       Instructions.AddBBoolAware(SequenceUid, operation, rhs);
-      Instructions.AddBBoolAware(SequenceUid, PlusOperator.Assign, reg1);
-      return reg1;
+      Instructions.AddBBoolAware(SequenceUid, PlusOperator.Assign, result);
+      return result;
     }
 
     /// <summary>
@@ -237,14 +237,14 @@ namespace AX.Target.MC7plus.Code
       (lhs, rhs) = EmitTcsAndLoadValue(lhs, rhs);
 
       // generate it
-      var reg1 = CreateValue(type);
+      var result = CreateValue(type);
       // The operand order is result type, destination, left, right.
       Instructions.Add(SequenceUid, op, PlusType.Unknown, PlusCondition.Undefined)
         .WithOperand(type.AsMC7plusType().UnorderedPlusType)
-        .WithOperand(reg1)
+        .WithOperand(result)
         .WithOperand(lhs)
         .WithOperand(rhs);
-      return reg1;
+      return result;
     }
 
     public IValue CreateAddressOf(IType type, IValue operand)

@@ -96,7 +96,7 @@ namespace AX.Target.MC7plus.Code
         public IValue CreateExpt(IType resultType, IType rhsType, IValue lhs, IValue rhs) =>
             AddSequence(() =>
             {
-                var sequence = resultType.AsMC7plusType().PlusType;
+                var resultPlusType = resultType.AsMC7plusType().PlusType;
                 var exponentType = rhsType.AsMC7plusType().PlusType;
                 (var inBase, var power) = EmitTcsAndLoadValue(lhs, rhs);
                 var result = CreateValue(resultType);
@@ -113,13 +113,13 @@ namespace AX.Target.MC7plus.Code
                         // Integer exponents use the integer power form, which also carries the
                         // exponent's own type as an operand, so mixed integer widths reach the
                         // instruction unchanged.
-                        Instructions.Add(SequenceUid, PlusOperator.Power_II, sequence).WithOperand(result).WithOperand(inBase).WithOperand(exponentType).WithOperand(power);
+                        Instructions.Add(SequenceUid, PlusOperator.Power_II, resultPlusType).WithOperand(result).WithOperand(inBase).WithOperand(exponentType).WithOperand(power);
                         break;
                     case PlusType.Real:
                     case PlusType.LReal:
                         // Real exponents use the real power form, which takes no exponent type
                         // operand.
-                        Instructions.Add(SequenceUid, PlusOperator.Power_RR, sequence).WithOperand(result).WithOperand(inBase).WithOperand(power);
+                        Instructions.Add(SequenceUid, PlusOperator.Power_RR, resultPlusType).WithOperand(result).WithOperand(inBase).WithOperand(power);
                         break;
                     default:
                         // Only the eight integer widths and the two real widths are accepted as
