@@ -416,7 +416,7 @@ namespace AX.Target.MC7plus.Code
 					{
 						case IMC7plusType mcType:
 						{
-							if (mcType.PlusType == Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.PlusType.BBool)
+							if (mcType.PlusType == PlusType.BBool)
 							{
 								Instructions.AddBBoolAware(SequenceUid, PlusOperator.AssignBBool, target, source);
 							}
@@ -557,7 +557,7 @@ namespace AX.Target.MC7plus.Code
 				MC7plusPersRefType persRef = (MC7plusPersRefType)source.Type;
 				// Interface descriptors always use 16 bytes. Other sizes round the pointee bit
 				// size up to whole bytes, for example 9 bits gives 2.
-				uint size = (persRef.Pointee is MC7plusInterfaceDescriptor) ? (uint) 16 : ((GetBitSize(target.Type) + 7u) / 8);
+				uint size = (persRef.Pointee is MC7plusInterfaceDescriptor) ? 16 : ((GetBitSize(target.Type) + 7u) / 8);
 				ReincarnateReference(persRef, source, size, target);
 			}
 			else

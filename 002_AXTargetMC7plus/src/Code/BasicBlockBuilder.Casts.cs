@@ -155,7 +155,7 @@ namespace AX.Target.MC7plus.Code
         throw new BuilderException($"{descriptorInstance.Descriptor.Name} and {classType.Name} are in no inheritance relation.");
       }
 
-      IMC7PlusValue result = AddSequence(() =>
+      return AddSequence(() =>
       {
         if (instanceValue.Type is not MC7plusPointerType instanceType)
         {
@@ -183,8 +183,6 @@ namespace AX.Target.MC7plus.Code
 
         return pointerToInstanceDescriptor;
       });
-
-      return result;
     }
 
     [NotNull]
@@ -210,7 +208,7 @@ namespace AX.Target.MC7plus.Code
         .Add(SequenceUid, PlusOperator.Copy, PlusType._void, PlusCondition.None, false)
         .WithOperand(resultSlot)
         .WithOperand(pointerToValue)
-        .WithOperand(Immediate.Create(PlusType._uint64, (ulong) interfaceOffset.RelativeBitOffset!.Value))
+        .WithOperand(Immediate.Create(PlusType._uint64, interfaceOffset.RelativeBitOffset!.Value))
         .WithOperand(Immediate.Create(PlusType._uint64, interfaceOffset.BitSize / 8));
       return resultSlot;
     }

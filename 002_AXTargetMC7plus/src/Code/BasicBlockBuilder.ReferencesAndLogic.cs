@@ -101,7 +101,7 @@ namespace AX.Target.MC7plus.Code
         // Rounds the pointee bit size up to whole bytes, so for example 9 bits gives (9 + 7) / 8 =
         // 2 bytes and 8 bits gives 1 byte. A pointee of zero bits yields 0, which selects the
         // pointer-only load below.
-        grantLengthBytes = ((uint)(bitSize + 7)) / 8;
+        grantLengthBytes = (bitSize + 7) / 8;
       }
       // Create formals
       resultPointer = resultPointer == null ? Function.CreatePointer(pointeeType, bitSize) : ToNativePointerWithOffset(resultPointer);
@@ -319,8 +319,7 @@ namespace AX.Target.MC7plus.Code
       {
         // When both sides are the null literal, the result is a constant with no emitted code: 1
         // for Equal and 0 otherwise, so NotEqual yields 0.
-        var result = Immediate.Create(PlusType.Bool, (condition == PlusCondition.Equal)?1U:0U);
-        return result;
+        return Immediate.Create(PlusType.Bool, (condition == PlusCondition.Equal)?1U:0U);
       }
 
       // When exactly one side is null, only the non-null side is passed on. Pointers to an
@@ -339,7 +338,7 @@ namespace AX.Target.MC7plus.Code
       var cmpType = type.AsMC7plusType().OrderedPlusType;
       // Integer, floating-point and character types use the plain compare. Date_and_time and
       // Time_of_day need the timestamp compare, and any other ordered type throws.
-      var result = cmpType switch
+      return cmpType switch
       {
         PlusType.USInt or
         PlusType.UInt or
@@ -359,7 +358,6 @@ namespace AX.Target.MC7plus.Code
           CreateLdCompare(PlusOperator.CompareTimestamp, cmpType, condition, lhs, rhs),
         _ => throw new BuilderException($"Unsupported compare {type.Name}"),
       };
-      return result;
     }
   }
 }

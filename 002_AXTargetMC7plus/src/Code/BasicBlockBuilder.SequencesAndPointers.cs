@@ -42,7 +42,7 @@ namespace AX.Target.MC7plus.Code
 				_ => throw new BuilderException("Invalid type for local memory initialization.")
 			};
 
-			Pointer pointer = new Pointer(new Address(Area.LOC, (ulong)offset.OffsetBits), type);
+			Pointer pointer = new Pointer(new Address(Area.LOC, offset.OffsetBits), type);
 
 			this.CreateAssign(type, pointer, Immediate.Create(type, byteList));
 		}
@@ -82,7 +82,7 @@ namespace AX.Target.MC7plus.Code
 
 		private void AddSequence([NotNull] Action<IMC7plusExchange2> sequence)
 		{
-			this.AddSequence(() => sequence((IMC7plusExchange2)this.Instructions));
+			this.AddSequence(() => sequence(this.Instructions));
 		}
 
 		public IBasicBlock Build()
