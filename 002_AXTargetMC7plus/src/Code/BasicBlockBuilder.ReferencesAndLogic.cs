@@ -47,7 +47,7 @@ namespace AX.Target.MC7plus.Code
         // immediate passed here must match the one used with ModPtrArrayBound.
         Instructions.Add(SequenceUid, PlusOperator.CopyRegion, PlusType.Unknown, PlusCondition.Undefined, false)
           .WithOperand(new IndirectConst(persistentRef, MC7plusPersRefUnboundArrayType.DimensionCount.RelativeBitOffset.Value, MC7plusArrayBounds.Instance))
-          .WithOperand(Immediate.Create(PlusType.DInt, 13))
+          .WithOperand(Immediate.Create(PlusType.DInt, MC7plusArrayBounds.CountDINTs))
           .WithOperand(nativeRef);
       }
     }
@@ -101,7 +101,7 @@ namespace AX.Target.MC7plus.Code
         // Rounds the pointee bit size up to whole bytes, so for example 9 bits gives (9 + 7) / 8 =
         // 2 bytes and 8 bits gives 1 byte. A pointee of zero bits yields 0, which selects the
         // pointer-only load below.
-        grantLengthBytes = ((uint)(bitSize + 7)) / 8;
+        grantLengthBytes = (bitSize + 7) / 8;
       }
       // Create formals
       resultPointer = resultPointer == null ? Function.CreatePointer(pointeeType, bitSize) : ToNativePointerWithOffset(resultPointer);
@@ -149,7 +149,7 @@ namespace AX.Target.MC7plus.Code
         var boundsFormalRef = LoadValue(boundsNativeRef);
         Instructions.Add(SequenceUid, PlusOperator.ModPtrArrayBound, PlusType.Unknown, PlusCondition.Undefined)
           .WithOperand(resultPointer)
-          .WithOperand(Immediate.Create(PlusType.UDInt, 13))
+          .WithOperand(Immediate.Create(PlusType.UDInt, MC7plusArrayBounds.CountDINTs))
           .WithOperand(boundsFormalRef);
       }
       // The returned slot is always the resolved result pointer: either a pointer freshly created
@@ -222,11 +222,11 @@ namespace AX.Target.MC7plus.Code
       (lhs, rhs) = EmitTcsAndLoadValue(lhs, rhs);
 
       // The result is stored into a fresh Bool value, so the operands are not overwritten.
-      var reg1 = CreateValue(TypeSystem.Bool);
+      var result = CreateValue(TypeSystem.Bool);
       Instructions.AddBBoolAware(SequenceUid, PlusOperator.Load, lhs);
       Instructions.AddBBoolAware(SequenceUid, operation, rhs);
-      Instructions.AddBBoolAware(SequenceUid, PlusOperator.Assign, reg1);
-      return reg1;
+      Instructions.AddBBoolAware(SequenceUid, PlusOperator.Assign, result);
+      return result;
     }
 
     /// <summary>
@@ -237,14 +237,14 @@ namespace AX.Target.MC7plus.Code
       (lhs, rhs) = EmitTcsAndLoadValue(lhs, rhs);
 
       // generate it
-      var reg1 = CreateValue(type);
+      var result = CreateValue(type);
       // The operand order is result type, destination, left, right.
       Instructions.Add(SequenceUid, op, PlusType.Unknown, PlusCondition.Undefined)
         .WithOperand(type.AsMC7plusType().UnorderedPlusType)
-        .WithOperand(reg1)
+        .WithOperand(result)
         .WithOperand(lhs)
         .WithOperand(rhs);
-      return reg1;
+      return result;
     }
 
     public IValue CreateAddressOf(IType type, IValue operand)
@@ -319,8 +319,7 @@ namespace AX.Target.MC7plus.Code
       {
         // When both sides are the null literal, the result is a constant with no emitted code: 1
         // for Equal and 0 otherwise, so NotEqual yields 0.
-        var result = Immediate.Create(PlusType.Bool, (condition == PlusCondition.Equal)?1U:0U);
-        return result;
+        return Immediate.Create(PlusType.Bool, (condition == PlusCondition.Equal)?1U:0U);
       }
 
       // When exactly one side is null, only the non-null side is passed on. Pointers to an
@@ -339,7 +338,7 @@ namespace AX.Target.MC7plus.Code
       var cmpType = type.AsMC7plusType().OrderedPlusType;
       // Integer, floating-point and character types use the plain compare. Date_and_time and
       // Time_of_day need the timestamp compare, and any other ordered type throws.
-      var result = cmpType switch
+      return cmpType switch
       {
         PlusType.USInt or
         PlusType.UInt or
@@ -359,7 +358,6 @@ namespace AX.Target.MC7plus.Code
           CreateLdCompare(PlusOperator.CompareTimestamp, cmpType, condition, lhs, rhs),
         _ => throw new BuilderException($"Unsupported compare {type.Name}"),
       };
-      return result;
     }
   }
 }

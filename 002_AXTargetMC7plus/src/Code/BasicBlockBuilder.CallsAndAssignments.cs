@@ -51,8 +51,8 @@ namespace AX.Target.MC7plus.Code
 						if (result != null)
 						{
 							// Success! Substitute Call_SFC / Call_SFB with body of function 'callee'.
-							int endMarker = callEnd - callStart;
-							Instructions.ReplaceRange(firstMarker, endMarker, result);
+							int callLength = callEnd - callStart;
+							Instructions.ReplaceRange(firstMarker, callLength, result);
 
 							// Finish.
 							return returnValue;
@@ -159,9 +159,9 @@ namespace AX.Target.MC7plus.Code
 							$"Virtual call to non virtual function '{callee}' in '{Function.Name}'.");
 					// Each vTable entry has the size of the function pointer type. For example,
 					// index 3 with a 64-bit entry gives a bit offset of 192.
-					uint o = vTableHolder.VTable.FuncPtrType.BitSize;
+					uint entryBitSize = vTableHolder.VTable.FuncPtrType.BitSize;
 					NativeSlot funcPtrSlot = vTableSlot.AddOff(
-						(uint) (vTableIndex * o),
+						(uint) (vTableIndex * entryBitSize),
 						vTableHolder.VTable.FuncPtrType);
 					// The function pointer is loaded before the CALL_REF opener, so the load
 					// instructions come ahead of the call sequence.
@@ -416,7 +416,7 @@ namespace AX.Target.MC7plus.Code
 					{
 						case IMC7plusType mcType:
 						{
-							if (mcType.PlusType == Siemens.Simatic.Lang.CodeGenPlus.DOLExternal.MC7plus.PlusType.BBool)
+							if (mcType.PlusType == PlusType.BBool)
 							{
 								Instructions.AddBBoolAware(SequenceUid, PlusOperator.AssignBBool, target, source);
 							}
@@ -557,7 +557,7 @@ namespace AX.Target.MC7plus.Code
 				MC7plusPersRefType persRef = (MC7plusPersRefType)source.Type;
 				// Interface descriptors always use 16 bytes. Other sizes round the pointee bit
 				// size up to whole bytes, for example 9 bits gives 2.
-				uint size = (persRef.Pointee is MC7plusInterfaceDescriptor) ? (uint) 16 : ((GetBitSize(target.Type) + 7u) / 8);
+				uint size = (persRef.Pointee is MC7plusInterfaceDescriptor) ? 16 : ((GetBitSize(target.Type) + 7u) / 8);
 				ReincarnateReference(persRef, source, size, target);
 			}
 			else
