@@ -11,25 +11,25 @@ using Siemens.Simatic.Lang.CodeGenPlus.DOLInternal.MC7plus;
 namespace AX.Target.MC7plus.Code {
     internal class InlineCall
     {
-        private const Scope TempScope = Scope.VIRTUAL;
-        private const Scope ArgumentScope = Scope.Caller;
-        private const Scope ParameterScope = Scope.Block;
-        private const Scope LocalScope = Scope.Local;
+        private const Scope TempScope = (Scope)5;
+        private const Scope ArgumentScope = (Scope)7;
+        private const Scope ParameterScope = (Scope)8;
+        private const Scope LocalScope = (Scope)17;
 
-        private const Location PointerLocation = Location.Pointer;
+        private const Location PointerLocation = (Location)1;
 
-        private const PlusOperator LoadCalleeOperator = PlusOperator.NADDR_EXTERN_MEMORY;
-        private const PlusOperator LoadCalleeSecondOperandOperator = PlusOperator.NADDR_EXTERN_MEMORY_IDX;
-        private const PlusOperator BlockEntryOperator = PlusOperator.AWNL;
-        private const PlusOperator PrepareCallOperator = PlusOperator.Call1;
-        private const PlusOperator CallCalleeOperator = PlusOperator.CallRef1;
-        private const PlusOperator CallOperator = PlusOperator.Call2;
+        private const PlusOperator LoadCalleeOperator = (PlusOperator)63;
+        private const PlusOperator LoadCalleeSecondOperandOperator = (PlusOperator)65;
+        private const PlusOperator BlockEntryOperator = (PlusOperator)254;
+        private const PlusOperator PrepareCallOperator = (PlusOperator)266;
+        private const PlusOperator CallCalleeOperator = (PlusOperator)269;
+        private const PlusOperator CallOperator = (PlusOperator)270;
         private const PlusOperator CallWithResultOperator = (PlusOperator)271;
         private const PlusOperator BeginParametersOperator = (PlusOperator)273;
         private const PlusOperator EndParametersOperator = (PlusOperator)274;
         private const PlusOperator BeginResultsOperator = (PlusOperator)275;
         private const PlusOperator EndResultsOperator = (PlusOperator)276;
-        private const PlusOperator ReturnOperator = PlusOperator.Return;
+        private const PlusOperator ReturnOperator = (PlusOperator)367;
 
         [CanBeNull]
         public static BufferedExchanger TryInline([ItemNotNull, NotNull] IEnumerable<System.Action<IMC7plusExchange2>> callToInline, [NotNull] IMC7plusFunction caller, [NotNull] IMC7plusFunction callee)
