@@ -881,7 +881,7 @@ namespace AX.MC7plus.Assembler.Parser
                 if (millis <= 999)
                 {
                     var ones = (ushort) (millis % 10);
-                    // tens and hundreds hold the tens and hundreds before they are shifted down.
+                    // tens and hundreds hold their digit times 10 and 100 until they are divided down.
                     // Decimal remainder keeps the fractional part of millis in ones.
                     var tens = (ushort) ((millis - ones) % 100);
                     var hundreds = (ushort) (millis - tens - ones);
